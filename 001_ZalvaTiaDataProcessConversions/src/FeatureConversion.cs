@@ -1,0 +1,1961 @@
+using Conversion;
+using DotSpatial.Controls;
+using DotSpatial.Data;
+using DotSpatial.Projections;
+using DotSpatial.Symbology;
+using Sunpad;
+using Sunpad.Safety;
+using Sunpad.Soly;
+using Sunpad.Soly.DotSpatialHelper;
+using ZalvaTia.DataProcess.Configs;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+
+namespace ZalvaTia.DataProcess.Conversions
+{
+    public abstract class FeatureConversion : LayerConversion, IFeatureConversion
+    {
+        private IMapFeatureLayer _layer;
+
+        private string _randomString;
+
+        public IMapFeatureLayer Layer
+        {
+            get
+            {
+                return this._layer;
+            }
+            set
+            {
+                this._layer = value;
+                this.OnPropertyChanged("_layer");
+            }
+        }
+
+        public new IFeatureConfig Config
+        {
+            get
+            {
+                return base.Config as IFeatureConfig;
+            }
+            set
+            {
+                base.Config = value;
+            }
+        }
+
+        public JavaScriptSerializer javaScriptSerializer
+        {
+            get;
+            set;
+        } = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+
+        public FeatureConversion()
+        {
+            base.FileType = ZalvaTia.DataProcess.Conversions.FileType.Feature;
+        }
+
+        public override void ConvertToSoly(string solyPath, int minLevel, int maxLevel, ReportProgressHandler reportProgressHandler = null, CancellationTokenSource cancellationTokenSource = null, ILayerConversion conversion = null)
+        {
+            if (reportProgressHandler != null)
+            {
+                reportProgressHandler("创建文件", 0, 100);
+            }
+            // The package is built in a side file named solyPath plus ".tpd". It is moved onto
+            // solyPath only after a run that was not cancelled, so a cancelled or failed run never
+            // leaves a half-written package at the target path.
+            string str = string.Format("{0}.tpd", solyPath);
+            // This clears any package or temporary files left by an earlier run, so that
+            // CreateSoly starts from an empty file.
+            FeatureConversion.DeleteSolyAndTmpFiles(solyPath);
+            // The password is derived from the final package path, not from the ".tpd" path.
+            // Anything that reopens this file must use the same solyPath to get the same password.
+            string str1 = SolyManagement.GetPassWords(solyPath);
+            LayerConversion.CreateSoly(str, str1, base.Config);
+            using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(str, str1))
+            {
+                // Each stage runs only if no cancellation was requested before it starts. A stage
+                // that sees cancellation midway stops early and leaves its table partly filled,
+                // but that file is deleted below.
+                if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                {
+                    this.WriteMetadataTable(this.Layer, sQLiteConnection, minLevel, maxLevel, conversion);
+                    if (reportProgressHandler != null)
+                    {
+                        reportProgressHandler("写入元数据", 1, 100);
+                    }
+                    if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                    {
+                        this.WriteGeometryTable(this.Layer.DataSet, sQLiteConnection, cancellationTokenSource);
+                        if (reportProgressHandler != null)
+                        {
+                            reportProgressHandler("写入几何数据", 2, 100);
+                        }
+                        if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                        {
+                            this.WriteAttributeTable(this.Layer.DataSet, sQLiteConnection, cancellationTokenSource);
+                            if (reportProgressHandler != null)
+                            {
+                                reportProgressHandler("写入属性信息", 3, 100);
+                            }
+                            if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                            {
+                                this.WritePictureTable(this.Layer.DataSet, sQLiteConnection, cancellationTokenSource);
+                                if (reportProgressHandler != null)
+                                {
+                                    reportProgressHandler("写入照片信息", 4, 100);
+                                }
+                                // Editable packages get no pre-rendered tiles. For those, only the
+                                // metadata, geometry, attribute and picture tables are written.
+                                if (!base.Config.IsEditable && (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested))
+                                {
+                                    this.WriteImagesTableByProcess(sQLiteConnection, str, str1, this.Layer.Extent, reportProgressHandler, cancellationTokenSource);
+                                }
+                            }
+                        }
+                    }
+                }
+                sQLiteConnection.Close();
+            }
+            // "创建完毕" is reported even after a cancellation. Callers must check the token rather
+            // than rely on this final report.
+            if (reportProgressHandler != null)
+            {
+                reportProgressHandler("创建完毕", 100, 100);
+            }
+            CancellationTokenSource cancellationTokenSources = cancellationTokenSource;
+            bool flag = (cancellationTokenSources != null ? !cancellationTokenSources.IsCancellationRequested : true);
+            // If cancellation was requested, the temporary file is deleted instead of published. A
+            // request that arrives after the last stage but before this check still discards a
+            // complete package.
+            if (!flag)
+            {
+                File.Delete(str);
+                return;
+            }
+            File.Move(str, solyPath);
+        }
+
+        /// <summary>
+        /// Tiles are rendered per task list, and each list writes to its own temporary package
+        /// named solyPath_index. Each finished temporary package is then merged into conn under a
+        /// lock and deleted.
+        /// </summary>
+        private void WriteImagesTableByThread(IFeatureSet fs, SQLiteConnection conn, string solyPath, string passWords, int minLevel, int maxLevel, ReportProgressHandler reportProgressHandler = null, CancellationTokenSource cancellationTokenSource = null)
+        {
+            // Tile progress covers the range from 30 to 100. Each finished task list adds (100 -
+            // 30) / listCount, truncated to an int. For example, 7 lists add 10 each and end at
+            // 100, while 3 lists add 23 each and end at 99.
+            int num = 30;
+            List<List<TaskArgs>> taskArgsLists = FeatureConversion.AllocTasks(fs.Extent, minLevel, maxLevel);
+            double count = (double)(100 - num) / (double)taskArgsLists.Count;
+            object obj = new object();
+            Action<List<TaskArgs>> action = (List<TaskArgs> tasks) => {
+
+                if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                {
+                    // The file suffix comes from the list's position in taskArgsLists. Workers
+                    // therefore write to distinct files only as long as the lists are distinct
+                    // objects.
+                    int num1 = taskArgsLists.IndexOf(tasks);
+                    string str = string.Format("{0}_{1}", solyPath, num1);
+                    LayerConversion.CreateSoly(str, passWords, null);
+                    // Each worker opens its own copy of the source layer and builds its own map
+                    // layer, so parallel workers never draw with the same layer or label objects.
+                    using (IFeatureSet file = DataManager.DefaultDataManager.OpenFile(this.Config.LayerPath, false) as IFeatureSet)
+                    {
+                        using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(str, passWords))
+                        {
+                            IMapFeatureLayer layer = null;
+                            FeatureType? nullable = file.FeatureType;
+                            if (nullable.HasValue)
+                            {
+                                switch (nullable.GetValueOrDefault())
+                                {
+                                    case FeatureType.MultiPoint:
+                                    case FeatureType.Point:
+                                        {
+                                            layer = new MapPointLayer(file);
+                                            break;
+                                        }
+                                    case FeatureType.Line:
+                                        {
+                                            layer = new MapLineLayer(file);
+                                            break;
+                                        }
+                                    case FeatureType.Polygon:
+                                        {
+                                            layer = new MapPolygonLayer(file);
+                                            break;
+                                        }
+                                }
+                            }
+                            // The worker layer takes the configured symbology and labels so that
+                            // its tiles look like the configured layer.
+                            layer.Symbology.CopyProperties(this.Config.Symbology);
+                            if (this.Config.MapLabelLayer != null)
+                            {
+                                layer.ShowLabels = true;
+                                layer.LabelLayer = new MapLabelLayer(layer.DataSet);
+                                layer.LabelLayer.CopyProperties(this.Config.MapLabelLayer);
+                                layer.LabelLayer.Symbolizer.PreventCollisions = true;
+                                layer.LabelLayer.CreateLabels();
+                            }
+                            foreach (TaskArgs task in tasks)
+                            {
+                                if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                                {
+                                    break;
+                                }
+                                this.WriteTilesToDatabase(layer, sQLiteConnection, task, cancellationTokenSource);
+                            }
+                            layer.Dispose();
+                            sQLiteConnection.Close();
+                        }
+                    }
+                    // Merging into the shared connection and updating num are serialised.
+                    // Concurrent workers would otherwise write to conn at the same time and race
+                    // on the progress counter.
+                    lock (obj)
+                    {
+                        if (reportProgressHandler != null)
+                        {
+                            reportProgressHandler("写入图形信息", num, 100);
+                        }
+                        // The temporary package is merged into the main package before it is
+                        // deleted, so a deleted file has always been merged first.
+                        FeatureConversion.AppendTmpSolyData(conn, str, passWords);
+                        File.Delete(str);
+                        num = num + (int)count;
+                        if (reportProgressHandler != null)
+                        {
+                            reportProgressHandler("写入图形信息", num, 100);
+                        }
+                    }
+                }
+            };
+            // Fast mode runs the task lists in parallel, one per processor core at most. Otherwise
+            // the same action runs on each list in order on the calling thread.
+            if (this.Config.UseFastMode)
+            {
+                Parallel.ForEach(taskArgsLists, new ParallelOptions()
+                {
+                    MaxDegreeOfParallelism = Environment.ProcessorCount
+                }, (List<TaskArgs> tasks) => action(tasks));
+                return;
+            }
+
+            foreach (List<TaskArgs> taskArgsLists1 in taskArgsLists)
+            {
+                action(taskArgsLists1);
+            }
+        }
+
+        /// <summary>
+        /// This renders the tiles of the levels minLevel..maxLevel into an existing package. The
+        /// range runs from (minLevel, minLevelRow, minLevelCol) up to (maxLevel, maxLevelRow,
+        /// maxLevelCol), so one range can be split across several calls. Style and labels are
+        /// loaded from configPath. isLatLon selects the geographic or the projected tile grid.
+        /// </summary>
+        public static void WriteTilesToSoly(string layerPath, string configPath, string solyPath, string passWords, int minLevel, int minLevelCol, int minLevelRow, int maxLevel, int maxLevelCol, int maxLevelRow, bool isLatLon, double semimajor, CancellationTokenSource cancellationTokenSource = null)
+        {
+            IMapFeatureLayer mapFeatureLayer = null;
+            using (IFeatureSet file = DataManager.DefaultDataManager.OpenFile(layerPath, false) as IFeatureSet)
+            {
+                if (file != null)
+                {
+                    FeatureConfig featureConfig = null;
+                    FeatureType? featureType = file.FeatureType;
+                    if (featureType.HasValue)
+                    {
+                        switch (featureType.GetValueOrDefault())
+                        {
+                            case FeatureType.MultiPoint:
+                            case FeatureType.Point:
+                                {
+                                    mapFeatureLayer = new MapPointLayer(file);
+                                    featureConfig = new PointConfig();
+                                    break;
+                                }
+                            case FeatureType.Line:
+                                {
+                                    mapFeatureLayer = new MapLineLayer(file);
+                                    featureConfig = new LineConfig();
+                                    break;
+                                }
+                            case FeatureType.Polygon:
+                                {
+                                    mapFeatureLayer = new MapPolygonLayer(file);
+                                    featureConfig = new PolygonConfig();
+                                    break;
+                                }
+                        }
+                    }
+                    // If the source file has no recognised feature type, nothing is written.
+                    if (mapFeatureLayer == null)
+                    {
+                        return;
+                    }
+                    // The config loader writes its settings into the label layer and symbology
+                    // objects it is given. Those objects must exist before Open is called.
+                    if (mapFeatureLayer.LabelLayer == null)
+                    {
+                        mapFeatureLayer.LabelLayer = new MapLabelLayer();
+                    }
+                    featureConfig.MapLabelLayer = mapFeatureLayer.LabelLayer;
+                    featureConfig.Symbology = mapFeatureLayer.Symbology;
+                    featureConfig.Open(configPath);
+                    // A fresh label layer is then built on the data set and given the loaded label
+                    // settings, so that labels are created from this layer's own features.
+                    mapFeatureLayer.Symbology.CopyProperties(featureConfig.Symbology);
+                    mapFeatureLayer.ShowLabels = true;
+                    MapLabelLayer mapLabelLayer = new MapLabelLayer(mapFeatureLayer.DataSet);
+                    mapFeatureLayer.LabelLayer = mapLabelLayer;
+                    mapFeatureLayer.LabelLayer.CopyProperties(featureConfig.MapLabelLayer);
+                    mapFeatureLayer.LabelLayer.Symbolizer.PreventCollisions = true;
+                    mapFeatureLayer.LabelLayer.CreateLabels();
+                    // Labels are drawn only when the first label category has a non-empty
+                    // expression. That flag also switches on the padded 3x3 rendering below.
+                    bool flag = (mapLabelLayer.Symbology.Categories.Count <= 0 ? false : !string.IsNullOrEmpty(mapLabelLayer.Symbology.Categories[0].Expression));
+                    if (flag)
+                    {
+                        // This fills the label layer's fast label drawn states. It runs only when
+                        // labels will be drawn.
+                        mapLabelLayer.FillFastLabelDrawnStates();
+                    }
+                    float fontSize = mapFeatureLayer.LabelLayer.Symbolizer.FontSize;
+                    double minX = (mapFeatureLayer.Extent.MaxX - mapFeatureLayer.Extent.MinX) / 1024;
+                    DotSpatial.Data.Extent extent = new DotSpatial.Data.Extent(mapFeatureLayer.Extent.MinX, mapFeatureLayer.Extent.MinY, mapFeatureLayer.Extent.MaxX, mapFeatureLayer.Extent.MaxY);
+                    using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(solyPath, passWords))
+                    {
+                        List<TileInfo> tileInfos = new List<TileInfo>();
+                        Rectangle rectangle = new Rectangle(0, 0, 256, 256);
+                        int width = 256;
+                        int height = 256;
+                        // With labels on, each tile is drawn on a 768x768 canvas covering the tile
+                        // and its eight neighbours. The middle 256x256 is then cut out, so labels
+                        // that cross tile edges come out the same in adjacent tiles.
+                        if (flag)
+                        {
+                            rectangle = new Rectangle(0, 0, width * 3, height * 3);
+                        }
+                        // The config increment is split evenly across levels. For example, an
+                        // increment of 1.0 over levels 3..7 gives 0.2 per level.
+                        double increment = featureConfig.increment / (maxLevel - minLevel + 1);
+                        for (int i = minLevel; i <= maxLevel; i++)
+                        {
+                            if (flag)
+                            {
+                                // The font grows with the level by integer division. Levels 0-9
+                                // add nothing, levels 10-19 add 1 point and levels 20-29 add 2
+                                // points.
+                                mapFeatureLayer.LabelLayer.Symbolizer.FontSize = (float)(fontSize + i / 10);
+                            }
+                            double num = 0;
+                            double minX1 = 0;
+                            double maxY = 0;
+                            if (!isLatLon)
+                            {
+                                num = LayerConversion.GetProjectionTileWidth(i, semimajor);
+                                LayerConversion.GetProjectionStartPositon(out minX1, out maxY);
+                            }
+                            else
+                            {
+                                num = LayerConversion.GetGeographicTileWidth(i);
+                                LayerConversion.GetGeographicStartPositon(out minX1, out maxY);
+                            }
+                            // The tile rows and columns covering the layer extent at this level.
+                            // Only the first level and the last level are then narrowed to the
+                            // start and end rows passed in.
+                            LayerConversion.GetExtentBound(isLatLon, semimajor, i, extent, out int column, out int column1, out int row, out int row1);
+                            int row2 = row;
+                            int row3 = row1;
+                            if (i == minLevel)
+                            {
+                                row2 = minLevelRow;
+                            }
+                            if (i == maxLevel)
+                            {
+                                row3 = maxLevelRow;
+                            }
+                            // For rows 10..20 at row j = 15, the fraction is 5 / 10 = 0.5, giving
+                            // num1 = 0.5 * increment. A single-row range, or a row or column bound
+                            // of 0, uses the full increment instead, which avoids dividing by
+                            // zero.
+                            int rowNumber = row3 - row2;
+                            int shi = 0;
+                            double num1 = 0;
+                            for (int j = row2; j <= row3; j++)
+                            {
+                                shi = j - row2;
+                                if (row3 == 0 || column1 == 0 || rowNumber == 0)
+                                {
+                                    num1 = increment;
+                                }
+                                else
+                                {
+                                    num1 = (shi * 1.0 / rowNumber) * 1.0 * increment;
+                                }
+                                if (num1 > 1.0)
+                                {
+                                    Console.WriteLine(string.Format("{0},{1},increment", i, num1));
+                                }
+                                if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                                {
+                                    break;
+                                }
+                                // Rows count downward from the grid's top edge. With a tile width
+                                // of 1 and a top edge of 90, row 2 spans y from 87 to 88.
+                                double maxY1 = maxY - j * num;
+                                double minY = maxY - (j + 1) * num;
+                                int num2 = column;
+                                int num3 = column1;
+                                // Only the first row of the first level starts at minLevelCol, and
+                                // only the last row of the last level stops at maxLevelCol. Every
+                                // other row covers the full column span of the extent.
+                                if (i == minLevel && j == minLevelRow)
+                                {
+                                    num2 = minLevelCol;
+                                }
+                                if (i == maxLevel && j == maxLevelRow)
+                                {
+                                    num3 = maxLevelCol;
+                                }
+                                for (int k = num2; k <= num3; k++)
+                                {
+                                    if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                                    {
+                                        break;
+                                    }
+                                    double minX2 = minX1 + (k * num);
+                                    double maxX = minX1 + ((k + 1) * num);
+                                    DotSpatial.Data.Extent envelopeRegion = new DotSpatial.Data.Extent(minX2, minY, maxX, maxY1);
+                                    if (flag)
+                                    {
+                                        // The area to draw is widened by one tile width on every
+                                        // side, to match the 768-pixel canvas.
+                                        double num4 = maxX - minX2;
+                                        envelopeRegion = new DotSpatial.Data.Extent(minX2 - num4, minY - num4, maxX + num4, maxY1 + num4);
+                                    }
+                                    TileInfo tileInfo = new TileInfo()
+                                    {
+                                        GUID = LayerConversion.GetGUID(),
+                                        zoom_level = i,
+                                        row = j,
+                                        column = k
+                                    };
+                                    using (Bitmap bitmap = new Bitmap(rectangle.Width, rectangle.Height, PixelFormat.Format32bppArgb))
+                                    {
+                                        using (Graphics graphic = Graphics.FromImage(bitmap))
+                                        {
+                                            MapArgs mapArg = new MapArgs(rectangle, envelopeRegion, graphic);
+                                            Rectangle rectangle1 = mapArg.ProjToPixel(mapFeatureLayer.Extent);
+                                            // The rendering origin is set to the layer extent's
+                                            // pixel position so that fill patterns line up across
+                                            // neighbouring tiles.
+                                            graphic.RenderingOrigin = new Point(rectangle1.X, rectangle1.Y);
+                                            List<DotSpatial.Data.Extent> extents = new List<DotSpatial.Data.Extent>()
+                                            {
+                                                envelopeRegion
+                                            };
+                                            mapFeatureLayer.DrawRegions(mapArg, extents, null);
+
+                                            // Labels already placed for earlier tiles are cleared
+                                            // first. Otherwise collision prevention would suppress
+                                            // labels in later tiles because of labels from tiles
+                                            // already drawn.
+                                            if (flag && mapLabelLayer.VisibleAtExtent(envelopeRegion, rectangle))
+                                            {
+                                                (mapFeatureLayer.LabelLayer as MapLabelLayer)?.ClearAllExistingLabels();
+                                                mapFeatureLayer.LabelLayer.DrawRegions(mapArg, extents, null);
+                                            }
+                                        }
+                                        if (flag)
+                                        {
+                                            // This cuts out the middle tile. Its top-left corner
+                                            // is at (256, 256), which is one tile in from each
+                                            // edge of the 768x768 canvas.
+                                            Bitmap bitmap1 = bitmap.Clone(new Rectangle(256, 256, width, height), bitmap.PixelFormat);
+                                            tileInfo.imgByte = LayerConversion.BitmapToBuffer(bitmap1, -1, true);
+                                        }
+                                        else
+                                        {
+                                            tileInfo.imgByte = LayerConversion.BitmapToBuffer(bitmap, -1, true);
+                                        }
+                                    }
+                                    // A tile with no image bytes is skipped and never stored.
+                                    if (tileInfo.imgByte == null)
+                                    {
+                                        continue;
+                                    }
+
+                                    tileInfos.Add(tileInfo);
+                                    // Tiles are flushed in batches of 1000 to keep memory bounded.
+                                    // The remainder is written after the loops, but only if no
+                                    // cancellation was requested.
+                                    if (tileInfos.Count == 1000)
+                                    {
+                                        LayerConversion.WriteTiles(sQLiteConnection, tileInfos, cancellationTokenSource);
+                                        tileInfos.Clear();
+                                    }
+                                }
+                            }
+                        }
+                        if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                        {
+                            if (tileInfos.Count > 0)
+                            {
+                                LayerConversion.WriteTiles(sQLiteConnection, tileInfos, cancellationTokenSource);
+                                tileInfos.Clear();
+                            }
+                        }
+                        sQLiteConnection.Close();
+                    }
+                    mapFeatureLayer?.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// This renders one task's share of a level into conn. The range starts at (RowStart,
+        /// ColStart) and ends at (RowEnd, ColEnd), and every row in between spans the full column
+        /// range of the layer extent.
+        /// </summary>
+        private void WriteTilesToDatabase(IMapFeatureLayer layer, SQLiteConnection conn, TaskArgs taskArgs, CancellationTokenSource cancellationTokenSource = null)
+        {
+            double tileWidth = this.GetTileWidth(taskArgs.Level);
+            double widthIndex = 0;
+            double heightIndex = 0;
+            this.GetStartPosition(out widthIndex, out heightIndex);
+            // The first and last columns that cover the layer extent. For example, with a grid
+            // origin at x = -180, a tile width of 10 and an extent from x = 5 to x = 27, the
+            // columns are 18..20.
+            int num = (int)Math.Floor((layer.Extent.MinX - widthIndex) / tileWidth);
+            int num1 = (int)Math.Floor((layer.Extent.MaxX - widthIndex) / tileWidth);
+            List<TileInfo> tileInfos = new List<TileInfo>();
+            Rectangle rectangle = new Rectangle(0, 0, 256, 256);
+            for (int i = taskArgs.RowStart; i <= taskArgs.RowEnd; i++)
+            {
+                if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                {
+                    break;
+                }
+                // Rows count downward from the grid origin's y value, so row i covers the band
+                // from origin - (i + 1) * width up to origin - i * width.
+                double maxY = heightIndex - i * tileWidth;
+                double minY = heightIndex - (i + 1) * tileWidth;
+                int num2 = num;
+                if (i == taskArgs.RowStart)
+                {
+                    num2 = taskArgs.ColStart;
+                }
+                int colEnd = num1;
+                if (i == taskArgs.RowEnd)
+                {
+                    colEnd = taskArgs.ColEnd;
+                }
+                for (int j = num2; j <= colEnd; j++)
+                {
+                    if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                    {
+                        break;
+                    }
+                    double minX = widthIndex + (j * tileWidth);
+                    double maxX = widthIndex + ((j + 1) * tileWidth);
+                    DotSpatial.Data.Extent extent = new DotSpatial.Data.Extent(minX, minY, maxX, maxY);
+                    TileInfo tileInfo = new TileInfo()
+                    {
+                        GUID = LayerConversion.GetGUID(),
+                        zoom_level = taskArgs.Level,
+                        row = i,
+                        column = j
+                    };
+                    using (Bitmap bitmap = new Bitmap(rectangle.Width, rectangle.Height, PixelFormat.Format32bppArgb))
+                    {
+                        using (Graphics graphic = Graphics.FromImage(bitmap))
+                        {
+                            MapArgs mapArg = new MapArgs(rectangle, extent, graphic);
+                            Rectangle rectangle1 = mapArg.ProjToPixel(layer.Extent);
+                            // The rendering origin is set to the layer extent's pixel position so
+                            // that fill patterns line up across neighbouring tiles.
+                            graphic.RenderingOrigin = new Point(rectangle1.X, rectangle1.Y);
+                            List<DotSpatial.Data.Extent> extents = new List<DotSpatial.Data.Extent>()
+                            {
+                                extent
+                            };
+                            layer.DrawRegions(mapArg, extents, null);
+                            IMapLabelLayer labelLayer = layer.LabelLayer;
+                            // Labels are drawn only when they are enabled and visible at this
+                            // extent. Earlier labels are cleared first so that collision checks
+                            // apply per tile.
+                            if (layer.ShowLabels && labelLayer != null && labelLayer.VisibleAtExtent(extent, rectangle))
+                            {
+                                (layer.LabelLayer as MapLabelLayer)?.ClearAllExistingLabels();
+                                layer.LabelLayer.DrawRegions(mapArg, extents, null);
+                            }
+                        }
+                        tileInfo.imgByte = LayerConversion.BitmapToBuffer(bitmap, -1, false);
+                    }
+                    if (tileInfo.imgByte == null)
+                    {
+                        continue;
+                    }
+
+                    tileInfos.Add(tileInfo);
+                    if (tileInfos.Count == 1000)
+                    {
+                        LayerConversion.WriteTiles(conn, tileInfos, cancellationTokenSource);
+                        tileInfos.Clear();
+                    }
+                }
+            }
+            if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+            {
+                if (tileInfos.Count > 0)
+                {
+                    LayerConversion.WriteTiles(conn, tileInfos, cancellationTokenSource);
+                    tileInfos.Clear();
+                }
+            }
+        }
+
+        /// <summary>
+        /// This is the 62-symbol alphabet used by GetDestString and GetDtTimeString: digits 0-9,
+        /// then a-z, then A-Z. It is built once and then cached.
+        /// </summary>
+        protected string RandomString
+        {
+            get
+            {
+                if (this._randomString == null)
+                {
+                    StringBuilder stringBuilder = new StringBuilder();
+                    stringBuilder.Append("0123456789");
+                    for (int i = 97; i <= 122; i++)
+                    {
+                        char chr = (char)i;
+                        stringBuilder.Append(chr);
+                    }
+                    for (int j = 65; j <= 90; j++)
+                    {
+                        char chr1 = (char)j;
+                        stringBuilder.Append(chr1);
+                    }
+                    this._randomString = stringBuilder.ToString();
+                }
+                return this._randomString;
+            }
+        }
+
+        /// <summary>
+        /// This writes value in base baseValue using the RandomString symbols, most significant
+        /// digit first. With base 62, 61 gives "Z", 63 gives "11" and 3844 gives "100". value must
+        /// not be negative, and baseValue must be at most 62.
+        /// </summary>
+        private string GetDestString(int value, int baseValue)
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            int num = value % baseValue;
+            stringBuilder.Append(this.RandomString[num]);
+            int num1 = value / baseValue;
+            if (num1 > 0)
+            {
+                if (num1 < baseValue)
+                {
+                    stringBuilder.Insert(0, this.RandomString[num1]);
+                }
+                else
+                {
+                    stringBuilder.Insert(0, this.GetDestString(num1, baseValue));
+                }
+            }
+            return stringBuilder.ToString();
+        }
+
+        /// <summary>
+        /// This builds an identifier of the form "D", four random symbols, secondIndex in base 62
+        /// left-padded to five symbols, "_yyyyMMddHHmmss", and then "_001" for points or "_0001"
+        /// for other types. secondIndex is incremented on every call.
+        /// </summary>
+        private string GetDtTimeString(ref int secondIndex, bool isPoint)
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.Append("D");
+            // A new Random is seeded from the clock on each call, so calls within the same tick
+            // get the same four symbols. The running counter is what keeps identifiers apart
+            // within one run.
+            Random random = new Random();
+            for (int i = 0; i < 4; i++)
+            {
+                int num = random.Next(0, this.RandomString.Length);
+                stringBuilder.Append(this.RandomString[num]);
+            }
+            string destString = this.GetDestString(secondIndex, this.RandomString.Length);
+            // The counter fills five symbols until it reaches 62^5 (916,132,832). Beyond that the
+            // number part grows longer.
+            string str = destString.PadLeft(5, '0');
+            stringBuilder.Append(str);
+            secondIndex++;
+            DateTime now = DateTime.Now;
+            stringBuilder.Append(string.Format("_{0}", now.ToString("yyyyMMddHHmmss")));
+            if (isPoint)
+            {
+                stringBuilder.Append(string.Format("_{0}", "001"));
+            }
+            else
+            {
+                stringBuilder.Append(string.Format("_{0}", "0001"));
+            }
+            return stringBuilder.ToString();
+        }
+
+        /// <summary>
+        /// This writes every feature's attributes into the attribute table, keyed by feature Fid.
+        /// Columns named dtPic followed by digits are left out of the table.
+        /// </summary>
+        private void WriteAttributeTable(IFeatureSet fs, SQLiteConnection conn, CancellationTokenSource cancellationTokenSource)
+        {
+            using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
+            {
+                StringBuilder stringBuilder = new StringBuilder();
+                // These column names are never added by ALTER TABLE or listed in the FTS column
+                // list below. The columns they name are expected to be in the table already.
+                string[] strArrays = new string[] { "sp_id", "dtTime", "dtPic", "dtDoc", "dtMark", "dtVersion", "dtAuthor" };
+                Regex regex = new Regex("dtPic\\d+", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
+                DataColumn[] array = (from f in fs.GetColumns()
+                                      where !regex.IsMatch(f.ColumnName)
+                                      select f).ToArray();
+                // In full-text mode, the attribute table is created as an FTS5 virtual table. It
+                // holds the fixed columns plus every other source column, and uses the tokenizer
+                // named in the statement.
+                if (base.Config.IsFTS)
+                {
+                    StringBuilder stringBuilder1 = new StringBuilder();
+                    string str = "CREATE VIRTUAL TABLE attribute USING fts5('sp_id','dtTime','dtPic','dtDoc','dtMark','dtVersion','dtAuthor',{0},tokenize='brilazo');";
+                    foreach (DataColumn dataColumn in array)
+                    {
+                        if (!strArrays.Contains(dataColumn.ColumnName))
+                        {
+                            // Single quotes in column names are doubled so that the name stays one
+                            // SQL string literal.
+                            stringBuilder1.Append(string.Concat("'", dataColumn.ColumnName.Replace("'", "''"), "',"));
+                        }
+                    }
+                    str = string.Format(str, stringBuilder1.ToString().TrimEnd(new char[] { ',' }));
+                    sQLiteCommand.CommandText = str;
+                    sQLiteCommand.ExecuteNonQuery();
+                }
+                else
+                {
+                    foreach (DataColumn dataColumn1 in array)
+                    {
+                        if (strArrays.Contains(dataColumn1.ColumnName))
+                        {
+                            continue;
+                        }
+                        // Double columns become REAL, Int32 columns become INTEGER, and every
+                        // other type becomes TEXT.
+                        string str1 = "TEXT";
+                        string name = dataColumn1.DataType.Name;
+                        if (name != null)
+                        {
+                            if (name == "Double")
+                            {
+                                str1 = "REAL";
+                            }
+                            else if (name == "Int32")
+                            {
+                                str1 = "INTEGER";
+                            }
+                            else if (name == "String")
+                            {
+                                str1 = "TEXT";
+                            }
+                            else
+                            {
+                                str1 = "TEXT";
+                            }
+                        }
+                        stringBuilder.AppendFormat("ALTER TABLE 'attribute' ADD '{0}' {1};", dataColumn1.ColumnName.Replace("'", "''"), str1);
+                    }
+                    sQLiteCommand.CommandText = stringBuilder.ToString();
+                    sQLiteCommand.ExecuteNonQuery();
+                }
+                // Indexes are created only on a plain table, and only for fields that have an
+                // analysis name.
+                if (base.Config.FieldConfigs.IsAnalysable && !base.Config.IsFTS)
+                {
+                    sQLiteCommand.Parameters.Clear();
+                    StringBuilder stringBuilder2 = new StringBuilder();
+                    foreach (FieldConfig fieldConfig in base.Config.FieldConfigs)
+                    {
+                        if (string.IsNullOrEmpty(fieldConfig.AnalysisName))
+                        {
+                            continue;
+                        }
+
+                        string str2 = string.Format("attribute_{0}", fieldConfig.Name);
+                        string name1 = fieldConfig.Name;
+                        stringBuilder2.AppendFormat("CREATE INDEX \"{0}\" ON attribute (\"{1}\");", str2.Replace("\"", "\"\""), name1.Replace("\"", "\"\""));
+                    }
+                    if (!string.IsNullOrEmpty(stringBuilder2.ToString()))
+                    {
+                        sQLiteCommand.CommandText = stringBuilder2.ToString();
+                        sQLiteCommand.ExecuteNonQuery();
+                    }
+                }
+                using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
+                {
+                    sQLiteCommand.Parameters.Clear();
+                    StringBuilder stringBuilder3 = new StringBuilder();
+                    stringBuilder3.Append("INSERT INTO attribute(sp_id");
+                    // If the source has no dtTime column, a dtTime value is generated for every
+                    // row.
+                    DataColumn dataColumn2 = ((IEnumerable<DataColumn>)array).FirstOrDefault<DataColumn>((DataColumn x) => x.ColumnName == "dtTime");
+                    if (dataColumn2 == null)
+                    {
+                        stringBuilder3.Append(",dtTime");
+                    }
+                    DataColumn[] dataColumnArray = array;
+                    for (int k = 0; k < dataColumnArray.Length; k++)
+                    {
+                        DataColumn dataColumn3 = dataColumnArray[k];
+                        stringBuilder3.AppendFormat(",'{0}'", dataColumn3.ColumnName.Replace("'", "''"));
+                    }
+                    stringBuilder3.Append(") VALUES(@sp_id");
+                    sQLiteCommand.Parameters.Add(new SQLiteParameter("sp_id"));
+                    if (dataColumn2 == null)
+                    {
+                        stringBuilder3.Append(",@dtTime");
+                        sQLiteCommand.Parameters.Add(new SQLiteParameter("dtTime"));
+                    }
+                    DataColumn[] dataColumnArray1 = array;
+                    for (int l = 0; l < dataColumnArray1.Length; l++)
+                    {
+                        DataColumn dataColumn4 = dataColumnArray1[l];
+                        // Parameters are named after the raw column names, so each name must be
+                        // valid as a parameter name.
+                        stringBuilder3.AppendFormat(",@{0}", dataColumn4.ColumnName);
+                        sQLiteCommand.Parameters.Add(new SQLiteParameter(dataColumn4.ColumnName));
+                    }
+                    stringBuilder3.Append(");");
+                    sQLiteCommand.CommandText = stringBuilder3.ToString();
+                    int num = 0;
+                    bool featureType = fs.FeatureType == FeatureType.MultiPoint || fs.FeatureType == FeatureType.Point;
+                    foreach (IFeature dataTable in fs.GetFeatures())
+                    {
+                        if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                        {
+                            break;
+                        }
+                        int fid = dataTable.Fid;
+                        sQLiteCommand.Parameters["sp_id"].Value = fid;
+                        if (dataColumn2 == null)
+                        {
+                            sQLiteCommand.Parameters["dtTime"].Value = this.GetDtTimeString(ref num, featureType);
+                        }
+                        DataColumn[] dataColumnArray2 = array;
+                        for (int m = 0; m < dataColumnArray2.Length; m++)
+                        {
+                            DataColumn dataColumn5 = dataColumnArray2[m];
+                            // The source sp_id column is never copied. The sp_id parameter always
+                            // keeps the feature Fid set above.
+                            if (!dataColumn5.ColumnName.Equals("sp_id"))
+                            {
+                                sQLiteCommand.Parameters[dataColumn5.ColumnName].Value = dataTable.DataRow[dataColumn5.ColumnName];
+                            }
+                            // A null or empty dtTime in the source is replaced with a generated
+                            // value, so every row gets a non-empty dtTime.
+                            if (dataColumn5.ColumnName == "dtTime")
+                            {
+                                string str3 = sQLiteCommand.Parameters[dataColumn5.ColumnName].Value?.ToString();
+                                if (string.IsNullOrEmpty(str3))
+                                {
+                                    sQLiteCommand.Parameters[dataColumn5.ColumnName].Value = this.GetDtTimeString(ref num, featureType);
+                                }
+                            }
+                        }
+                        sQLiteCommand.ExecuteNonQuery();
+                    }
+                    // After cancellation, the transaction is not committed, so it is rolled back
+                    // on dispose and no attribute rows are kept.
+                    if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
+                    {
+                        sQLiteTransaction.Commit();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// This loads photos listed in a CSV file next to the shapefile, which has the same name
+        /// with ".csv" in place of ".shp". If there is no such file, nothing is done.
+        /// </summary>
+        private void WritePictureTable(IFeatureSet fs, SQLiteConnection conn, CancellationTokenSource cancellationTokenSource)
+        {
+            string str = ((DotSpatial.Data.DataSet)fs).Filename.Replace(".shp", ".csv");
+            if (!File.Exists(str))
+            {
+                return;
+            }
+
+            Dictionary<string, List<string>> strs = new Dictionary<string, List<string>>();
+            using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
+            {
+                sQLiteCommand.CommandText = "INSERT INTO picture VALUES(@pic_id,@pic_value,@pic_x,@pic_y,@pic_z,@pic_angle);";
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_id"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_value"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_x"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_y"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_z"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_angle"));
+                using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
+                {
+                    using (StreamReader streamReader = new StreamReader(str, Encoding.UTF8))
+                    {
+                        string str1;
+                        string str2;
+                        string str3;
+                        string str4;
+                        string str5;
+                        string str6;
+                        string str7;
+                        string directoryName = Path.GetDirectoryName(str);
+                        string empty = string.Empty;
+                        string i = string.Empty;
+                        while (!streamReader.EndOfStream)
+                        {
+                            if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                            {
+                                break;
+                            }
+                            i = streamReader.ReadLine();
+                            if (string.IsNullOrEmpty(i))
+                            {
+                                continue;
+                            }
+
+                            // Each line is split on every comma and must give exactly 7 fields:
+                            // file name, sub-folder, x, y, z, angle and dtTime. Any other field
+                            // count skips the line, including lines with a comma inside a field.
+                            string[] strArrays = i.Split(new char[] { ',' });
+                            if (strArrays.Length != 7)
+                            {
+                                continue;
+                            }
+
+                            str1 = strArrays[0];
+                            str2 = strArrays[1];
+                            str3 = strArrays[2];
+                            str4 = strArrays[3];
+                            str5 = strArrays[4];
+                            str6 = strArrays[5];
+                            str7 = strArrays[6];
+                            // Photo ids are grouped by dtTime before the file's existence is
+                            // checked. A missing photo file is still listed in dtPic even though
+                            // no picture row is written for it.
+                            if (!strs.ContainsKey(str7))
+                            {
+                                strs.Add(str7, new List<string>());
+                            }
+                            strs[str7].Add(string.Concat("/", str1));
+                            // The photo path is the CSV file's folder, then the sub-folder, then
+                            // the file name.
+                            empty = Path.Combine(directoryName, str2, str1);
+                            if (!File.Exists(empty))
+                            {
+                                continue;
+                            }
+
+                            sQLiteCommand.Parameters["pic_id"].Value = string.Concat("/", str1);
+                            sQLiteCommand.Parameters["pic_value"].Value = this.ReadFileToByte(empty);
+                            sQLiteCommand.Parameters["pic_x"].Value = str3;
+                            sQLiteCommand.Parameters["pic_y"].Value = str4;
+                            sQLiteCommand.Parameters["pic_z"].Value = str5;
+                            sQLiteCommand.Parameters["pic_angle"].Value = str6;
+                            sQLiteCommand.ExecuteNonQuery();
+                        }
+                    }
+                    // This commit also runs after cancellation, so the pictures read up to that
+                    // point are kept.
+                    sQLiteTransaction.Commit();
+                }
+            }
+            // Each dtTime key gets the ids of its photos, joined with "|", such as
+            // "/a.jpg|/b.jpg". Rows whose dtTime matches no attribute row are left unchanged.
+            foreach (KeyValuePair<string, List<string>> str8 in strs)
+            {
+                using (SQLiteCommand sQLiteCommand1 = new SQLiteCommand(conn))
+                {
+                    sQLiteCommand1.CommandText = "UPDATE attribute SET dtPic=@dtPic WHERE dtTime=@dtTime;";
+                    sQLiteCommand1.Parameters.Add(new SQLiteParameter("dtTime"));
+                    sQLiteCommand1.Parameters.Add(new SQLiteParameter("dtPic"));
+                    sQLiteCommand1.Parameters["dtTime"].Value = str8.Key;
+                    sQLiteCommand1.Parameters["dtPic"].Value = string.Join("|", str8.Value);
+                    int num = sQLiteCommand1.ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>
+        /// This writes one geometry row per non-empty feature, with its Fid and bounding box.
+        /// Features with empty geometry get no geometry row.
+        /// </summary>
+        private void WriteGeometryTable(IFeatureSet fs, SQLiteConnection conn, CancellationTokenSource cancellationTokenSource)
+        {
+            using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
+            {
+                sQLiteCommand.CommandText = "INSERT INTO geometry VALUES(@sp_id,@shape,@xmin,@ymin,@zmin,@xmax,@ymax,@zmax);";
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("sp_id"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("shape"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("xmin"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("ymin"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("zmin"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("xmax"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("ymax"));
+                sQLiteCommand.Parameters.Add(new SQLiteParameter("zmax"));
+                using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
+                {
+                    IEnumerable<IFeature> feature =
+                        from f in fs.GetFeatures()
+                        where !f.Geometry.IsEmpty
+                        select f;
+                    string empty = string.Empty;
+                    SShape sShape = null;
+                    Dictionary<string, object> item = null;
+                    foreach (IFeature feature1 in feature)
+                    {
+                        if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
+                        {
+                            break;
+                        }
+                        empty = feature1.Geometry.GeometryToJsonStr();
+                        sQLiteCommand.Parameters["sp_id"].Value = feature1.Fid;
+                        // In byte mode, the shape is stored as the SShape binary form of the
+                        // geometry JSON. Otherwise, the JSON text itself is stored.
+                        if (base.Config.IsByte)
+                        {
+                            item = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(empty);
+                            sShape = new SShape(item);
+                            sQLiteCommand.Parameters["shape"].Value = sShape.toBytes();
+                        }
+                        else
+                        {
+                            sQLiteCommand.Parameters["shape"].Value = empty;
+                        }
+                        sQLiteCommand.Parameters["xmin"].Value = feature1.Geometry.EnvelopeInternal.MinX;
+                        sQLiteCommand.Parameters["ymin"].Value = feature1.Geometry.EnvelopeInternal.MinY;
+                        // Z bounds are always written as 0.
+                        sQLiteCommand.Parameters["zmin"].Value = 0;
+                        sQLiteCommand.Parameters["xmax"].Value = feature1.Geometry.EnvelopeInternal.MaxX;
+                        sQLiteCommand.Parameters["ymax"].Value = feature1.Geometry.EnvelopeInternal.MaxY;
+                        sQLiteCommand.Parameters["zmax"].Value = 0;
+                        sQLiteCommand.ExecuteNonQuery();
+                        sShape = null;
+                        item = null;
+                    }
+                    sQLiteTransaction.Commit();
+                }
+            }
+        }
+
+        /// <summary>
+        /// This writes one key/value row per metadata entry in a single transaction. These entries
+        /// hold the tiling levels, scales, projection parameters, extent, type flags, field list,
+        /// renderer JSON, label style and a thumbnail.
+        /// </summary>
+        private void WriteMetadataTable(IMapFeatureLayer layer, SQLiteConnection conn, int minLevel, int maxLevel, ILayerConversion conversion)
+        {
+            IFeatureSet dataSet = layer.DataSet;
+            string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(this.Config.LayerPath);
+            string empty = string.Empty;
+            string s = string.Empty;
+            string str1 = string.Empty;
+            string s1 = "1.0";
+            string str2 = string.Empty;
+            string str3 = "256 * 256";
+            string str4 = "96";
+            string str5 = string.Empty;
+            string str6 = string.Empty;
+            string str7 = string.Empty;
+            string str8 = string.Empty;
+            string str9 = string.Empty;
+            string str10 = string.Empty;
+            string str11 = string.Empty;
+            string str12 = string.Empty;
+            double num = 0;
+            double num1 = 0;
+            double num2 = 0;
+            double num3 = 0;
+            double num4 = 0;
+            double num5 = 0;
+            double num6 = 0;
+            // The package type depends on the editable, byte and FTS flags. Editable packages use
+            // the Panorama types, and the others use the Normal types.
+            string item = (!base.Config.IsEditable ? SolyType.Normal.ToString() : SolyType.Panorama.ToString());
+            if (base.Config.IsByte)
+            {
+                item = (!base.Config.IsEditable ? (!base.Config.IsFTS ? SolyType.NormalByte.ToString() : SolyType.NormalByteFTS.ToString()) : (!base.Config.IsFTS ? SolyType.PanoramaByte.ToString() : SolyType.PanoramaByteFTS.ToString()));
+            }
+            string empty1 = string.Empty;
+            double item1 = 0;
+            double item2 = 0;
+            this.GetStartPosition(out item1, out item2);
+            double minX = (layer.Extent.MaxX - layer.Extent.MinX) / 1024;
+            double minX1 = 0;
+            double maxY = 0;
+            // When the data set extent is empty, the extent is written as (0, 0) to (1, 1).
+            // Despite their names, maxY holds the minimum y and minY holds the maximum y, which is
+            // why ymin is written from maxY and ymax from minY.
+            double minVisibility = 0;
+            double maxX = 1;
+            double minY = 1;
+            double maxVisibility = 0;
+            if (!dataSet.Extent.IsEmpty())
+            {
+                minX1 = dataSet.Extent.MinX;
+                maxY = dataSet.Extent.MinY;
+                maxX = dataSet.Extent.MaxX;
+                minY = dataSet.Extent.MaxY;
+            }
+            string str13 = string.Empty;
+            string item3 = (this.Config.FieldConfigs.IsAnalysable ? "1" : "0");
+            string fieldsString = string.Empty;
+            string rendererString = string.Empty;
+            string renderFieldsString = "[]";
+            string labelRendererString = string.Empty;
+            ProjectionClass projection = this.Config.Projection;
+            double semimajor = projection.Semimajor;
+            str5 = string.Format("1:{0}", this.GetScaleFactor(minLevel, semimajor));
+            str6 = string.Format("1:{0}", this.GetScaleFactor(maxLevel, semimajor));
+            str8 = projection.Wkt;
+            str10 = projection.Unit.ToString();
+            str11 = projection.Projectname;
+            str12 = projection.ProjectType;
+            num = projection.Semimajor;
+            num1 = projection.Semiminor;
+            num2 = projection.Flattening;
+            num3 = projection.FalseEasting;
+            num4 = projection.FalseNorthing;
+            num5 = projection.CentralMeridian;
+            num6 = projection.LatitudeOfOrigin;
+            str7 = this.GetGroundResolutions(minLevel, maxLevel, projection);
+            // Only Point, Line and Polygon get a shapetype. MultiPoint and any other type leave it
+            // empty.
+            FeatureType? featureType = dataSet.FeatureType;
+            if (featureType.HasValue)
+            {
+                switch (featureType.GetValueOrDefault())
+                {
+                    case FeatureType.Point:
+                        {
+                            empty1 = "point";
+                            break;
+                        }
+                    case FeatureType.Line:
+                        {
+                            empty1 = "polyline";
+                            break;
+                        }
+                    case FeatureType.Polygon:
+                        {
+                            empty1 = "polygon";
+                            break;
+                        }
+                }
+            }
+            str13 = (!base.Config.IsEditable ? "0" : "1");
+            fieldsString = FieldPropertyClass.GetFieldsString(dataSet, base.Config.IsEditable, this.Config);
+            // This is the renderer field's column index, or -1 when no renderer field is set.
+            int num7 = -1;
+            if (!string.IsNullOrEmpty(this.Config.Symbology.EditorSettings.FieldName))
+            {
+                renderFieldsString = this.GetRenderFieldsString(this.Config.Symbology.EditorSettings.FieldName);
+                DataColumn item4 = dataSet.DataTable.Columns[this.Config.Symbology.EditorSettings.FieldName];
+                num7 = dataSet.DataTable.Columns.IndexOf(item4);
+            }
+            rendererString = this.GetRendererString(dataSet);
+            // The label and symbology settings are loaded into the caller's conversion config, and
+            // the layer is then given a fresh label layer built from them. The tile stage draws
+            // with the labels set up here.
+            FeatureConfig featureConfig = conversion.Config as FeatureConfig;
+            featureConfig.MapLabelLayer = layer.LabelLayer;
+            featureConfig.Symbology = layer.Symbology;
+            layer.Symbology.CopyProperties(featureConfig.Symbology);
+            layer.ShowLabels = true;
+            MapLabelLayer mapLabelLayer = new MapLabelLayer(layer.DataSet);
+            layer.LabelLayer = mapLabelLayer;
+            layer.LabelLayer.CopyProperties(featureConfig.MapLabelLayer);
+            layer.LabelLayer.Symbolizer.PreventCollisions = true;
+            layer.LabelLayer.CreateLabels();
+            string expression = mapLabelLayer.Symbology.Categories[0].Expression;
+            if (!string.IsNullOrEmpty(expression))
+            {
+                // The square brackets are removed so that the expression can be matched against
+                // column names. For example, "[NAME]" becomes "NAME".
+                expression = expression.Replace("[", "").Replace("]", "");
+            }
+            // A label style is written only when the expression names exactly one existing column.
+            bool count = (mapLabelLayer.Symbology.Categories.Count <= 0 ? false : !string.IsNullOrEmpty(expression));
+            if (count)
+            {
+                count = dataSet.DataTable.Columns.Contains(expression);
+            }
+            string labelFieldString = string.Empty;
+            if (count)
+            {
+                object obj = this.javaScriptSerializer.Deserialize<object>(rendererString);
+                string str15 = "Middle";
+                string str16 = "Center";
+                // The label alignment is split into vertical and horizontal parts. For example,
+                // TopLeft gives top and left, and anything not listed gives middle and center.
+                switch (layer.LabelLayer.Symbolizer.Orientation)
+                {
+                    case ContentAlignment.TopLeft:
+                        {
+                            str15 = "Top";
+                            str16 = "Left";
+                            break;
+                        }
+                    case ContentAlignment.TopCenter:
+                        {
+                            str15 = "Top";
+                            str16 = "Center";
+                            break;
+                        }
+                    case ContentAlignment.TopRight:
+                        {
+                            str15 = "Top";
+                            str16 = "Right";
+                            break;
+                        }
+                    case ContentAlignment.MiddleLeft:
+                        {
+                            str15 = "Middle";
+                            str16 = "Left";
+                            break;
+                        }
+                    case ContentAlignment.MiddleCenter:
+                        {
+                            str15 = "Middle";
+                            str16 = "Center";
+                            break;
+                        }
+                    case ContentAlignment.MiddleRight:
+                        {
+                            str15 = "Middle";
+                            str16 = "Right";
+                            break;
+                        }
+                    case ContentAlignment.BottomLeft:
+                        {
+                            str15 = "Bottom";
+                            str16 = "Left";
+                            break;
+                        }
+                    case ContentAlignment.BottomCenter:
+                        {
+                            str15 = "Bottom";
+                            str16 = "Center";
+                            break;
+                        }
+                    case ContentAlignment.BottomRight:
+                        {
+                            str15 = "Bottom";
+                            str16 = "Right";
+                            break;
+                        }
+                }
+                Color fontColor = layer.LabelLayer.Symbolizer.FontColor;
+                Color borderColor = layer.LabelLayer.Symbolizer.BorderColor;
+                int num8 = 0;
+                if (layer.LabelLayer.Symbolizer.BorderVisible)
+                {
+                    num8 = 1;
+                }
+                // Without a background, the background colour is fully transparent black.
+                Color color = Color.FromArgb(0, 0, 0, 0);
+                if (layer.LabelLayer.Symbolizer.BackColorEnabled)
+                {
+                    color = layer.LabelLayer.Symbolizer.BackColor;
+                }
+                string str17 = mapLabelLayer.Symbology.Categories[0].Expression.Replace("[", "").Replace("]", "");
+                object obj1 = new
+                {
+                    type = "esriTS",
+                    color = new int[] { fontColor.R, fontColor.G, fontColor.B, fontColor.A },
+                    angle = layer.LabelLayer.Symbolizer.Angle,
+                    borderColor = new int[] { borderColor.R, borderColor.G, borderColor.B, borderColor.A },
+                    hasBorder = num8,
+                    size = layer.LabelLayer.Symbolizer.FontSize,
+                    xoffset = layer.LabelLayer.Symbolizer.OffsetX,
+                    yoffset = layer.LabelLayer.Symbolizer.OffsetY,
+                    verticalAlignment = str15.ToLower(),
+                    horizontalAlignment = str16.ToLower(),
+                    rightToLeft = 0,
+                    backgroundColor = new int[] { color.R, color.G, color.B, color.A },
+                    text = string.Format("[{0}]", str17),
+                    maxScale = layer.LabelLayer.MaxVisibilityScaleFactor,
+                    minScale = layer.LabelLayer.MinVisibilityScaleFactor
+                };
+                // The anonymous object cannot take extra keys. To add strokeColor, it is
+                // round-tripped through JSON into a dictionary first.
+                if (layer.LabelLayer.Symbolizer.HaloEnabled)
+                {
+                    Color haloColor = layer.LabelLayer.Symbolizer.HaloColor;
+                    Dictionary<string, object> nums = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(this.javaScriptSerializer.Serialize(obj1));
+                    nums.Add("strokeColor", new int[] { haloColor.R, haloColor.G, haloColor.B, haloColor.A });
+                    obj1 = nums;
+                }
+                labelFieldString = this.javaScriptSerializer.Serialize(new List<string>()
+                {
+                    str17
+                });
+                // The label renderer is the layer renderer with every symbol replaced by the text
+                // symbol. A simple renderer has one symbol, and a unique-value renderer has a
+                // default symbol plus one per value.
+                if ((obj as Dictionary<string, object>).ContainsKey("symbol"))
+                {
+                    (obj as Dictionary<string, object>)["symbol"] = obj1;
+                    labelRendererString = this.javaScriptSerializer.Serialize(obj);
+                }
+                else if ((obj as Dictionary<string, object>).ContainsKey("defaultSymbol"))
+                {
+                    (obj as Dictionary<string, object>)["defaultSymbol"] = obj1;
+                    foreach (object item7 in (IEnumerable)(obj as Dictionary<string, object>)["uniqueValueInfos"])
+                    {
+                        (item7 as Dictionary<string, object>)["symbol"] = obj1;
+                    }
+                    labelRendererString = this.javaScriptSerializer.Serialize(obj);
+                }
+            }
+            byte[] item9 = null;
+            // The thumbnail is the whole layer drawn on a white 512x512 image.
+            using (Bitmap bitmap = new Bitmap(512, 512, PixelFormat.Format24bppRgb))
+            {
+                using (Graphics graphic = Graphics.FromImage(bitmap))
+                {
+                    graphic.Clear(Color.White);
+                    MapArgs mapArg = new MapArgs(new Rectangle(0, 0, 512, 512), layer.Extent, graphic);
+                    List<DotSpatial.Data.Extent> extents = new List<DotSpatial.Data.Extent>()
+                    {
+                        layer.Extent
+                    };
+                    layer.DrawRegions(mapArg, extents, null);
+                }
+                item9 = LayerConversion.BitmapToBuffer(bitmap, -1, false);
+            }
+            // righttype is always written as an empty string.
+            string empty2 = string.Empty;
+            using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
+            {
+                using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
+                {
+                    StringBuilder stringBuilder = new StringBuilder();
+                    stringBuilder.Append("INSERT INTO metadata VALUES('attribution',@attribution);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('url',@url);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('description',@description);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('version',@version);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('service',@service);");
+                    sQLiteCommand.Parameters.AddWithValue("attribution", empty);
+                    sQLiteCommand.Parameters.AddWithValue("url", s);
+                    sQLiteCommand.Parameters.AddWithValue("description", str1);
+                    sQLiteCommand.Parameters.AddWithValue("version", s1);
+                    sQLiteCommand.Parameters.AddWithValue("service", str2);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('format',@format);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('tilesize',@tilesize);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('dpi',@dpi);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('minlevel',@minlevel);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('maxlevel',@maxlevel);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('minscale',@minscale);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('maxscale',@maxscale);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('lods',@lods);");
+                    sQLiteCommand.Parameters.AddWithValue("format", "png");
+                    sQLiteCommand.Parameters.AddWithValue("tilesize", str3);
+                    sQLiteCommand.Parameters.AddWithValue("dpi", str4);
+                    sQLiteCommand.Parameters.AddWithValue("minlevel", minLevel);
+                    sQLiteCommand.Parameters.AddWithValue("maxlevel", maxLevel);
+                    sQLiteCommand.Parameters.AddWithValue("minscale", str5);
+                    sQLiteCommand.Parameters.AddWithValue("maxscale", str6);
+                    sQLiteCommand.Parameters.AddWithValue("lods", str7);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('wkt',@wkt);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('wkid',@wkid);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('units',@units);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('projectname',@projectname);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('projecttype',@projecttype);");
+                    sQLiteCommand.Parameters.AddWithValue("wkt", str8);
+                    sQLiteCommand.Parameters.AddWithValue("wkid", str9);
+                    sQLiteCommand.Parameters.AddWithValue("units", str10);
+                    sQLiteCommand.Parameters.AddWithValue("projectname", str11);
+                    sQLiteCommand.Parameters.AddWithValue("projecttype", str12);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('ta',@ta);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('tb',@tb);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('tf',@tf);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('falseeasting',@falseeasting);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('falsenorthing',@falsenorthing);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('centralmeridian',@centralmeridian);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('latitudeoforigin',@latitudeoforigin);");
+                    sQLiteCommand.Parameters.AddWithValue("ta", num);
+                    sQLiteCommand.Parameters.AddWithValue("tb", num1);
+                    sQLiteCommand.Parameters.AddWithValue("tf", num2);
+                    sQLiteCommand.Parameters.AddWithValue("falseeasting", num3);
+                    sQLiteCommand.Parameters.AddWithValue("falsenorthing", num4);
+                    sQLiteCommand.Parameters.AddWithValue("centralmeridian", num5);
+                    sQLiteCommand.Parameters.AddWithValue("latitudeoforigin", num6);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('name',@name);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('type',@type);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('shapetype',@shapetype);");
+                    sQLiteCommand.Parameters.AddWithValue("name", fileNameWithoutExtension);
+                    sQLiteCommand.Parameters.AddWithValue("type", item);
+                    sQLiteCommand.Parameters.AddWithValue("shapetype", empty1);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('originx',@originx);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('originy',@originy);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('xmin',@xmin);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('xmax',@xmax);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('ymin',@ymin);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('ymax',@ymax);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('zmin',@zmin);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('zmax',@zmax);");
+                    sQLiteCommand.Parameters.AddWithValue("originx", item1);
+                    sQLiteCommand.Parameters.AddWithValue("originy", item2);
+                    sQLiteCommand.Parameters.AddWithValue("xmin", minX1);
+                    sQLiteCommand.Parameters.AddWithValue("xmax", maxX);
+                    sQLiteCommand.Parameters.AddWithValue("ymin", maxY);
+                    sQLiteCommand.Parameters.AddWithValue("ymax", minY);
+                    sQLiteCommand.Parameters.AddWithValue("zmin", minVisibility);
+                    sQLiteCommand.Parameters.AddWithValue("zmax", maxVisibility);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('editable',@editable);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('isanalysis',@isanalysis);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('fields',@fields);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('renderer',@renderer);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('rendererfield',@rendererfield);");
+                    stringBuilder.Append("INSERT INTO metadata VALUES('thumbnail',@thumbnail);");
+                    sQLiteCommand.Parameters.AddWithValue("editable", str13);
+                    sQLiteCommand.Parameters.AddWithValue("isanalysis", item3);
+                    sQLiteCommand.Parameters.AddWithValue("fields", fieldsString);
+                    sQLiteCommand.Parameters.AddWithValue("renderer", rendererString);
+                    sQLiteCommand.Parameters.AddWithValue("rendererfield", renderFieldsString);
+                    sQLiteCommand.Parameters.AddWithValue("thumbnail", item9);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('righttype',@righttype);");
+                    sQLiteCommand.Parameters.AddWithValue("righttype", empty2);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('labelfield',@labelfield);");
+                    sQLiteCommand.Parameters.AddWithValue("labelfield", labelFieldString);
+                    stringBuilder.Append("INSERT INTO metadata VALUES('labelrenderer',@labelrenderer);");
+                    sQLiteCommand.Parameters.AddWithValue("labelrenderer", labelRendererString);
+                    sQLiteCommand.CommandText = stringBuilder.ToString();
+                    sQLiteCommand.ExecuteNonQuery();
+                }
+                sQLiteTransaction.Commit();
+            }
+        }
+
+        /// <summary>
+        /// This returns a JSON array holding the field name, or [] when the name is null.
+        /// </summary>
+        protected string GetRenderFieldsString(string fieldName)
+        {
+            List<string> strs = new List<string>();
+            if (fieldName != null)
+            {
+                strs.Add(fieldName);
+            }
+            JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
+            return javaScriptSerializer.Serialize(strs);
+        }
+
+        /// <summary>
+        /// This builds the renderer JSON. Without a renderer field, it holds one simple symbol.
+        /// With a renderer field, it holds a default symbol plus one entry per category, and each
+        /// entry's legend text serves as its value, label and description.
+        /// </summary>
+        protected string GetRendererString(IFeatureSet featureSet)
+        {
+            JavaScriptSerializer javaScriptSerializer;
+            Dictionary<string, object> strs = new Dictionary<string, object>();
+            if (string.IsNullOrEmpty(this.Config.Symbology.EditorSettings.FieldName))
+            {
+                strs.Add("symbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, this.Config.Symbolizer));
+                strs.Add("label", string.Empty);
+                strs.Add("description", string.Empty);
+                strs.Add("type", "simple");
+            }
+            else
+            {
+                strs.Add("defaultLabel", "默认");
+                strs.Add("fieldDelimiter", string.Empty);
+                strs.Add("type", "uniqueValue");
+                strs.Add("field1", this.Config.Symbology.EditorSettings.FieldName);
+                strs.Add("defaultSymbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, this.Config.Symbolizer));
+                List<object> objs = new List<object>();
+                List<IFeatureCategory> list = this.Config.Symbology.GetCategories().ToList();
+                foreach (IFeatureCategory featureCategory in list)
+                {
+                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
+                    string str = (featureCategory.LegendText != null ? featureCategory.LegendText : string.Empty);
+                    strs1.Add("symbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, featureCategory.Symbolizer));
+                    strs1.Add("value", str);
+                    strs1.Add("label", str);
+                    strs1.Add("description", str);
+                    objs.Add(strs1);
+                }
+                strs.Add("uniqueValueInfos", objs);
+            }
+            javaScriptSerializer = new JavaScriptSerializer();
+            return javaScriptSerializer.Serialize(strs);
+        }
+
+        /// <summary>
+        /// The image is encoded as PNG and then as Base64. A null image gives null.
+        /// </summary>
+        public static string PictureToBase64String(Image image)
+        {
+            string base64String = null;
+            if (image != null)
+            {
+                using (MemoryStream memoryStream = new MemoryStream())
+                {
+                    image.Save(memoryStream, ImageFormat.Png);
+                    memoryStream.Seek((long)0, SeekOrigin.Begin);
+                    int length = (int)memoryStream.Length;
+                    byte[] numArray = new byte[length];
+                    memoryStream.Read(numArray, 0, length);
+                    base64String = Convert.ToBase64String(numArray);
+                }
+            }
+            return base64String;
+        }
+
+        /// <summary>
+        /// This converts a symbolizer into a symbol dictionary. One symbol fills the dictionary
+        /// itself, more than one becomes an esriCS entry with a symbols list, and none leaves the
+        /// dictionary empty.
+        /// </summary>
+        public static Dictionary<string, object> ShapeDrawingOptionsToDictionary(FeatureType featureType, IFeatureSymbolizer symbolizer)
+        {
+            Dictionary<string, object> strs = new Dictionary<string, object>();
+            {
+                switch (featureType)
+                {
+                    case FeatureType.Point:
+                        {
+                            IPointSymbolizer pointSymbolizer = symbolizer as IPointSymbolizer;
+                            Action<ISymbol, Dictionary<string, object>> action = (symbol, dic) =>
+                            {
+                                Color color = symbol.GetColor();
+                                double angle = symbol.Angle;
+                                SymbolType symbolType = symbol.SymbolType;
+                                // Only picture and simple point symbols add keys. Other symbol
+                                // types give an empty entry.
+                                if (symbolType == SymbolType.Picture)
+                                {
+                                    PictureSymbol pictureSymbol = symbol as PictureSymbol;
+                                    dic.Add("yoffset", pictureSymbol.Offset.Y);
+                                    dic.Add("xoffset", pictureSymbol.Offset.X);
+                                    dic.Add("type", "esriPMS");
+                                    dic.Add("color", null);
+                                    dic.Add("angle", angle);
+                                    dic.Add("width", pictureSymbol.Size.Width);
+                                    dic.Add("height", pictureSymbol.Size.Height);
+                                    dic.Add("imageData", PictureToBase64String(pictureSymbol.Image) ?? string.Empty);
+                                    dic.Add("imageName", null);
+                                    dic.Add("contentType", "png");
+                                }
+                                else if (symbolType == SymbolType.Simple)
+                                {
+                                    SimpleSymbol simpleSymbol = symbol as SimpleSymbol;
+                                    dic.Add("type", "esriSMS");
+                                    dic.Add("yoffset", simpleSymbol.Offset.Y);
+                                    dic.Add("xoffset", simpleSymbol.Offset.X);
+                                    switch (simpleSymbol.PointShape)
+                                    {
+                                        case PointShape.Ellipse:
+                                            {
+                                                dic.Add("style", "esriSMSCircle");
+                                                break;
+                                            }
+                                        case PointShape.Diamond:
+                                            {
+                                                dic.Add("style", "esriSMSDiamond");
+                                                break;
+                                            }
+                                        case PointShape.Rectangle:
+                                            {
+                                                dic.Add("style", "esriSMSSquare");
+                                                break;
+                                            }
+                                        case PointShape.Triangle:
+                                            {
+                                                dic.Add("style", "esriSMSTriangle");
+                                                break;
+                                            }
+                                        default:
+                                            {
+                                                dic.Add("style", "esriSMSCircle");
+                                                break;
+                                            }
+                                    }
+                                    dic.Add("angle", angle);
+                                    dic.Add("size", simpleSymbol.Size.Width);
+                                    dic.Add("width", simpleSymbol.Size.Width);
+                                    dic.Add("height", simpleSymbol.Size.Height);
+                                    Dictionary<string, object> strs1 = new Dictionary<string, object>()
+                        {
+                            { "type", "esriSLS" },
+                            { "style", "esriSLSSolid" },
+                            { "width", (simpleSymbol.UseOutline ? simpleSymbol.OutlineWidth : 0) },
+                            { "color", new int[] { simpleSymbol.OutlineColor.R, simpleSymbol.OutlineColor.G, simpleSymbol.OutlineColor.B, simpleSymbol.OutlineColor.A } }
+                        };
+                                    Dictionary<string, object> strs2 = strs1;
+                                    dic.Add("outline", strs2);
+                                    dic.Add("color", new int[] { color.R, color.G, color.B, color.A });
+                                }
+                            };
+                            if (pointSymbolizer.Symbols.Count <= 1)
+                            {
+                                if (pointSymbolizer.Symbols.Count == 1)
+                                {
+                                    ISymbol item = pointSymbolizer.Symbols[0];
+                                    action(item, strs);
+                                }
+                            }
+                            else
+                            {
+                                strs.Add("type", "esriCS");
+                                List<object> objs = new List<object>();
+                                strs.Add("symbols", objs);
+                                foreach (ISymbol symbol in pointSymbolizer.Symbols)
+                                {
+                                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
+                                    action(symbol, strs1);
+                                    objs.Add(strs1);
+                                }
+                            }
+                            break;
+                        }
+                    case FeatureType.Line:
+                        {
+                            ILineSymbolizer lineSymbolizer = symbolizer as ILineSymbolizer;
+                            Action<IStroke, Dictionary<string, object>> action1 = (stroke, dic) =>
+                            {
+                                switch (stroke.StrokeStyle)
+                                {
+                                    case StrokeStyle.Simple:
+                                        {
+                                            ISimpleStroke simpleStroke = stroke as ISimpleStroke;
+                                            Color color = stroke.GetColor();
+                                            dic.Add("type", "esriSLS");
+                                            switch (simpleStroke.DashStyle)
+                                            {
+                                                case DashStyle.Dash:
+                                                    {
+                                                        dic.Add("style", "esriSLSDash");
+                                                        break;
+                                                    }
+                                                case DashStyle.DashDot:
+                                                    {
+                                                        dic.Add("style", "esriSLSDashDot");
+                                                        break;
+                                                    }
+                                                case DashStyle.DashDotDot:
+                                                    {
+                                                        dic.Add("style", "esriSLSDashDotDot");
+                                                        break;
+                                                    }
+                                                case DashStyle.Dot:
+                                                    {
+                                                        dic.Add("style", "esriSLSDot");
+                                                        break;
+                                                    }
+                                                case DashStyle.Solid:
+                                                case DashStyle.Custom:
+                                                    {
+                                                        dic.Add("style", "esriSLSSolid");
+                                                        break;
+                                                    }
+                                            }
+                                            dic.Add("width", simpleStroke.Width);
+                                            dic.Add("color", new int[] { color.R, color.G, color.B, color.A });
+                                            break;
+                                        }
+                                    // Any line stroke other than a simple stroke throws, which
+                                    // stops the whole conversion.
+                                    default:
+                                        {
+                                            throw new Exception("暂不支持简单线以外的线符号");
+                                        }
+                                }
+                            };
+                            if (lineSymbolizer.Strokes.Count <= 1)
+                            {
+                                if (lineSymbolizer.Strokes.Count == 1)
+                                {
+                                    IStroke item1 = lineSymbolizer.Strokes[0];
+                                    action1(item1, strs);
+                                }
+                            }
+                            else
+                            {
+                                strs.Add("type", "esriCS");
+                                List<object> objs1 = new List<object>();
+                                strs.Add("symbols", objs1);
+                                foreach (IStroke stroke in lineSymbolizer.Strokes)
+                                {
+                                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
+                                    action1(stroke, strs1);
+                                    objs1.Add(strs1);
+                                }
+                            }
+                            break;
+                        }
+                    case FeatureType.Polygon:
+                        {
+                            IPolygonSymbolizer polygonSymbolizer = symbolizer as IPolygonSymbolizer;
+                            Action<IPattern, Dictionary<string, object>> action2 = (pattern, dic) =>
+                            {
+                                Color fillColor = pattern.GetFillColor();
+                                ILineSymbolizer outlineSymbolizer = polygonSymbolizer.OutlineSymbolizer;
+                                Color color1 = outlineSymbolizer.GetFillColor();
+                                string str = "esriSLSSolid";
+                                // The outline dash style comes from the pattern's first stroke. If
+                                // that stroke is missing or is not a simple stroke, the style is
+                                // solid.
+                                ISimpleStroke simpleStroke = pattern.Outline.Strokes.FirstOrDefault() as
+                                ISimpleStroke;
+                                if (simpleStroke != null)
+                                {
+                                    switch (simpleStroke.DashStyle)
+                                    {
+                                        case DashStyle.Dash:
+                                            {
+                                                str = "esriSLSDash";
+                                                break;
+                                            }
+                                        case DashStyle.DashDot:
+                                            {
+                                                str = "esriSLSDashDot";
+                                                break;
+                                            }
+                                        case DashStyle.DashDotDot:
+                                            {
+                                                str = "esriSLSDashDotDot";
+                                                break;
+                                            }
+                                        case DashStyle.Dot:
+                                            {
+                                                str = "esriSLSDot";
+                                                break;
+                                            }
+                                        case DashStyle.Solid:
+                                        case DashStyle.Custom:
+                                            {
+                                                str = "esriSLSSolid";
+                                                break;
+                                            }
+                                    }
+                                }
+                                PatternType patternType = pattern.PatternType;
+                                if (patternType != PatternType.Gradient)
+                                {
+                                    if (patternType == PatternType.Picture)
+                                    {
+                                        IPicturePattern picturePattern = pattern as IPicturePattern;
+                                        if (picturePattern != null)
+                                        {
+                                            dic.Add("type", "esriPFS");
+                                            dic.Add("imageName", null);
+                                            string pictureToBase64String = (picturePattern.Picture != null ? FeatureConversion.PictureToBase64String(picturePattern.Picture) : "null");
+                                            if (pictureToBase64String == null)
+                                            {
+                                                pictureToBase64String = string.Empty;
+                                            }
+                                            dic.Add("imageData", pictureToBase64String);
+                                            dic.Add("angle", picturePattern.Angle);
+                                            dic.Add("xoffset", 0);
+                                            dic.Add("yoffset", 0);
+                                            dic.Add("xscale", picturePattern.Scale.X);
+                                            dic.Add("yscale", picturePattern.Scale.Y);
+                                        }
+                                    }
+                                    else if (patternType == PatternType.Simple)
+                                    {
+                                        ISimplePattern simplePattern = pattern as ISimplePattern;
+                                        if (simplePattern != null)
+                                        {
+                                            dic.Add("type", "esriSFS");
+                                            dic.Add("style", "esriSFSSolid");
+                                            Dictionary<string, object> outline = new Dictionary<string, object>()
+                            {
+                                { "type", "esriSLS" },
+                                { "style", str },
+                                { "width", outlineSymbolizer.GetWidth() },
+                                { "color", new int[] { color1.R, color1.G, color1.B, color1.A } }
+                            };
+                                            Dictionary<string, object> strs1 = outline;
+                                            dic.Add("outline", strs1);
+                                            dic.Add("color", new int[] { fillColor.R, fillColor.G, fillColor.B, fillColor.A });
+                                        }
+                                    }
+                                    else if (patternType == PatternType.Hatch)
+                                    {
+                                        IHatchPattern hatchPattern = pattern as IHatchPattern;
+                                        if (hatchPattern != null)
+                                        {
+                                            dic.Add("type", "esriSFS");
+                                            string str1 = "esriSFSSolid";
+                                            // Hatch styles with no counterpart here are written as
+                                            // solid fills.
+                                            switch (hatchPattern.HatchStyle)
+                                            {
+                                                case HatchStyle.Cross:
+                                                    {
+                                                        str1 = "esriSFSCross";
+                                                        break;
+                                                    }
+                                                case HatchStyle.DiagonalCross:
+                                                    {
+                                                        str1 = "esriSFSDiagonalCross";
+                                                        break;
+                                                    }
+                                                case HatchStyle.BackwardDiagonal:
+                                                    {
+                                                        str1 = "esriSFSBackwardDiagonal";
+                                                        break;
+                                                    }
+                                                case HatchStyle.ForwardDiagonal:
+                                                    {
+                                                        str1 = "esriSFSForwardDiagonal";
+                                                        break;
+                                                    }
+                                                case HatchStyle.Horizontal:
+                                                    {
+                                                        str1 = "esriSFSHorizontal";
+                                                        break;
+                                                    }
+                                                case HatchStyle.Vertical:
+                                                    {
+                                                        str1 = "esriSFSVertical";
+                                                        break;
+                                                    }
+                                            }
+                                            dic.Add("style", str1);
+                                            Dictionary<string, object> strs2 = new Dictionary<string, object>()
+                            {
+                                { "type", "esriSLS" },
+                                { "style", str },
+                                { "width", outlineSymbolizer.GetWidth() },
+                                { "color", new int[] { color1.R, color1.G, color1.B, color1.A } }
+                            };
+                                            Dictionary<string, object> strs3 = strs2;
+                                            dic.Add("outline", strs3);
+                                            dic.Add("color", new int[] { fillColor.R, fillColor.G, fillColor.B, fillColor.A });
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    IGradientPattern gradientPattern = pattern as IGradientPattern;
+                                    if (gradientPattern != null)
+                                    {
+                                        dic.Add("type", "esriSFS");
+                                        dic.Add("style", "esriSFSSolid");
+                                        Dictionary<string, object> strs4 = new Dictionary<string, object>()
+                        {
+                            { "type", "esriSLS" },
+                            { "style", str },
+                            { "width", outlineSymbolizer.GetWidth() },
+                            { "color", new int[] { color1.R, color1.G, color1.B, color1.A } }
+                        };
+                                        Dictionary<string, object> strs5 = strs4;
+                                        dic.Add("outline", strs5);
+                                        dic.Add("color", new int[] { fillColor.R, fillColor.G, fillColor.B, fillColor.A });
+                                    }
+                                }
+                            };
+                            if (polygonSymbolizer.Patterns.Count <= 1)
+                            {
+                                if (polygonSymbolizer.Patterns.Count == 1)
+                                {
+                                    IPattern item2 = polygonSymbolizer.Patterns[0];
+                                    action2(item2, strs);
+                                }
+                            }
+                            else
+                            {
+                                strs.Add("type", "esriCS");
+                                List<object> objs2 = new List<object>();
+                                strs.Add("symbols", objs2);
+                                foreach (IPattern pattern in polygonSymbolizer.Patterns)
+                                {
+                                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
+                                    action2(pattern, strs1);
+                                    objs2.Add(strs1);
+                                }
+                            }
+                            break;
+                        }
+                }
+            }
+            return strs;
+        }
+
+        /// <summary>
+        /// This returns the whole file as bytes, or null when the file cannot be read. A null
+        /// result is stored as a null picture value.
+        /// </summary>
+        public byte[] ReadFileToByte(string fileName)
+        {
+            FileStream fileStream = null;
+            BinaryReader binaryReader = null;
+            byte[] numArray = new byte[0];
+            try
+            {
+                fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                binaryReader = new BinaryReader(fileStream);
+                binaryReader.BaseStream.Seek((long)0, SeekOrigin.Begin);
+                numArray = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
+                return numArray;
+            }
+            catch
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                    fileStream.Dispose();
+                }
+                if (binaryReader != null)
+                {
+                    binaryReader.Close();
+                    binaryReader.Dispose();
+                }
+                numArray = null;
+                return numArray;
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                    fileStream.Dispose();
+                }
+                if (binaryReader != null)
+                {
+                    binaryReader.Close();
+                    binaryReader.Dispose();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalvaTia.MapSky.Controls
+{
+    public class ProjectItem : GroupItem
+    {
+        public ProjectItem(string groupName) : base(groupName)
+        {
+        }
+    }
+}
