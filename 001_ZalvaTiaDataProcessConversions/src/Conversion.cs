@@ -1,6 +1,5 @@
 using Lorvatra;
 using ZalvaTia.DataProcess.Configs;
-using ZalvaTia.Resources;
 using System.Threading;
 
 namespace ZalvaTia.DataProcess.Conversions

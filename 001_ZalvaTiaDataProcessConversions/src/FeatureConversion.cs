@@ -1,12 +1,11 @@
-using Conversion;
 using DotSpatial.Controls;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using DotSpatial.Symbology;
-using Sunpad;
-using Sunpad.Safety;
-using Sunpad.Soly;
-using Sunpad.Soly.DotSpatialHelper;
+using Lorvatra;
+using Lorvatra.Safety;
+using Lorvatra.Soly;
+using Lorvatra.Soly.DotSpatialHelper;
 using ZalvaTia.DataProcess.Configs;
 using System;
 using System.Collections;
@@ -80,11 +79,11 @@ namespace ZalvaTia.DataProcess.Conversions
             string str = string.Format("{0}.tpd", solyPath);
             // This clears any package or temporary files left by an earlier run, so that
             // CreateSoly starts from an empty file.
-            FeatureConversion.DeleteSolyAndTmpFiles(solyPath);
+            this.DeleteSolyAndTmpFiles(solyPath);
             // The password is derived from the final package path, not from the ".tpd" path.
             // Anything that reopens this file must use the same solyPath to get the same password.
             string str1 = SolyManagement.GetPassWords(solyPath);
-            LayerConversion.CreateSoly(str, str1, base.Config);
+            LayerConversion.CreateSoly(str, str1, this.Config);
             using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(str, str1))
             {
                 // Each stage runs only if no cancellation was requested before it starts. A stage
@@ -120,7 +119,7 @@ namespace ZalvaTia.DataProcess.Conversions
                                 }
                                 // Editable packages get no pre-rendered tiles. For those, only the
                                 // metadata, geometry, attribute and picture tables are written.
-                                if (!base.Config.IsEditable && (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested))
+                                if (!this.Config.IsEditable && (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested))
                                 {
                                     this.WriteImagesTableByProcess(sQLiteConnection, str, str1, this.Layer.Extent, reportProgressHandler, cancellationTokenSource);
                                 }
@@ -160,7 +159,7 @@ namespace ZalvaTia.DataProcess.Conversions
             // 30) / listCount, truncated to an int. For example, 7 lists add 10 each and end at
             // 100, while 3 lists add 23 each and end at 99.
             int num = 30;
-            List<List<TaskArgs>> taskArgsLists = FeatureConversion.AllocTasks(fs.Extent, minLevel, maxLevel);
+            List<List<TaskArgs>> taskArgsLists = this.AllocTasks(fs.Extent, minLevel, maxLevel);
             double count = (double)(100 - num) / (double)taskArgsLists.Count;
             object obj = new object();
             Action<List<TaskArgs>> action = (List<TaskArgs> tasks) => {
@@ -237,7 +236,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         }
                         // The temporary package is merged into the main package before it is
                         // deleted, so a deleted file has always been merged first.
-                        FeatureConversion.AppendTmpSolyData(conn, str, passWords);
+                        this.AppendTmpSolyData(conn, str, passWords);
                         File.Delete(str);
                         num = num + (int)count;
                         if (reportProgressHandler != null)
@@ -741,7 +740,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 // In full-text mode, the attribute table is created as an FTS5 virtual table. It
                 // holds the fixed columns plus every other source column, and uses the tokenizer
                 // named in the statement.
-                if (base.Config.IsFTS)
+                if (this.Config.IsFTS)
                 {
                     StringBuilder stringBuilder1 = new StringBuilder();
                     string str = "CREATE VIRTUAL TABLE attribute USING fts5('sp_id','dtTime','dtPic','dtDoc','dtMark','dtVersion','dtAuthor',{0},tokenize='brilazo');";
@@ -796,11 +795,11 @@ namespace ZalvaTia.DataProcess.Conversions
                 }
                 // Indexes are created only on a plain table, and only for fields that have an
                 // analysis name.
-                if (base.Config.FieldConfigs.IsAnalysable && !base.Config.IsFTS)
+                if (this.Config.FieldConfigs.IsAnalysable && !this.Config.IsFTS)
                 {
                     sQLiteCommand.Parameters.Clear();
                     StringBuilder stringBuilder2 = new StringBuilder();
-                    foreach (FieldConfig fieldConfig in base.Config.FieldConfigs)
+                    foreach (FieldConfig fieldConfig in this.Config.FieldConfigs)
                     {
                         if (string.IsNullOrEmpty(fieldConfig.AnalysisName))
                         {
@@ -1046,7 +1045,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         sQLiteCommand.Parameters["sp_id"].Value = feature1.Fid;
                         // In byte mode, the shape is stored as the SShape binary form of the
                         // geometry JSON. Otherwise, the JSON text itself is stored.
-                        if (base.Config.IsByte)
+                        if (this.Config.IsByte)
                         {
                             item = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(empty);
                             sShape = new SShape(item);
@@ -1105,10 +1104,10 @@ namespace ZalvaTia.DataProcess.Conversions
             double num6 = 0;
             // The package type depends on the editable, byte and FTS flags. Editable packages use
             // the Panorama types, and the others use the Normal types.
-            string item = (!base.Config.IsEditable ? SolyType.Normal.ToString() : SolyType.Panorama.ToString());
-            if (base.Config.IsByte)
+            string item = (!this.Config.IsEditable ? SolyType.Normal.ToString() : SolyType.Panorama.ToString());
+            if (this.Config.IsByte)
             {
-                item = (!base.Config.IsEditable ? (!base.Config.IsFTS ? SolyType.NormalByte.ToString() : SolyType.NormalByteFTS.ToString()) : (!base.Config.IsFTS ? SolyType.PanoramaByte.ToString() : SolyType.PanoramaByteFTS.ToString()));
+                item = (!this.Config.IsEditable ? (!this.Config.IsFTS ? SolyType.NormalByte.ToString() : SolyType.NormalByteFTS.ToString()) : (!this.Config.IsFTS ? SolyType.PanoramaByte.ToString() : SolyType.PanoramaByteFTS.ToString()));
             }
             string empty1 = string.Empty;
             double item1 = 0;
@@ -1177,8 +1176,8 @@ namespace ZalvaTia.DataProcess.Conversions
                         }
                 }
             }
-            str13 = (!base.Config.IsEditable ? "0" : "1");
-            fieldsString = FieldPropertyClass.GetFieldsString(dataSet, base.Config.IsEditable, this.Config);
+            str13 = (!this.Config.IsEditable ? "0" : "1");
+            fieldsString = FieldPropertyClass.GetFieldsString(dataSet, this.Config.IsEditable, this.Config);
             // This is the renderer field's column index, or -1 when no renderer field is set.
             int num7 = -1;
             if (!string.IsNullOrEmpty(this.Config.Symbology.EditorSettings.FieldName))

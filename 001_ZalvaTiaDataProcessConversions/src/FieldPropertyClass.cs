@@ -7,7 +7,6 @@ using System.Web.Script.Serialization;
 using DotSpatial.Controls;
 using DotSpatial.Data;
 using ZalvaTia.DataProcess.Configs;
-using ZalvaTia.Resources;
 
 namespace ZalvaTia.DataProcess.Conversions
 {

@@ -5,9 +5,6 @@ using DotSpatial.Projections;
 using DotSpatial.Symbology;
 using ZalvaTia.DataProcess.Configs;
 using Lorvatra;
-using ZalvaTia.Resources;
-using ZalvaTia.Resources.Enums;
-using ZalvaTia.Resources.Settings;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -15,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Data.SQLite;
-using GeoAPI.CoordinateSystems.Transformations;
 using System.ComponentModel.Design;
 
 using System.Text;
@@ -43,7 +39,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 OnPropertyChanged("_layer");
             }
         }
-        public ZalvaTia.DataProcess.Configs.IImageConfig Config
+        public new ZalvaTia.DataProcess.Configs.IImageConfig Config
         {
             get => base.Config as ZalvaTia.DataProcess.Configs.IImageConfig;
             set => base.Config = value;

@@ -6,7 +6,6 @@ using Lorvatra;
 using Lorvatra.Safety;
 using Lorvatra.Soly;
 using ZalvaTia.DataProcess.Configs;
-using ZalvaTia.Resources;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -24,7 +23,6 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using SuperDog;
 using ZalvaTia.Login;
-using ZalvaTia.MapSky.Services;
 
 namespace ZalvaTia.DataProcess.Conversions
 {
