@@ -17,6 +17,7 @@ namespace ZalvaTia.MapSky.Controls
         /// not the dongle itself.
         /// </summary>
         private Dog m_dog;
+        private string dogID;
         private Function func = null;
         private MakeSolution makeSolution;
         private SolyMerge solyMerge;
@@ -34,6 +35,7 @@ namespace ZalvaTia.MapSky.Controls
         public AdminWindow(Dog _m_dog, string dogExpireDate, int _validDays, string _dogID)
         {
             m_dog = _m_dog;
+            dogID = _dogID;
             func = new Function(_m_dog);
             // All tool pages are built once here and reused, so switching tools keeps each page's
             // state instead of recreating it.
@@ -106,5 +108,12 @@ namespace ZalvaTia.MapSky.Controls
         }
 
       
+        /// <summary>
+        /// 加密狗升级（账号方式）
+        /// </summary>
+        private void DogUpdateBtn_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            new DogUpdateWindow(m_dog, dogID) { Owner = this }.ShowDialog();
+        }
     }
 }

@@ -1,7 +1,7 @@
 using DotSpatial.Data;
 using FirstFloor.ModernUI.Windows.Controls;
-using Sunpad;
-using Sunpad.Data;
+using Lorvatra;
+using Lorvatra.Data;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -234,10 +234,10 @@ namespace ZalvaTia.MapSky.Controls
                                                     for (int j = geometryN.Coordinates.Length - 1; j >= 0; j--)
                                                     {
                                                         var coord = geometryN.Coordinates[j];
-                                                        // The coordinate is changed in place through its
-                                                        // fields, which is why the edited geometry can be
-                                                        // written back afterwards.
-                                                        gaodetowgs84(ref coord.X, ref coord.Y);
+                                                        // The coordinate object is changed in place (its X
+                                                        // and Y are copied out and set back), which is why the
+                                                        // edited geometry can be written back afterwards.
+                                                        double x = coord.X, y = coord.Y; gaodetowgs84(ref x, ref y); coord.X = x; coord.Y = y;
                                                     }
                                                     break;
                                                 case FeatureType.Polygon:
@@ -253,7 +253,7 @@ namespace ZalvaTia.MapSky.Controls
                                                         for (int j = geometryN.Coordinates.Length - 1; j > 0; j--)
                                                         {
                                                             var coord = geometryN.Coordinates[j];
-                                                            gaodetowgs84(ref coord.X, ref coord.Y);
+                                                            double x = coord.X, y = coord.Y; gaodetowgs84(ref x, ref y); coord.X = x; coord.Y = y;
                                                             if (j == geometryN.Coordinates.Length - 1 && !geometryN.Coordinates[0].Equals2D(coord))
                                                             {
                                                                 geometryN.Coordinates[0].X = coord.X;
@@ -266,7 +266,7 @@ namespace ZalvaTia.MapSky.Controls
                                                         for (int j = geometryN.Coordinates.Length - 1; j >= 0; j--)
                                                         {
                                                             var coord = geometryN.Coordinates[j];
-                                                            gaodetowgs84(ref coord.X, ref coord.Y);
+                                                            double x = coord.X, y = coord.Y; gaodetowgs84(ref x, ref y); coord.X = x; coord.Y = y;
                                                         }
                                                     }
                                                     break;

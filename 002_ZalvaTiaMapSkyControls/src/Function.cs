@@ -3,9 +3,9 @@ using System.Data.SQLite;
 using System.IO;
 using System.Text;
 using SuperDog;
-using Sunpad.Safety;
+using Lorvatra.Safety;
 using System.Collections.Generic;
-using Sunpad.Soly;
+using Lorvatra.Soly;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Threading;
@@ -761,7 +761,7 @@ namespace ZalvaTia.MapSky.Controls
                 {
                     case SolyType.Vector:
                     case SolyType.Point:
-                    case SolyType.Polyline:
+                    case SolyType.PolyLine:
                     case SolyType.Polygon:
                     case SolyType.VectorTraceModify:
                     case SolyType.VectorModify:

@@ -1,9 +1,10 @@
 using FirstFloor.ModernUI.Windows.Controls;
 using Microsoft.Win32;
 using QRCoder;
-using Sunpad;
-using Sunpad.Safety;
-using Sunpad.Soly;
+using Lorvatra;
+using Lorvatra.Safety;
+using Lorvatra.Soly;
+using SuperDog;
 using ZalvaTia.Login;
 using ZalvaTia.MapSky.Controls.Views.Admin;
 using ZalvaTia.MapSky.Services;
@@ -605,7 +606,7 @@ namespace ZalvaTia.MapSky.Controls
         /// on the dispatcher, so the handler it returns is already set. It stays null only when the
         /// dispatcher action fails.
         /// </summary>
-        private Sunpad.ReportProgressHandler BeforeDownloadData(string fileName)
+        private Lorvatra.ReportProgressHandler BeforeDownloadData(string fileName)
         {
             ReportProgressHandler reportProgressHandler = null;
             string name = Path.GetFileNameWithoutExtension(fileName);

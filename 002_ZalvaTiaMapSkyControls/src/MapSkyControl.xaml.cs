@@ -1,4 +1,4 @@
-using Sunpad;
+using Lorvatra;
 using System;
 using System.Collections.Generic;
 using System.IO;

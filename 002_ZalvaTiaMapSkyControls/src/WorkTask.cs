@@ -1,4 +1,4 @@
-using Sunpad;
+using Lorvatra;
 using System.Windows.Media.Imaging;
 using System.Threading;
 using Microsoft.Win32;

@@ -1,5 +1,5 @@
 using FirstFloor.ModernUI.Windows.Controls;
-using Sunpad.Safety;
+using Lorvatra.Safety;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -15,6 +15,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
         public InputWindow(string title,string value=null)
         {
             InitializeComponent();
+            Title = title;
             yesBtn.Click += YesBtn_Click;
             cancelBtn.Click += CancelBtn_Click;
 
