@@ -1,5 +1,6 @@
-// Connection check used before the online services are asked. It really connects, to the
-// "host:port" of the setting InternetCheckAddress; without that setting there is no connection.
+// Stand-in for ZalvaTia.Login's connection check, written for this project. It really connects,
+// to the "host:port" of the setting InternetCheckAddress; without that setting there is no
+// connection.
 using System;
 using System.Configuration;
 using System.Net.Sockets;
