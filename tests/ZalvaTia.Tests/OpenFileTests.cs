@@ -53,7 +53,7 @@ namespace ZalvaTia.Tests
         [Fact]
         public void OpenFile_ImageWithWorldFileGivesImageConversionOverItsExtent()
         {
-            string path = TestData.WriteImage(_folder, "影像.jpg", 200, 100, System.Drawing.Color.SeaGreen, 116.0, 40.0, 0.01);
+            string path = TestData.WriteImage(_folder, "影像.tif", 200, 100, System.Drawing.Color.SeaGreen, 116.0, 40.0, 0.01);
 
             ImageConversion conversion = Assert.IsType<ImageConversion>(LayerConversion.OpenFile(path));
 
