@@ -114,7 +114,7 @@ namespace ZalvaTia.MapSky.Controls
             SelectedAllLayerCmd = new DelegateCommand() { ExecuteCommand = SelectedAllLayer };
             BrowseSaveDirectoryCmd = new DelegateCommand() { ExecuteCommand = BrowseSaveDirectory };
             // Only Confirm has a can-execute rule; it is re-evaluated when an item's IsSelected
-            // changes, not IsChecked.
+            // changes.
             ConfirmCmd = new DelegateCommand() { ExecuteCommand = Confirm, CanExecuteCommand = ConfirmCmdCanExecute };
             CancelCmd = new DelegateCommand() { ExecuteCommand = Cancel };
         }
@@ -126,8 +126,7 @@ namespace ZalvaTia.MapSky.Controls
         /// <returns></returns>
         private bool ConfirmCmdCanExecute(object arg)
         {
-            // Export works on IsSelected items, not IsChecked ones, so the check boxes alone do
-            // not enable Confirm.
+            // Export works on the IsSelected items, which the check boxes and select-all set.
             var selectedCount = LayerItems.Where(x => x.IsSelected).Count();
             return selectedCount > 0;
         }
@@ -736,10 +735,10 @@ namespace ZalvaTia.MapSky.Controls
 
             foreach (var layerItem in LayerItems)
             {
-                // Only changed items are set, so each raises one IsChecked change.
-                if (layerItem.IsChecked != isChecked)
+                // Only changed items are set, so each raises one IsSelected change.
+                if (layerItem.IsSelected != isChecked)
                 {
-                    layerItem.IsChecked = isChecked;
+                    layerItem.IsSelected = isChecked;
                 }
             }
         }

@@ -1,4 +1,6 @@
-// Stand-in for the maker's library (Lorvatra), written for this project from its callers.
+// Stand-in for the maker's library (Lorvatra), written for this project from its callers. The
+// package-key service belongs to the licence and refuses here: GetPassWords says 未授权 (not
+// authorized: no package key).
 namespace Lorvatra
 {
     /// <summary>Reports a step's description and its progress as value out of maxValue.</summary>
@@ -17,7 +19,7 @@ namespace Lorvatra.Safety
     {
         public static string GetPassWords(string filePath)
         {
-            throw new UnauthorizedAccessException("未授权：无法获取数据包密钥（the package-key service belongs to the licence and refuses here）");
+            throw new UnauthorizedAccessException("未授权：无法获取数据包密钥");
         }
     }
 }

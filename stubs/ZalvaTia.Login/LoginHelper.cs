@@ -1,6 +1,6 @@
 // Stand-in for the sign-in service, written for this project: nobody is signed in. The silent
 // login fails, the login has expired, there is no current user, the login window cannot sign in
-// and LoginValid refuses.
+// and LoginValid refuses with 登录无效：未登录 (the login is not valid: nobody is signed in).
 using System;
 using System.Windows;
 
@@ -34,7 +34,7 @@ namespace ZalvaTia.Login
         /// <summary>Callers go on unless this throws, so it refuses by throwing.</summary>
         public static void LoginValid(Window owner)
         {
-            throw new UnauthorizedAccessException("登录无效：未登录（the login is not valid: nobody is signed in）");
+            throw new UnauthorizedAccessException("登录无效：未登录");
         }
     }
 

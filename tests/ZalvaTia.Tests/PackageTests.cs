@@ -4,10 +4,12 @@ using System.Data.SQLite;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using DotSpatial.Data;
 using DotSpatial.Symbology;
+using NetTopologySuite.Geometries;
 using Xunit;
 using ZalvaTia.DataProcess.Configs;
 using ZalvaTia.DataProcess.Conversions;
@@ -116,6 +118,36 @@ namespace ZalvaTia.Tests
         }
 
         [Fact]
+        public void ConvertToSolySteps_WriteTheLayersRowsBehindTheKeyService()
+        {
+            string shapefile = TestData.WriteShapefile(_folder, "井点", FeatureType.Point, new Geometry[] { TestData.Point(1, 2), TestData.Point(3, 4), TestData.Point(5, 8) }, TestData.Wgs84Wkt);
+
+            foreach (bool isFts in new[] { false, true })
+            {
+                FeatureConversion conversion = (FeatureConversion)LayerConversion.OpenFile(shapefile);
+                conversion.Config.IsFTS = isFts;
+                string path = Path.Combine(_folder, (isFts ? "fts" : "plain") + "@项目.soly");
+                // The steps ConvertToSoly runs once the key service has given the password.
+                LayerConversion.CreateSoly(path, Password, conversion.Config);
+                using (SQLiteConnection conn = LayerConversion.OpenSoly(path, Password))
+                {
+                    Step(conversion, "WriteMetadataTable", conversion.Layer, conn, 3, 5, conversion);
+                    Step(conversion, "WriteGeometryTable", conversion.Layer.DataSet, conn, null);
+                    Step(conversion, "WriteAttributeTable", conversion.Layer.DataSet, conn, null);
+                    Step(conversion, "WritePictureTable", conversion.Layer.DataSet, conn, null);
+
+                    Assert.Equal(new[] { "0", "1", "2" }, Rows(conn, "SELECT sp_id FROM geometry ORDER BY sp_id"));
+                    Assert.Equal(new[] { "0 名称0 1", "1 名称1 2", "2 名称2 3" }, Rows(conn, "SELECT sp_id || ' ' || NAME || ' ' || CODE FROM attribute ORDER BY sp_id"));
+                    Assert.Equal(new[] { "Normal", "1", "5", "2", "8" }, Rows(conn, "SELECT value FROM metadata WHERE name IN ('type', 'xmin', 'xmax', 'ymin', 'ymax') ORDER BY rowid").Select(v => v.Replace(".0", "")));
+                    if (isFts)
+                    {
+                        Assert.Equal(new[] { "2" }, Rows(conn, "SELECT sp_id FROM attribute WHERE attribute MATCH '\"名称2\"'"));
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void GetPassWords_GivesTheDatabaseKeyAndRefusesPackagesWithoutTheDongle()
         {
             Assert.Equal("<db-password>", LayerConversion.GetPassWords(Path.Combine(_folder, "data.db")));
@@ -130,6 +162,25 @@ namespace ZalvaTia.Tests
         {
             string json = FieldPropertyClass.GetFieldsString(conversion.Layer.DataSet, false, conversion.Config);
             return new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(json);
+        }
+
+        private static void Step(FeatureConversion conversion, string name, params object[] arguments)
+        {
+            typeof(FeatureConversion).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(conversion, arguments);
+        }
+
+        private static List<string> Rows(SQLiteConnection conn, string sql)
+        {
+            List<string> rows = new List<string>();
+            using (SQLiteCommand command = new SQLiteCommand(sql, conn))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    rows.Add(Convert.ToString(reader.GetValue(0)));
+                }
+            }
+            return rows;
         }
 
         private static int[] ToInts(object jsonArray)
