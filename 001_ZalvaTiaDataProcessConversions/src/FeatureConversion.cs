@@ -40,7 +40,7 @@ namespace ZalvaTia.DataProcess.Conversions
             set
             {
                 this._layer = value;
-                this.OnPropertyChanged("_layer");
+                this.OnPropertyChanged("Layer");
             }
         }
 
@@ -487,8 +487,10 @@ namespace ZalvaTia.DataProcess.Conversions
                                             // This cuts out the middle tile. Its top-left corner
                                             // is at (256, 256), which is one tile in from each
                                             // edge of the 768x768 canvas.
-                                            Bitmap bitmap1 = bitmap.Clone(new Rectangle(256, 256, width, height), bitmap.PixelFormat);
-                                            tileInfo.imgByte = LayerConversion.BitmapToBuffer(bitmap1, -1, true);
+                                            using (Bitmap bitmap1 = bitmap.Clone(new Rectangle(256, 256, width, height), bitmap.PixelFormat))
+                                            {
+                                                tileInfo.imgByte = LayerConversion.BitmapToBuffer(bitmap1, -1, true);
+                                            }
                                         }
                                         else
                                         {
@@ -905,7 +907,7 @@ namespace ZalvaTia.DataProcess.Conversions
         /// </summary>
         private void WritePictureTable(IFeatureSet fs, SQLiteConnection conn, CancellationTokenSource cancellationTokenSource)
         {
-            string str = ((DotSpatial.Data.DataSet)fs).Filename.Replace(".shp", ".csv");
+            string str = Path.ChangeExtension(((DotSpatial.Data.DataSet)fs).Filename, ".csv");
             if (!File.Exists(str))
             {
                 return;
@@ -1187,10 +1189,10 @@ namespace ZalvaTia.DataProcess.Conversions
                 num7 = dataSet.DataTable.Columns.IndexOf(item4);
             }
             rendererString = this.GetRendererString(dataSet);
-            // The label and symbology settings are loaded into the caller's conversion config, and
-            // the layer is then given a fresh label layer built from them. The tile stage draws
-            // with the labels set up here.
-            FeatureConfig featureConfig = conversion.Config as FeatureConfig;
+            // The label and symbology settings are loaded into the caller's conversion config (this
+            // conversion's own when none is given), and the layer is then given a fresh label
+            // layer built from them. The tile stage draws with the labels set up here.
+            FeatureConfig featureConfig = (conversion ?? this).Config as FeatureConfig;
             featureConfig.MapLabelLayer = layer.LabelLayer;
             featureConfig.Symbology = layer.Symbology;
             layer.Symbology.CopyProperties(featureConfig.Symbology);
@@ -1200,7 +1202,7 @@ namespace ZalvaTia.DataProcess.Conversions
             layer.LabelLayer.CopyProperties(featureConfig.MapLabelLayer);
             layer.LabelLayer.Symbolizer.PreventCollisions = true;
             layer.LabelLayer.CreateLabels();
-            string expression = mapLabelLayer.Symbology.Categories[0].Expression;
+            string expression = mapLabelLayer.Symbology.Categories.FirstOrDefault()?.Expression;
             if (!string.IsNullOrEmpty(expression))
             {
                 // The square brackets are removed so that the expression can be matched against
@@ -1775,7 +1777,7 @@ namespace ZalvaTia.DataProcess.Conversions
                                         {
                                             dic.Add("type", "esriPFS");
                                             dic.Add("imageName", null);
-                                            string pictureToBase64String = (picturePattern.Picture != null ? FeatureConversion.PictureToBase64String(picturePattern.Picture) : "null");
+                                            string pictureToBase64String = (picturePattern.Picture != null ? FeatureConversion.PictureToBase64String(picturePattern.Picture) : null);
                                             if (pictureToBase64String == null)
                                             {
                                                 pictureToBase64String = string.Empty;

@@ -300,11 +300,11 @@ namespace ZalvaTia.DataProcess.Conversions
                         },
                         {
                             "values",
-                            (object) "[]"
+                            (object) new List<string>()
                         },
                         {
                             "domain",
-                            (object) "{}"
+                            (object) new Dictionary<string, object>()
                         },
                         {
                             "caption",

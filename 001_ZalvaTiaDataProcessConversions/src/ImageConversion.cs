@@ -34,9 +34,7 @@ namespace ZalvaTia.DataProcess.Conversions
             set
             {
                 _layer = value;
-                // The event is raised with the field name rather than the property name, so
-                // bindings to "Layer" are not notified.
-                OnPropertyChanged("_layer");
+                OnPropertyChanged("Layer");
             }
         }
         public new ZalvaTia.DataProcess.Configs.IImageConfig Config
@@ -428,12 +426,10 @@ namespace ZalvaTia.DataProcess.Conversions
                                 progress += (int)increment;
                                 reportProgressHandler?.Invoke("写入图形信息", progress, 100);
                             }
-                            // The temporary file is deleted only when the group was not already
-                            // cancelled before it reached the lock. A group that was cancelled
-                            // earlier leaves its temporary file on disk.
-                            File.Delete(tmpsolypath);
                         }
                     }
+                    // The temporary file is deleted whether or not the group was merged.
+                    File.Delete(tmpsolypath);
 
                 }
             });

@@ -1093,14 +1093,14 @@ namespace ZalvaTia.DataProcess.Conversions
                 if (cancellationTokenSource?.IsCancellationRequested == true)
                 {
                     // Cancellation kills every worker stored so far, not just this one, so a
-                    // single check stops the whole run.
+                    // single check stops the whole run. Each thread then reads its own worker's
+                    // output to the end, and the processes are released once all threads are done.
                     foreach (var child in processesDic)
                     {
                         if (!child.Value.HasExited)
                         {
 
                             child.Value.Kill();
-                            child.Value.Close();
                         }
                     }
                     return;
@@ -1139,10 +1139,13 @@ namespace ZalvaTia.DataProcess.Conversions
                     }
                     // Progress is reported only when it rises above the previous peak, so the bar
                     // never moves backwards when workers report out of step.
-                    if (progress > CurrentProcessPer)
+                    lock (progressDic)
                     {
-                        CurrentProcessPer = progress;
-                        reportProgressHandler?.Invoke("写入图形信息", (int)Math.Floor(CurrentProcessPer), 100);
+                        if (progress > CurrentProcessPer)
+                        {
+                            CurrentProcessPer = progress;
+                            reportProgressHandler?.Invoke("写入图形信息", (int)Math.Floor(CurrentProcessPer), 100);
+                        }
                     }
                 }
 
@@ -1239,13 +1242,22 @@ namespace ZalvaTia.DataProcess.Conversions
 
 
                     // All merges share one connection and the fixed alias db2, so only one attach,
-                    // copy and detach may run at a time.
+                    // copy and detach may run at a time. The package of a cancelled run is not
+                    // merged.
                     lock (lockObj)
                     {
-                        AppendTmpSolyData(mainConn, tmpSolyPath, passWords);
+                        if (cancellationTokenSource?.IsCancellationRequested != true)
+                        {
+                            AppendTmpSolyData(mainConn, tmpSolyPath, passWords);
+                        }
                         //添加切片文件，生成solu文件后，将切片文件删除
                         File.Delete(tmpSolyPath);
                     }
+                }
+                else
+                {
+                    // A worker that a cancellation keeps from starting leaves no package behind.
+                    File.Delete(item.Key);
                 }
 
             });
@@ -1261,6 +1273,10 @@ namespace ZalvaTia.DataProcess.Conversions
             else
             {
                 Parallel.ForEach(argsParms, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount }, item => action(item));
+            }
+            foreach (var child in processesDic.Values)
+            {
+                child.Dispose();
             }
 
             File.Delete(configFilePath);

@@ -46,9 +46,7 @@ namespace ZalvaTia.DataProcess.Conversions
         public PointConversion(IMapPointLayer layer)
         {
             Layer = layer;
-            // Layer.DataSet is read before the null check below, so a null layer throws here and
-            // that check never sees null.
-            Config = new PointConfig { LayerPath = Layer.DataSet.Filename };
+            Config = new PointConfig { LayerPath = Layer?.DataSet.Filename };
             if (Layer != null)
             {
                 Config.Projection = Config.GetProjection(Config.LayerPath);
@@ -128,12 +126,12 @@ namespace ZalvaTia.DataProcess.Conversions
                             Layer.Symbology.CopyProperties(Config.Symbology);
                         }
                         Config.Symbology = Layer.Symbology;
-                        // An existing field list is added to, not cleared, so opening again
-                        // repeats every column's entry.
+                        // The field list is rebuilt from this file's columns on every opening.
                         if (Config.FieldConfigs == null)
                         {
                             Config.FieldConfigs = new FieldConfigCollection();
                         }
+                        Config.FieldConfigs.Clear();
                         foreach (System.Data.DataColumn column in Layer.DataSet.DataTable.Columns)
                         {
                             // Caption starts as the raw column name, one entry for each attribute

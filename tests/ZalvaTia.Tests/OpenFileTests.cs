@@ -40,6 +40,7 @@ namespace ZalvaTia.Tests
         {
             string points = TestData.WriteShapefile(_folder, "points", FeatureType.Point, new[] { TestData.Point(116.3, 39.9) }, TestData.Wgs84Wkt);
             string lines = TestData.WriteShapefile(_folder, "lines", FeatureType.Line, new[] { TestData.Line(116.0, 39.0, 117.0, 40.0) }, TestData.Wgs84Wkt);
+            string polygons = TestData.WriteShapefile(_folder, "polygons", FeatureType.Polygon, new[] { TestData.Square(116.0, 39.0, 1.0) }, TestData.Wgs84Wkt);
 
             PointConversion pointConversion = Assert.IsType<PointConversion>(LayerConversion.OpenFile(points));
             LineConversion lineConversion = Assert.IsType<LineConversion>(LayerConversion.OpenFile(lines));
@@ -48,6 +49,11 @@ namespace ZalvaTia.Tests
             Assert.NotNull(pointConversion.Layer.LabelLayer);
             Assert.Equal(1, lineConversion.Layer.DataSet.GetFeatureCount());
             Assert.Same(lineConversion.Layer.Symbology, lineConversion.Config.Symbology);
+            foreach (FeatureConversion conversion in new FeatureConversion[] { pointConversion, lineConversion, (FeatureConversion)LayerConversion.OpenFile(polygons) })
+            {
+                Assert.True(conversion.Open(conversion.Config.LayerPath, null));
+                Assert.Equal(new[] { "NAME", "CODE", "AREA" }, conversion.Config.FieldConfigs.Select(f => f.Name));
+            }
         }
 
         [Fact]

@@ -75,6 +75,8 @@ namespace ZalvaTia.Tests
 
             Assert.Equal(new[] { "dtTime", "dtPic", "dtDoc", "dtMark", "dtVersion", "dtAuthor", "NAME", "CODE", "AREA" }, plain.Select(f => f["name"]));
             Assert.Equal(new[] { "string", "integer", "double" }, plain.Skip(6).Select(f => f["type"]));
+            Assert.Empty((System.Collections.ArrayList)plain[0]["values"]);
+            Assert.Empty((Dictionary<string, object>)plain[0]["domain"]);
             Assert.Empty((System.Collections.ArrayList)plain[6]["values"]);
             Assert.Equal(new object[] { "耕地", "林地" }, ((System.Collections.ArrayList)withDomains[6]["values"]).ToArray());
             Assert.Empty((System.Collections.ArrayList)withDomains[7]["values"]);
@@ -131,7 +133,7 @@ namespace ZalvaTia.Tests
                 LayerConversion.CreateSoly(path, Password, conversion.Config);
                 using (SQLiteConnection conn = LayerConversion.OpenSoly(path, Password))
                 {
-                    Step(conversion, "WriteMetadataTable", conversion.Layer, conn, 3, 5, conversion);
+                    Step(conversion, "WriteMetadataTable", conversion.Layer, conn, 3, 5, isFts ? conversion : null);
                     Step(conversion, "WriteGeometryTable", conversion.Layer.DataSet, conn, null);
                     Step(conversion, "WriteAttributeTable", conversion.Layer.DataSet, conn, null);
                     Step(conversion, "WritePictureTable", conversion.Layer.DataSet, conn, null);

@@ -47,6 +47,23 @@ namespace ZalvaTia.Tests
         }
 
         [Fact]
+        public void WriteImagesTableByProcess_CancelledRunStopsTheWorkersAndMergesNothing()
+        {
+            // 1024 tiles a row at level 12: a worker writes its first thousand tiles before its
+            // first progress line, which cancels the run.
+            string path = TestData.WriteImage(_folder, "影像.jpg", 900, 8, Color.SeaGreen, 0.0, 40.0, 0.1);
+
+            foreach (bool fastMode in new[] { false, true })
+            {
+                RenderTiles(LayerConversion.OpenFile(path), 12, 12, fastMode, new CancellationTokenSource());
+
+                Assert.Empty(ReadTiles(Path.Combine(_folder, "out.soly"), out List<string> formats));
+                Assert.Equal(new[] { "out.soly", "影像.jgw", "影像.jpg" }, Directory.GetFiles(_folder).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+                File.Delete(Path.Combine(_folder, "out.soly"));
+            }
+        }
+
+        [Fact]
         public void AllotTaskLevelRange_RangesCoverEachTileOfTheLevelsOnce()
         {
             Extent extent = new Extent(100.3, 20.1, 121.7, 41.9);
@@ -122,7 +139,10 @@ namespace ZalvaTia.Tests
             }
         }
 
-        private List<int> RenderTiles(ILayerConversion conversion, int minLevel, int maxLevel, bool fastMode)
+        /// <summary>
+        /// Runs the tile stage into out.soly; with a cancellation source, cancels at the first progress report.
+        /// </summary>
+        private List<int> RenderTiles(ILayerConversion conversion, int minLevel, int maxLevel, bool fastMode, CancellationTokenSource cancel = null)
         {
             string solyPath = Path.Combine(_folder, "out.soly");
             conversion.Config.OutPath = solyPath;
@@ -134,7 +154,7 @@ namespace ZalvaTia.Tests
             LayerConversion.CreateSoly(solyPath, Password);
             using (SQLiteConnection conn = LayerConversion.OpenSoly(solyPath, Password))
             {
-                ((LayerConversion)conversion).WriteImagesTableByProcess(conn, solyPath, Password, extent, (text, value, max) => progress.Add(value));
+                ((LayerConversion)conversion).WriteImagesTableByProcess(conn, solyPath, Password, extent, (text, value, max) => { progress.Add(value); cancel?.Cancel(); }, cancel);
             }
             return progress;
         }
