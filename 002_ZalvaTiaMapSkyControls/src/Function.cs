@@ -208,7 +208,7 @@ namespace ZalvaTia.MapSky.Controls
             }
 
             StringBuilder str = new StringBuilder();
-            int id = 0;
+            int id = -1;
             foreach (string tableName in dbTables)
             {
                 if (cancellationTokenSource?.IsCancellationRequested == true)
@@ -231,8 +231,8 @@ namespace ZalvaTia.MapSky.Controls
                     {
                         int.TryParse(scalarObj.ToString(), out id);
                     }
-                    // An empty main table gives id = 1. No shift is applied then, because the
-                    // offset is only added when id > 1.
+                    // An empty main table gives id = 0. No shift is applied then, because the
+                    // offset is only added when id > 0.
                     id += 1;
                     // 不相同的列
                     IEnumerable<string> diffColumns = columnsB.Except(columnsA, StringComparer.OrdinalIgnoreCase);
@@ -288,14 +288,14 @@ namespace ZalvaTia.MapSky.Controls
                     {
                         if (cancellationTokenSource?.IsCancellationRequested == true)
                         {
-                            break;
+                            return;
                         }
                         string quotedName = QuoteIdentifier(column);
                         columnName = quotedName;
                         // Only the column named sp_id, in any case, gets the offset. The SELECT
                         // list holds "sp_id"+id while the INSERT list keeps the plain name; both
                         // lists stay aligned by position.
-                        if (column.ToLower().Equals("sp_id") && id > 1)
+                        if (column.ToLower().Equals("sp_id") && id > 0)
                         {
                             columnName = columnName + sp_idReplacePlus;
                         }
@@ -364,7 +364,7 @@ namespace ZalvaTia.MapSky.Controls
                     {
                         if (cancellationTokenSource?.IsCancellationRequested == true)
                         {
-                            break;
+                            return;
                         }
                         string quotedName = QuoteIdentifier(column);
                         columnName = quotedName;
@@ -557,10 +557,10 @@ namespace ZalvaTia.MapSky.Controls
         /// <param name="cancellationTokenSource">取消执行</param>
         private void ApendMapAndImages(SQLiteConnection conn, SQLiteCommand cmd, string attachDatabaseName, CancellationTokenSource cancellationTokenSource = null)
         {
-            // Copies image rows for positions that exist only in the attached map. This must run
-            // before map rows are added, or the EXCEPT would find nothing. Columns are taken by
-            // position: tile_data, then tile_id.
-            string insertSql = string.Format(@"INSERT INTO images SELECT j.tile_data, j.tile_id FROM {0}.images AS j, ( SELECT m.tile_id AS tileid FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT map.zoom_level AS zoomlevel, map.tile_column AS tilecol, map.tile_row AS tilerow FROM map ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow ) AS i WHERE i.tileid = j.tile_id",
+            // Copies image rows for positions that exist only in the attached map, once per tile_id
+            // even when several positions share it. This must run before map rows are added, or
+            // the EXCEPT would find nothing. Columns are taken by position: tile_data, then tile_id.
+            string insertSql = string.Format(@"INSERT INTO images SELECT j.tile_data, j.tile_id FROM {0}.images AS j, ( SELECT DISTINCT m.tile_id AS tileid FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT map.zoom_level AS zoomlevel, map.tile_column AS tilecol, map.tile_row AS tilerow FROM map ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow ) AS i WHERE i.tileid = j.tile_id",
             attachDatabaseName);
             cmd.CommandText = insertSql;
             cmd.ExecuteNonQuery();
