@@ -50,7 +50,7 @@ namespace ZalvaTia.MapSky.Controls
                 foreach (string path in files)
                 {
                     string extention=Path.GetExtension(path);
-                    if (!string.IsNullOrEmpty(extention) && extentionstr.Contains(extention))
+                    if (!string.IsNullOrEmpty(extention) && Array.IndexOf(extentionstr.Split(','), extention.ToLower()) >= 0)
                     {
                         paths.Add(path);
                     }

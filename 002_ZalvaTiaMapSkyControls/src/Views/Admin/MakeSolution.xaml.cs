@@ -297,8 +297,8 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                 name1 = name.Split('@')[0];
                 // Names may take the form "name@project"; only the first two '@'-separated parts
                 // are compared. "roads" has no project part, so it is compared against group names
-                // and against layers with no '@' suffix; "roads@City" matches only layers whose
-                // suffix is "City".
+                // and against the open solution's layers (no '@' suffix, or its name as suffix);
+                // "roads@City" matches only layers whose suffix is "City".
                 projName = name.Split('@')[1];
             }
             if (_solus.Count > 0)
@@ -328,7 +328,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                             layer = child.Name.Split('@')[0];
                             proj1 = child.Name.Split('@')[1];
                         }
-                        if (layer == name1 && projName == proj1)
+                        if (layer == name1 && (string.IsNullOrEmpty(projName) ? proj.Name : projName) == proj1)
                         {
                             isExist = true;
                             break;
@@ -563,9 +563,9 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             win.Owner = Owner;
             if (win.ShowDialog().Value)
             {
-                // _coverPath is not cleared here, so a new solution saved with Save may overwrite
-                // the previously opened file.
+                // Both save paths are cleared, so the new solution's first Save asks for a folder.
                 _savePath = null;
+                _coverPath = null;
                 _solus.Clear();
                 var solu = new NodeClass(null)
                 {

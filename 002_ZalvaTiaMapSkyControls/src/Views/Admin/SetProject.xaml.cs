@@ -195,17 +195,15 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             string itemName = sender?.ToString();
             if (ModernDialog.ShowMessage($"是否删除：" + itemName, "消息              ", MessageBoxButton.YesNo, Owner) == MessageBoxResult.Yes)
             {
-                string keyRemove = string.Empty;
+                var keyRemove = new List<string>();
                 foreach (var pair in solyWktDc)
                 {
                     pair.Value.Remove(itemName);
                     if (pair.Value.Count == 0)
-                        keyRemove = pair.Key;
+                        keyRemove.Add(pair.Key);
                 }
-                // If several lists empty in one pass, only the last one found is removed here; the
-                // others stay as keys with empty lists and still print their WKT block with no
-                // file names above it.
-                solyWktDc.Remove(keyRemove);
+                // Every list emptied in this pass is removed with its WKT block.
+                keyRemove.ForEach(key => solyWktDc.Remove(key));
                 // Removal is by file name, so every selected path sharing this name leaves the
                 // write list, even when it sits in another folder.
                 solyList = solyList.Where(s => System.IO.Path.GetFileName(s) != itemName).ToList();
