@@ -287,7 +287,7 @@ namespace ZalvaTia.MapSky.Controls
 
                         // Pictures come from the exported set, so for converted layers they are
                         // read from the tmp copy, before it is deleted below.
-                        SavePicture(createVectorSet, saveDir, destFileNameCsv);
+                        SavePicture(createVectorSet, saveDir, destFileNameCsv, exceptionMsg);
 
                         // A non-null temp path marks a converted layer; only those get a WGS-84
                         // .prj, others keep whatever SaveAs writes.
@@ -303,7 +303,7 @@ namespace ZalvaTia.MapSky.Controls
 
                 }
 
-                // An empty message means no layer had mixed geometry types.
+                // An empty message means no layer had mixed geometry types and every photo was saved.
                 if (exceptionMsg.Length == 0)
                 {
                     exceptionMsg.Append("成功！");
@@ -403,7 +403,7 @@ namespace ZalvaTia.MapSky.Controls
                    (150.0 * Math.Sin(lng / 12.0 * Math.PI) + 300.0 * Math.Sin(lng / 30.0 * Math.PI)) * 2.0 / 3.0;
         }
 
-        private void SavePicture(ISvVectorSet svVectorSet, string directory , string destFileNameCsv)
+        private void SavePicture(ISvVectorSet svVectorSet, string directory , string destFileNameCsv, StringBuilder exceptionMsg)
         {
             // A connection that was already open is left open afterwards; only one opened here is
             // closed.
@@ -522,10 +522,11 @@ namespace ZalvaTia.MapSky.Controls
                                                     // byte for byte.
                                                     image.Save(filePath);//注意目录格式问题
                                                 }
-                                                catch (Exception)
+                                                catch (Exception ex)
                                                 {
-                                                    // A photo that fails to save is skipped and gets no
-                                                    // CSV row.
+                                                    // A photo that fails to save is reported, skipped and
+                                                    // gets no CSV row.
+                                                    exceptionMsg.AppendLine($"照片“{name}”保存失败，原因：{ex.Message}，");
                                                     continue;
                                                 }
 
@@ -553,6 +554,14 @@ namespace ZalvaTia.MapSky.Controls
                                     }
                                     catch (Exception)
                                     {
+                                        // The CSV and a connection opened here are released before
+                                        // the error is passed on.
+                                        sw.Close();
+                                        fs.Close();
+                                        if (!openState)
+                                        {
+                                            svVectorSet.Soly.CloseConnection();
+                                        }
                                         throw;
                                     }
                                 }
