@@ -514,15 +514,14 @@ namespace ZalvaTia.MapSky.Controls
         }
 
         /// <summary>
-        /// The update tool is started with this executable's path and "False". A path containing
-        /// spaces is not quoted.
+        /// The update tool is started with this executable's path, quoted, and "False".
         /// </summary>
         private void GetUpdate(object obj)
         {
             string softwarePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName);
             string updateTool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.exe");
             bool showMessage = false;
-            Process.Start(updateTool, $"{softwarePath} {showMessage}");
+            Process.Start(updateTool, $"\"{softwarePath}\" {showMessage}");
         }
 
         private void GetCurrentVersion(object obj)
@@ -762,15 +761,18 @@ namespace ZalvaTia.MapSky.Controls
             }
         }
         /// <summary>
-        /// FileSystemWatcher raises this on a pool thread. Only collection edits are marshalled to
-        /// the dispatcher; the lookups in ProjectItems run on the watcher thread.
+        /// FileSystemWatcher raises this on a pool thread. Collection edits and lookups in the tree
+        /// are marshalled to the dispatcher.
         /// </summary>
         private void Watcher_FileChanged(object sender, FileSystemEventArgs e)
         {
             //文件在更新后操作窗口的生成过程中不进行刷新
-            if (_notWatchFileNames.Contains(e.FullPath))
+            lock (_notWatchFileNames)
             {
-                return;
+                if (_notWatchFileNames.Contains(e.FullPath))
+                {
+                    return;
+                }
             }
 
             //每一个地图对应的soly文件
@@ -782,7 +784,7 @@ namespace ZalvaTia.MapSky.Controls
                     var newProjectName = fileName.Split('@')[1];
                     var newLayerName = fileName.Split('@')[0];
 
-                    var newProjectItem = ProjectItems.FirstOrDefault(x => x.Text == newProjectName);
+                    var newProjectItem = Application.Current.Dispatcher.Invoke(() => ProjectItems.FirstOrDefault(x => x.Text == newProjectName), DispatcherPriority.Background);
 
                     // This lambda is shared by Created and Renamed. It adds a layer only if no
                     // layer of that name exists and the file passes CheckSoly, creating the
@@ -790,7 +792,7 @@ namespace ZalvaTia.MapSky.Controls
                     // bound views refresh.
                     Action newLayerInvoke = () =>
                     {
-                        var newLayerItem = newProjectItem?.Children.FirstOrDefault(x => x.Text == newLayerName);
+                        var newLayerItem = Application.Current.Dispatcher.Invoke(() => newProjectItem?.Children.FirstOrDefault(x => x.Text == newLayerName), DispatcherPriority.Background);
                         if (newLayerItem == null)
                         {
                             if (CheckSoly(e.FullPath))
@@ -854,10 +856,10 @@ namespace ZalvaTia.MapSky.Controls
                                     var oldProjectName = oldFileName.Split('@')[1];
                                     var oldLayerName = oldFileName.Split('@')[0];
 
-                                    var oldProjectItem = ProjectItems.FirstOrDefault(x => x.Text == oldProjectName);
+                                    var oldProjectItem = Application.Current.Dispatcher.Invoke(() => ProjectItems.FirstOrDefault(x => x.Text == oldProjectName), DispatcherPriority.Background);
                                     if (oldProjectItem != null)
                                     {
-                                        var oldLayerItem = oldProjectItem.Children.FirstOrDefault(x => x.Text == oldLayerName);
+                                        var oldLayerItem = Application.Current.Dispatcher.Invoke(() => oldProjectItem.Children.FirstOrDefault(x => x.Text == oldLayerName), DispatcherPriority.Background);
                                         Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                                         {
                                             oldProjectItem.Children.Remove(oldLayerItem);
@@ -872,10 +874,9 @@ namespace ZalvaTia.MapSky.Controls
                     }
                 }
             }
-            // The map list is rewritten on every event except delete. UpdateSolmFile writes
-            // nothing when ProjectItems is empty.
+            // The map list is rewritten on the dispatcher on every event except delete.
             if (e.ChangeType != WatcherChangeTypes.Deleted)
-                UpdateSolmFile();
+                Application.Current.Dispatcher.Invoke(new Action(UpdateSolmFile));
         }
 
         private void ExportToShp(object obj)
@@ -921,8 +922,8 @@ namespace ZalvaTia.MapSky.Controls
 
         /// <summary>
         /// Every layer with IsSelected is exported, even though only SelectedLayerItem enables the
-        /// command. The copies run in order on one pool thread. Errors are swallowed, and each task
-        /// is marked done and removed whatever the outcome.
+        /// command. The copies run in order on one pool thread. A failed copy is reported, and each
+        /// task is marked done and removed whatever the outcome.
         /// </summary>
         private void ExportSelectedLayers(object obj)
         {
@@ -972,8 +973,9 @@ namespace ZalvaTia.MapSky.Controls
                                     //复制文件
                                     FileManagement.CopyFile(sourceFileName, destFileName, new ReportProgressHandler(item.Value.ReportProgress), null);
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    Application.Current.Dispatcher.Invoke(() => ModernDialog.ShowMessage("导出数据失败！" + ex.Message, "系统异常", MessageBoxButton.OK, Owner));
                                 }
                                 finally
                                 {
@@ -1215,8 +1217,8 @@ namespace ZalvaTia.MapSky.Controls
         /// <summary>
         /// A file is accepted only if it opens with the password from _function and contains all
         /// seven named tables. Extra tables are allowed. Any other extension, or any SQLite error,
-        /// yields false. A failure to get the password shows a message box, so this must run where
-        /// a dialog may be shown.
+        /// yields false. A failure to get the password shows a message box on the dispatcher, so
+        /// this may run on any thread.
         /// </summary>
         private bool CheckSoly(string fileName)
         {
@@ -1232,7 +1234,7 @@ namespace ZalvaTia.MapSky.Controls
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowMessage("soly数据异常：" + ex.Message, "系统异常", MessageBoxButton.OK, Owner);
+                Application.Current.Dispatcher.Invoke(() => ModernDialog.ShowMessage("soly数据异常：" + ex.Message, "系统异常", MessageBoxButton.OK, Owner));
                 return false;
             }
 
@@ -1478,8 +1480,9 @@ namespace ZalvaTia.MapSky.Controls
                                     }
                                 }));
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Application.Current.Dispatcher.Invoke(() => ModernDialog.ShowMessage("导入数据失败！" + ex.Message, "系统异常", MessageBoxButton.OK, Owner));
                             }
                             finally
                             {
@@ -1522,14 +1525,14 @@ namespace ZalvaTia.MapSky.Controls
         public void RefreshProjectItems()
         {
             IsLoadedItems = Visibility.Visible;
-            // Loading runs on a pool thread. ProjectItems.Clear runs off the dispatcher, while
-            // adds go through it. The map list file is read first so that projects listed there
-            // appear even when they have no layers.
+            // Loading runs on a pool thread; ProjectItems.Clear and the adds go through the
+            // dispatcher. The map list file is read first so that projects listed there appear
+            // even when they have no layers.
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    ProjectItems.Clear();
+                    Application.Current.Dispatcher.Invoke(new Action(ProjectItems.Clear));
                     ProjectItem projectItem = null;
                     // GetFiles is given the file name here and the ".soly" extension below. Only
                     // the first match is read.
@@ -1606,13 +1609,14 @@ namespace ZalvaTia.MapSky.Controls
                     }
                     IsLoadedItems = Visibility.Hidden;
                     OnPropertyChanged("ProjectItems");
-                    // The list file is rewritten to match the loaded projects. Projects that came
-                    // only from .soly names are not yet included at this point.
-                    UpdateSolmFile();
+                    // The list file is rewritten on the dispatcher to match the loaded projects.
+                    // Projects that came only from .soly names are not yet included at this point.
+                    Application.Current.Dispatcher.Invoke(new Action(UpdateSolmFile));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     IsLoadedItems = Visibility.Hidden;
+                    Application.Current.Dispatcher.Invoke(() => ModernDialog.ShowMessage("加载地图失败！" + ex.Message, "系统异常", MessageBoxButton.OK, Owner));
                 }
             });
         }
@@ -1638,9 +1642,8 @@ namespace ZalvaTia.MapSky.Controls
         }
 
         /// <summary>
-        /// The map list is rewritten from ProjectItems. It is deleted first and then written. With
-        /// no projects the old file is left untouched, so the last deleted map still stays in the
-        /// list.
+        /// The map list is rewritten from ProjectItems. It is deleted first and then written; with
+        /// no projects it holds an empty list.
         /// </summary>
         private void UpdateSolmFile()
         {
@@ -1648,13 +1651,10 @@ namespace ZalvaTia.MapSky.Controls
             // constructor.
             var solmPath = Path.Combine(_fileManagement.Directory, solmName);
             var allText = ProjectItems.Select(p => p.Text).ToList();
-            if (allText.Count > 0)
-            {
-                var text = JavaScriptSerializer.Serialize(allText);
-                //编辑文本方式创建
-                File.Delete(solmPath);
-                File.WriteAllText(solmPath, text);
-            }
+            var text = JavaScriptSerializer.Serialize(allText);
+            //编辑文本方式创建
+            File.Delete(solmPath);
+            File.WriteAllText(solmPath, text);
         }
         /// <summary>
         /// A layer becomes SelectedLayerItem when it is ticked. Unticking does not clear the
@@ -1679,8 +1679,8 @@ namespace ZalvaTia.MapSky.Controls
             }
         }
         /// <summary>
-        /// Selecting a project starts loading the layer types of its children on a pool thread. The
-        /// list is enumerated there, so it must not change during that loop.
+        /// Selecting a project starts loading the layer types of its children on a pool thread, from
+        /// a copy of the list taken on the dispatcher.
         /// </summary>
         private void ProjectItem_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -1694,7 +1694,7 @@ namespace ZalvaTia.MapSky.Controls
                         {
                             Task.Factory.StartNew(() =>
                             {
-                                foreach (var item in projectItem.Children)
+                                foreach (var item in Application.Current.Dispatcher.Invoke(() => projectItem.Children.ToList(), DispatcherPriority.Background))
                                 {
                                     item.InitLayerType();
                                 }

@@ -1,7 +1,7 @@
 // Stand-in for the maker's update tool, written for this project. The real tool asks the maker's
 // update service, which cannot be had here, so it finds no update. It is started as
-// "update.exe <program path> <show message>"; the path is not quoted, so every argument but the
-// last is the path. Only when the last argument is True does it say that there is no update.
+// "update.exe "<program path>" <show message>"; every argument but the last is the path. Only
+// when the last argument is True does it say that there is no update.
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
