@@ -1432,8 +1432,8 @@ namespace ZalvaTia.MapSky.Controls
                             }
                             try
                             {
-                                var projectItem = ProjectItems.FirstOrDefault(x => x.Text == projectName);
-                                var layerItem = projectItem?.Children.FirstOrDefault(x => x.Text == layerName);
+                                var projectItem = Application.Current.Dispatcher.Invoke(() => ProjectItems.FirstOrDefault(x => x.Text == projectName), DispatcherPriority.Background);
+                                var layerItem = Application.Current.Dispatcher.Invoke(() => projectItem?.Children.FirstOrDefault(x => x.Text == layerName), DispatcherPriority.Background);
                                 // An existing layer with the same name is only present when the
                                 // user chose replace above. Its file is deleted before the copy so
                                 // AddFile does not collide with it.
