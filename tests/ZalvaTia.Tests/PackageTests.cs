@@ -138,12 +138,12 @@ namespace ZalvaTia.Tests
                     Step(conversion, "WriteAttributeTable", conversion.Layer.DataSet, conn, null);
                     Step(conversion, "WritePictureTable", conversion.Layer.DataSet, conn, null);
 
-                    Assert.Equal(new[] { "0", "1", "2" }, Rows(conn, "SELECT sp_id FROM geometry ORDER BY sp_id"));
-                    Assert.Equal(new[] { "0 名称0 1", "1 名称1 2", "2 名称2 3" }, Rows(conn, "SELECT sp_id || ' ' || NAME || ' ' || CODE FROM attribute ORDER BY sp_id"));
-                    Assert.Equal(new[] { "Normal", "1", "5", "2", "8" }, Rows(conn, "SELECT value FROM metadata WHERE name IN ('type', 'xmin', 'xmax', 'ymin', 'ymax') ORDER BY rowid").Select(v => v.Replace(".0", "")));
+                    Assert.Equal(new[] { "0", "1", "2" }, TestData.Rows(conn, "SELECT sp_id FROM geometry ORDER BY sp_id"));
+                    Assert.Equal(new[] { "0 名称0 1", "1 名称1 2", "2 名称2 3" }, TestData.Rows(conn, "SELECT sp_id || ' ' || NAME || ' ' || CODE FROM attribute ORDER BY sp_id"));
+                    Assert.Equal(new[] { "Normal", "1", "5", "2", "8" }, TestData.Rows(conn, "SELECT value FROM metadata WHERE name IN ('type', 'xmin', 'xmax', 'ymin', 'ymax') ORDER BY rowid").Select(v => v.Replace(".0", "")));
                     if (isFts)
                     {
-                        Assert.Equal(new[] { "2" }, Rows(conn, "SELECT sp_id FROM attribute WHERE attribute MATCH '\"名称2\"'"));
+                        Assert.Equal(new[] { "2" }, TestData.Rows(conn, "SELECT sp_id FROM attribute WHERE attribute MATCH '\"名称2\"'"));
                     }
                 }
             }
@@ -169,20 +169,6 @@ namespace ZalvaTia.Tests
         private static void Step(FeatureConversion conversion, string name, params object[] arguments)
         {
             typeof(FeatureConversion).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(conversion, arguments);
-        }
-
-        private static List<string> Rows(SQLiteConnection conn, string sql)
-        {
-            List<string> rows = new List<string>();
-            using (SQLiteCommand command = new SQLiteCommand(sql, conn))
-            using (SQLiteDataReader reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    rows.Add(Convert.ToString(reader.GetValue(0)));
-                }
-            }
-            return rows;
         }
 
         private static int[] ToInts(object jsonArray)

@@ -77,8 +77,8 @@ namespace ZalvaTia.Tests
             {
                 Step("ApendMapAndImages", main, cmd, "db", null);
 
-                Assert.Equal(new[] { "a", "t" }, Rows(main, "SELECT tile_id FROM images ORDER BY tile_id"));
-                Assert.Equal(new[] { "a", "t", "t" }, Rows(main, "SELECT tile_id FROM map ORDER BY tile_id"));
+                Assert.Equal(new[] { "a", "t" }, TestData.Rows(main, "SELECT tile_id FROM images ORDER BY tile_id"));
+                Assert.Equal(new[] { "a", "t", "t" }, TestData.Rows(main, "SELECT tile_id FROM map ORDER BY tile_id"));
             }
         }
 
@@ -90,7 +90,7 @@ namespace ZalvaTia.Tests
             {
                 Step("AppendData", cmd, "db", false, null);
 
-                Assert.Equal(new[] { "0", "1", "2" }, Rows(main, "SELECT sp_id FROM attribute ORDER BY sp_id"));
+                Assert.Equal(new[] { "0", "1", "2" }, TestData.Rows(main, "SELECT sp_id FROM attribute ORDER BY sp_id"));
             }
         }
 
@@ -105,7 +105,7 @@ namespace ZalvaTia.Tests
 
                 Step("AppendData", cmd, "db", false, cancellation);
 
-                Assert.Empty(Rows(main, "SELECT sp_id FROM attribute"));
+                Assert.Empty(TestData.Rows(main, "SELECT sp_id FROM attribute"));
             }
         }
 
@@ -138,15 +138,6 @@ namespace ZalvaTia.Tests
         private void Step(string name, params object[] arguments)
         {
             typeof(Function).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_function, arguments);
-        }
-
-        private static string[] Rows(SQLiteConnection conn, string sql)
-        {
-            using (SQLiteCommand command = new SQLiteCommand(sql, conn))
-            using (SQLiteDataReader reader = command.ExecuteReader())
-            {
-                return reader.Cast<IDataRecord>().Select(r => Convert.ToString(r.GetValue(0))).ToArray();
-            }
         }
 
         private string WritePackage(string name)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -77,6 +79,23 @@ namespace ZalvaTia.Tests
                 File.WriteAllText(Path.ChangeExtension(path, ".prj"), wkt);
             }
             return path;
+        }
+
+        /// <summary>
+        /// The first column of every row that the query gives, as text.
+        /// </summary>
+        public static List<string> Rows(SQLiteConnection conn, string sql)
+        {
+            List<string> rows = new List<string>();
+            using (SQLiteCommand command = new SQLiteCommand(sql, conn))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    rows.Add(Convert.ToString(reader.GetValue(0)));
+                }
+            }
+            return rows;
         }
 
         /// <summary>
