@@ -60,7 +60,7 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             get;
             set;
-        } = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        } = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         public FeatureConversion()
         {
@@ -76,15 +76,15 @@ namespace ZalvaTia.DataProcess.Conversions
             // The package is built in a side file named solyPath plus ".tpd". It is moved onto
             // solyPath only after a run that was not cancelled, so a cancelled or failed run never
             // leaves a half-written package at the target path.
-            string str = string.Format("{0}.tpd", solyPath);
+            string tmpSolyPath = string.Format("{0}.tpd", solyPath);
             // This clears any package or temporary files left by an earlier run, so that
             // CreateSoly starts from an empty file.
             this.DeleteSolyAndTmpFiles(solyPath);
             // The password is derived from the final package path, not from the ".tpd" path.
             // Anything that reopens this file must use the same solyPath to get the same password.
             string str1 = SolyManagement.GetPassWords(solyPath);
-            LayerConversion.CreateSoly(str, str1, this.Config);
-            using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(str, str1))
+            LayerConversion.CreateSoly(tmpSolyPath, str1, this.Config);
+            using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(tmpSolyPath, str1))
             {
                 // Each stage runs only if no cancellation was requested before it starts. A stage
                 // that sees cancellation midway stops early and leaves its table partly filled,
@@ -121,7 +121,7 @@ namespace ZalvaTia.DataProcess.Conversions
                                 // metadata, geometry, attribute and picture tables are written.
                                 if (!this.Config.IsEditable && (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested))
                                 {
-                                    this.WriteImagesTableByProcess(sQLiteConnection, str, str1, this.Layer.Extent, reportProgressHandler, cancellationTokenSource);
+                                    this.WriteImagesTableByProcess(sQLiteConnection, tmpSolyPath, str1, this.Layer.Extent, reportProgressHandler, cancellationTokenSource);
                                 }
                             }
                         }
@@ -135,17 +135,16 @@ namespace ZalvaTia.DataProcess.Conversions
             {
                 reportProgressHandler("创建完毕", 100, 100);
             }
-            CancellationTokenSource cancellationTokenSources = cancellationTokenSource;
-            bool flag = (cancellationTokenSources != null ? !cancellationTokenSources.IsCancellationRequested : true);
+            bool publish = (cancellationTokenSource != null ? !cancellationTokenSource.IsCancellationRequested : true);
             // If cancellation was requested, the temporary file is deleted instead of published. A
             // request that arrives after the last stage but before this check still discards a
             // complete package.
-            if (!flag)
+            if (!publish)
             {
-                File.Delete(str);
+                File.Delete(tmpSolyPath);
                 return;
             }
-            File.Move(str, solyPath);
+            File.Move(tmpSolyPath, solyPath);
         }
 
         /// <summary>
@@ -158,31 +157,31 @@ namespace ZalvaTia.DataProcess.Conversions
             // Tile progress covers the range from 30 to 100. Each finished task list adds (100 -
             // 30) / listCount, truncated to an int. For example, 7 lists add 10 each and end at
             // 100, while 3 lists add 23 each and end at 99.
-            int num = 30;
+            int progress = 30;
             List<List<TaskArgs>> taskArgsLists = this.AllocTasks(fs.Extent, minLevel, maxLevel);
-            double count = (double)(100 - num) / (double)taskArgsLists.Count;
-            object obj = new object();
-            Action<List<TaskArgs>> action = (List<TaskArgs> tasks) => {
+            double progressStep = (double)(100 - progress) / taskArgsLists.Count;
+            object mergeLock = new object();
+            Action<List<TaskArgs>> renderTasks = (List<TaskArgs> tasks) => {
 
                 if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
                 {
                     // The file suffix comes from the list's position in taskArgsLists. Workers
                     // therefore write to distinct files only as long as the lists are distinct
                     // objects.
-                    int num1 = taskArgsLists.IndexOf(tasks);
-                    string str = string.Format("{0}_{1}", solyPath, num1);
-                    LayerConversion.CreateSoly(str, passWords, null);
+                    int listIndex = taskArgsLists.IndexOf(tasks);
+                    string tmpSolyPath = string.Format("{0}_{1}", solyPath, listIndex);
+                    LayerConversion.CreateSoly(tmpSolyPath, passWords, null);
                     // Each worker opens its own copy of the source layer and builds its own map
                     // layer, so parallel workers never draw with the same layer or label objects.
                     using (IFeatureSet file = DataManager.DefaultDataManager.OpenFile(this.Config.LayerPath, false) as IFeatureSet)
                     {
-                        using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(str, passWords))
+                        using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(tmpSolyPath, passWords))
                         {
                             IMapFeatureLayer layer = null;
-                            FeatureType? nullable = file.FeatureType;
-                            if (nullable.HasValue)
+                            FeatureType? featureType = file.FeatureType;
+                            if (featureType.HasValue)
                             {
-                                switch (nullable.GetValueOrDefault())
+                                switch (featureType.GetValueOrDefault())
                                 {
                                     case FeatureType.MultiPoint:
                                     case FeatureType.Point:
@@ -225,23 +224,23 @@ namespace ZalvaTia.DataProcess.Conversions
                             sQLiteConnection.Close();
                         }
                     }
-                    // Merging into the shared connection and updating num are serialised.
+                    // Merging into the shared connection and updating progress are serialised.
                     // Concurrent workers would otherwise write to conn at the same time and race
                     // on the progress counter.
-                    lock (obj)
+                    lock (mergeLock)
                     {
                         if (reportProgressHandler != null)
                         {
-                            reportProgressHandler("写入图形信息", num, 100);
+                            reportProgressHandler("写入图形信息", progress, 100);
                         }
                         // The temporary package is merged into the main package before it is
                         // deleted, so a deleted file has always been merged first.
-                        this.AppendTmpSolyData(conn, str, passWords);
-                        File.Delete(str);
-                        num = num + (int)count;
+                        this.AppendTmpSolyData(conn, tmpSolyPath, passWords);
+                        File.Delete(tmpSolyPath);
+                        progress = progress + (int)progressStep;
                         if (reportProgressHandler != null)
                         {
-                            reportProgressHandler("写入图形信息", num, 100);
+                            reportProgressHandler("写入图形信息", progress, 100);
                         }
                     }
                 }
@@ -253,13 +252,13 @@ namespace ZalvaTia.DataProcess.Conversions
                 Parallel.ForEach(taskArgsLists, new ParallelOptions()
                 {
                     MaxDegreeOfParallelism = Environment.ProcessorCount
-                }, (List<TaskArgs> tasks) => action(tasks));
+                }, (List<TaskArgs> tasks) => renderTasks(tasks));
                 return;
             }
 
-            foreach (List<TaskArgs> taskArgsLists1 in taskArgsLists)
+            foreach (List<TaskArgs> tasks in taskArgsLists)
             {
-                action(taskArgsLists1);
+                renderTasks(tasks);
             }
         }
 
@@ -328,15 +327,15 @@ namespace ZalvaTia.DataProcess.Conversions
                     mapFeatureLayer.LabelLayer.CreateLabels();
                     // Labels are drawn only when the first label category has a non-empty
                     // expression. That flag also switches on the padded 3x3 rendering below.
-                    bool flag = (mapLabelLayer.Symbology.Categories.Count <= 0 ? false : !string.IsNullOrEmpty(mapLabelLayer.Symbology.Categories[0].Expression));
-                    if (flag)
+                    bool drawLabels = (mapLabelLayer.Symbology.Categories.Count <= 0 ? false : !string.IsNullOrEmpty(mapLabelLayer.Symbology.Categories[0].Expression));
+                    if (drawLabels)
                     {
                         // This fills the label layer's fast label drawn states. It runs only when
                         // labels will be drawn.
                         mapLabelLayer.FillFastLabelDrawnStates();
                     }
                     float fontSize = mapFeatureLayer.LabelLayer.Symbolizer.FontSize;
-                    double minX = (mapFeatureLayer.Extent.MaxX - mapFeatureLayer.Extent.MinX) / 1024;
+                    double resolution = (mapFeatureLayer.Extent.MaxX - mapFeatureLayer.Extent.MinX) / 1024;
                     DotSpatial.Data.Extent extent = new DotSpatial.Data.Extent(mapFeatureLayer.Extent.MinX, mapFeatureLayer.Extent.MinY, mapFeatureLayer.Extent.MaxX, mapFeatureLayer.Extent.MaxY);
                     using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(solyPath, passWords))
                     {
@@ -347,7 +346,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         // With labels on, each tile is drawn on a 768x768 canvas covering the tile
                         // and its eight neighbours. The middle 256x256 is then cut out, so labels
                         // that cross tile edges come out the same in adjacent tiles.
-                        if (flag)
+                        if (drawLabels)
                         {
                             rectangle = new Rectangle(0, 0, width * 3, height * 3);
                         }
@@ -356,61 +355,61 @@ namespace ZalvaTia.DataProcess.Conversions
                         double increment = featureConfig.increment / (maxLevel - minLevel + 1);
                         for (int i = minLevel; i <= maxLevel; i++)
                         {
-                            if (flag)
+                            if (drawLabels)
                             {
                                 // The font grows with the level by integer division. Levels 0-9
                                 // add nothing, levels 10-19 add 1 point and levels 20-29 add 2
                                 // points.
                                 mapFeatureLayer.LabelLayer.Symbolizer.FontSize = (float)(fontSize + i / 10);
                             }
-                            double num = 0;
-                            double minX1 = 0;
-                            double maxY = 0;
+                            double tileWidth = 0;
+                            double originX = 0;
+                            double originY = 0;
                             if (!isLatLon)
                             {
-                                num = LayerConversion.GetProjectionTileWidth(i, semimajor);
-                                LayerConversion.GetProjectionStartPositon(out minX1, out maxY);
+                                tileWidth = LayerConversion.GetProjectionTileWidth(i, semimajor);
+                                LayerConversion.GetProjectionStartPositon(out originX, out originY);
                             }
                             else
                             {
-                                num = LayerConversion.GetGeographicTileWidth(i);
-                                LayerConversion.GetGeographicStartPositon(out minX1, out maxY);
+                                tileWidth = LayerConversion.GetGeographicTileWidth(i);
+                                LayerConversion.GetGeographicStartPositon(out originX, out originY);
                             }
                             // The tile rows and columns covering the layer extent at this level.
                             // Only the first level and the last level are then narrowed to the
                             // start and end rows passed in.
-                            LayerConversion.GetExtentBound(isLatLon, semimajor, i, extent, out int column, out int column1, out int row, out int row1);
-                            int row2 = row;
-                            int row3 = row1;
+                            LayerConversion.GetExtentBound(isLatLon, semimajor, i, extent, out int minCol, out int maxCol, out int minRow, out int maxRow);
+                            int rowStart = minRow;
+                            int rowEnd = maxRow;
                             if (i == minLevel)
                             {
-                                row2 = minLevelRow;
+                                rowStart = minLevelRow;
                             }
                             if (i == maxLevel)
                             {
-                                row3 = maxLevelRow;
+                                rowEnd = maxLevelRow;
                             }
                             // For rows 10..20 at row j = 15, the fraction is 5 / 10 = 0.5, giving
-                            // num1 = 0.5 * increment. A single-row range, or a row or column bound
-                            // of 0, uses the full increment instead, which avoids dividing by
-                            // zero.
-                            int rowNumber = row3 - row2;
-                            int shi = 0;
-                            double num1 = 0;
-                            for (int j = row2; j <= row3; j++)
+                            // rowIncrement = 0.5 * increment. A single-row range, or a row or
+                            // column bound of 0, uses the full increment instead, which avoids
+                            // dividing by zero.
+                            int rowNumber = rowEnd - rowStart;
+                            int rowOffset = 0;
+                            double rowIncrement = 0;
+                            for (int j = rowStart; j <= rowEnd; j++)
                             {
-                                shi = j - row2;
-                                if (row3 == 0 || column1 == 0 || rowNumber == 0)
+                                rowOffset = j - rowStart;
+                                if (rowEnd == 0 || maxCol == 0 || rowNumber == 0)
                                 {
-                                    num1 = increment;
+                                    rowIncrement = increment;
                                 }
                                 else
                                 {
-                                    num1 = (shi * 1.0 / rowNumber) * 1.0 * increment;
+                                    rowIncrement = (rowOffset * 1.0 / rowNumber) * 1.0 * increment;
                                 }
-                                if (num1 > 1.0)
+                                if (rowIncrement > 1.0)
                                 {
-                                    Console.WriteLine(string.Format("{0},{1},increment", i, num1));
+                                    Console.WriteLine(string.Format("{0},{1},increment", i, rowIncrement));
                                 }
                                 if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                                 {
@@ -418,36 +417,36 @@ namespace ZalvaTia.DataProcess.Conversions
                                 }
                                 // Rows count downward from the grid's top edge. With a tile width
                                 // of 1 and a top edge of 90, row 2 spans y from 87 to 88.
-                                double maxY1 = maxY - j * num;
-                                double minY = maxY - (j + 1) * num;
-                                int num2 = column;
-                                int num3 = column1;
+                                double maxY = originY - j * tileWidth;
+                                double minY = originY - (j + 1) * tileWidth;
+                                int colStart = minCol;
+                                int colEnd = maxCol;
                                 // Only the first row of the first level starts at minLevelCol, and
                                 // only the last row of the last level stops at maxLevelCol. Every
                                 // other row covers the full column span of the extent.
                                 if (i == minLevel && j == minLevelRow)
                                 {
-                                    num2 = minLevelCol;
+                                    colStart = minLevelCol;
                                 }
                                 if (i == maxLevel && j == maxLevelRow)
                                 {
-                                    num3 = maxLevelCol;
+                                    colEnd = maxLevelCol;
                                 }
-                                for (int k = num2; k <= num3; k++)
+                                for (int k = colStart; k <= colEnd; k++)
                                 {
                                     if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                                     {
                                         break;
                                     }
-                                    double minX2 = minX1 + (k * num);
-                                    double maxX = minX1 + ((k + 1) * num);
-                                    DotSpatial.Data.Extent envelopeRegion = new DotSpatial.Data.Extent(minX2, minY, maxX, maxY1);
-                                    if (flag)
+                                    double minX = originX + (k * tileWidth);
+                                    double maxX = originX + ((k + 1) * tileWidth);
+                                    DotSpatial.Data.Extent envelopeRegion = new DotSpatial.Data.Extent(minX, minY, maxX, maxY);
+                                    if (drawLabels)
                                     {
                                         // The area to draw is widened by one tile width on every
                                         // side, to match the 768-pixel canvas.
-                                        double num4 = maxX - minX2;
-                                        envelopeRegion = new DotSpatial.Data.Extent(minX2 - num4, minY - num4, maxX + num4, maxY1 + num4);
+                                        double margin = maxX - minX;
+                                        envelopeRegion = new DotSpatial.Data.Extent(minX - margin, minY - margin, maxX + margin, maxY + margin);
                                     }
                                     TileInfo tileInfo = new TileInfo()
                                     {
@@ -461,11 +460,11 @@ namespace ZalvaTia.DataProcess.Conversions
                                         using (Graphics graphic = Graphics.FromImage(bitmap))
                                         {
                                             MapArgs mapArg = new MapArgs(rectangle, envelopeRegion, graphic);
-                                            Rectangle rectangle1 = mapArg.ProjToPixel(mapFeatureLayer.Extent);
+                                            Rectangle layerRectangle = mapArg.ProjToPixel(mapFeatureLayer.Extent);
                                             // The rendering origin is set to the layer extent's
                                             // pixel position so that fill patterns line up across
                                             // neighbouring tiles.
-                                            graphic.RenderingOrigin = new Point(rectangle1.X, rectangle1.Y);
+                                            graphic.RenderingOrigin = new Point(layerRectangle.X, layerRectangle.Y);
                                             List<DotSpatial.Data.Extent> extents = new List<DotSpatial.Data.Extent>()
                                             {
                                                 envelopeRegion
@@ -476,20 +475,20 @@ namespace ZalvaTia.DataProcess.Conversions
                                             // first. Otherwise collision prevention would suppress
                                             // labels in later tiles because of labels from tiles
                                             // already drawn.
-                                            if (flag && mapLabelLayer.VisibleAtExtent(envelopeRegion, rectangle))
+                                            if (drawLabels && mapLabelLayer.VisibleAtExtent(envelopeRegion, rectangle))
                                             {
                                                 (mapFeatureLayer.LabelLayer as MapLabelLayer)?.ClearAllExistingLabels();
                                                 mapFeatureLayer.LabelLayer.DrawRegions(mapArg, extents, null);
                                             }
                                         }
-                                        if (flag)
+                                        if (drawLabels)
                                         {
                                             // This cuts out the middle tile. Its top-left corner
                                             // is at (256, 256), which is one tile in from each
                                             // edge of the 768x768 canvas.
-                                            using (Bitmap bitmap1 = bitmap.Clone(new Rectangle(256, 256, width, height), bitmap.PixelFormat))
+                                            using (Bitmap middleTile = bitmap.Clone(new Rectangle(256, 256, width, height), bitmap.PixelFormat))
                                             {
-                                                tileInfo.imgByte = LayerConversion.BitmapToBuffer(bitmap1, -1, true);
+                                                tileInfo.imgByte = LayerConversion.BitmapToBuffer(middleTile, -1, true);
                                             }
                                         }
                                         else
@@ -538,14 +537,14 @@ namespace ZalvaTia.DataProcess.Conversions
         private void WriteTilesToDatabase(IMapFeatureLayer layer, SQLiteConnection conn, TaskArgs taskArgs, CancellationTokenSource cancellationTokenSource = null)
         {
             double tileWidth = this.GetTileWidth(taskArgs.Level);
-            double widthIndex = 0;
-            double heightIndex = 0;
-            this.GetStartPosition(out widthIndex, out heightIndex);
+            double originX = 0;
+            double originY = 0;
+            this.GetStartPosition(out originX, out originY);
             // The first and last columns that cover the layer extent. For example, with a grid
             // origin at x = -180, a tile width of 10 and an extent from x = 5 to x = 27, the
             // columns are 18..20.
-            int num = (int)Math.Floor((layer.Extent.MinX - widthIndex) / tileWidth);
-            int num1 = (int)Math.Floor((layer.Extent.MaxX - widthIndex) / tileWidth);
+            int minCol = (int)Math.Floor((layer.Extent.MinX - originX) / tileWidth);
+            int maxCol = (int)Math.Floor((layer.Extent.MaxX - originX) / tileWidth);
             List<TileInfo> tileInfos = new List<TileInfo>();
             Rectangle rectangle = new Rectangle(0, 0, 256, 256);
             for (int i = taskArgs.RowStart; i <= taskArgs.RowEnd; i++)
@@ -556,26 +555,26 @@ namespace ZalvaTia.DataProcess.Conversions
                 }
                 // Rows count downward from the grid origin's y value, so row i covers the band
                 // from origin - (i + 1) * width up to origin - i * width.
-                double maxY = heightIndex - i * tileWidth;
-                double minY = heightIndex - (i + 1) * tileWidth;
-                int num2 = num;
+                double maxY = originY - i * tileWidth;
+                double minY = originY - (i + 1) * tileWidth;
+                int colStart = minCol;
                 if (i == taskArgs.RowStart)
                 {
-                    num2 = taskArgs.ColStart;
+                    colStart = taskArgs.ColStart;
                 }
-                int colEnd = num1;
+                int colEnd = maxCol;
                 if (i == taskArgs.RowEnd)
                 {
                     colEnd = taskArgs.ColEnd;
                 }
-                for (int j = num2; j <= colEnd; j++)
+                for (int j = colStart; j <= colEnd; j++)
                 {
                     if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                     {
                         break;
                     }
-                    double minX = widthIndex + (j * tileWidth);
-                    double maxX = widthIndex + ((j + 1) * tileWidth);
+                    double minX = originX + (j * tileWidth);
+                    double maxX = originX + ((j + 1) * tileWidth);
                     DotSpatial.Data.Extent extent = new DotSpatial.Data.Extent(minX, minY, maxX, maxY);
                     TileInfo tileInfo = new TileInfo()
                     {
@@ -589,10 +588,10 @@ namespace ZalvaTia.DataProcess.Conversions
                         using (Graphics graphic = Graphics.FromImage(bitmap))
                         {
                             MapArgs mapArg = new MapArgs(rectangle, extent, graphic);
-                            Rectangle rectangle1 = mapArg.ProjToPixel(layer.Extent);
+                            Rectangle layerRectangle = mapArg.ProjToPixel(layer.Extent);
                             // The rendering origin is set to the layer extent's pixel position so
                             // that fill patterns line up across neighbouring tiles.
-                            graphic.RenderingOrigin = new Point(rectangle1.X, rectangle1.Y);
+                            graphic.RenderingOrigin = new Point(layerRectangle.X, layerRectangle.Y);
                             List<DotSpatial.Data.Extent> extents = new List<DotSpatial.Data.Extent>()
                             {
                                 extent
