@@ -646,13 +646,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     stringBuilder.Append("0123456789");
                     for (int i = 97; i <= 122; i++)
                     {
-                        char chr = (char)i;
-                        stringBuilder.Append(chr);
+                        stringBuilder.Append((char)i);
                     }
                     for (int j = 65; j <= 90; j++)
                     {
-                        char chr1 = (char)j;
-                        stringBuilder.Append(chr1);
+                        stringBuilder.Append((char)j);
                     }
                     this._randomString = stringBuilder.ToString();
                 }
@@ -668,18 +666,18 @@ namespace ZalvaTia.DataProcess.Conversions
         private string GetDestString(int value, int baseValue)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            int num = value % baseValue;
-            stringBuilder.Append(this.RandomString[num]);
-            int num1 = value / baseValue;
-            if (num1 > 0)
+            int remainder = value % baseValue;
+            stringBuilder.Append(this.RandomString[remainder]);
+            int quotient = value / baseValue;
+            if (quotient > 0)
             {
-                if (num1 < baseValue)
+                if (quotient < baseValue)
                 {
-                    stringBuilder.Insert(0, this.RandomString[num1]);
+                    stringBuilder.Insert(0, this.RandomString[quotient]);
                 }
                 else
                 {
-                    stringBuilder.Insert(0, this.GetDestString(num1, baseValue));
+                    stringBuilder.Insert(0, this.GetDestString(quotient, baseValue));
                 }
             }
             return stringBuilder.ToString();
@@ -700,14 +698,14 @@ namespace ZalvaTia.DataProcess.Conversions
             Random random = new Random();
             for (int i = 0; i < 4; i++)
             {
-                int num = random.Next(0, this.RandomString.Length);
-                stringBuilder.Append(this.RandomString[num]);
+                int symbolIndex = random.Next(0, this.RandomString.Length);
+                stringBuilder.Append(this.RandomString[symbolIndex]);
             }
             string destString = this.GetDestString(secondIndex, this.RandomString.Length);
             // The counter fills five symbols until it reaches 62^5 (916,132,832). Beyond that the
             // number part grows longer.
-            string str = destString.PadLeft(5, '0');
-            stringBuilder.Append(str);
+            string paddedIndex = destString.PadLeft(5, '0');
+            stringBuilder.Append(paddedIndex);
             secondIndex++;
             DateTime now = DateTime.Now;
             stringBuilder.Append(string.Format("_{0}", now.ToString("yyyyMMddHHmmss")));
@@ -730,68 +728,68 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
             {
-                StringBuilder stringBuilder = new StringBuilder();
+                StringBuilder alterSql = new StringBuilder();
                 // These column names are never added by ALTER TABLE or listed in the FTS column
                 // list below. The columns they name are expected to be in the table already.
-                string[] strArrays = new string[] { "sp_id", "dtTime", "dtPic", "dtDoc", "dtMark", "dtVersion", "dtAuthor" };
+                string[] fixedColumns = new string[] { "sp_id", "dtTime", "dtPic", "dtDoc", "dtMark", "dtVersion", "dtAuthor" };
                 Regex regex = new Regex("dtPic\\d+", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
-                DataColumn[] array = (from f in fs.GetColumns()
-                                      where !regex.IsMatch(f.ColumnName)
-                                      select f).ToArray();
+                DataColumn[] columns = (from f in fs.GetColumns()
+                                        where !regex.IsMatch(f.ColumnName)
+                                        select f).ToArray();
                 // In full-text mode, the attribute table is created as an FTS5 virtual table. It
                 // holds the fixed columns plus every other source column, and uses the tokenizer
                 // named in the statement.
                 if (this.Config.IsFTS)
                 {
-                    StringBuilder stringBuilder1 = new StringBuilder();
-                    string str = "CREATE VIRTUAL TABLE attribute USING fts5('sp_id','dtTime','dtPic','dtDoc','dtMark','dtVersion','dtAuthor',{0},tokenize='brilazo');";
-                    foreach (DataColumn dataColumn in array)
+                    StringBuilder ftsColumns = new StringBuilder();
+                    string createSql = "CREATE VIRTUAL TABLE attribute USING fts5('sp_id','dtTime','dtPic','dtDoc','dtMark','dtVersion','dtAuthor',{0},tokenize='brilazo');";
+                    foreach (DataColumn column in columns)
                     {
-                        if (!strArrays.Contains(dataColumn.ColumnName))
+                        if (!fixedColumns.Contains(column.ColumnName))
                         {
                             // Single quotes in column names are doubled so that the name stays one
                             // SQL string literal.
-                            stringBuilder1.Append(string.Concat("'", dataColumn.ColumnName.Replace("'", "''"), "',"));
+                            ftsColumns.Append(string.Concat("'", column.ColumnName.Replace("'", "''"), "',"));
                         }
                     }
-                    str = string.Format(str, stringBuilder1.ToString().TrimEnd(new char[] { ',' }));
-                    sQLiteCommand.CommandText = str;
+                    createSql = string.Format(createSql, ftsColumns.ToString().TrimEnd(new char[] { ',' }));
+                    sQLiteCommand.CommandText = createSql;
                     sQLiteCommand.ExecuteNonQuery();
                 }
                 else
                 {
-                    foreach (DataColumn dataColumn1 in array)
+                    foreach (DataColumn column in columns)
                     {
-                        if (strArrays.Contains(dataColumn1.ColumnName))
+                        if (fixedColumns.Contains(column.ColumnName))
                         {
                             continue;
                         }
                         // Double columns become REAL, Int32 columns become INTEGER, and every
                         // other type becomes TEXT.
-                        string str1 = "TEXT";
-                        string name = dataColumn1.DataType.Name;
-                        if (name != null)
+                        string columnType = "TEXT";
+                        string typeName = column.DataType.Name;
+                        if (typeName != null)
                         {
-                            if (name == "Double")
+                            if (typeName == "Double")
                             {
-                                str1 = "REAL";
+                                columnType = "REAL";
                             }
-                            else if (name == "Int32")
+                            else if (typeName == "Int32")
                             {
-                                str1 = "INTEGER";
+                                columnType = "INTEGER";
                             }
-                            else if (name == "String")
+                            else if (typeName == "String")
                             {
-                                str1 = "TEXT";
+                                columnType = "TEXT";
                             }
                             else
                             {
-                                str1 = "TEXT";
+                                columnType = "TEXT";
                             }
                         }
-                        stringBuilder.AppendFormat("ALTER TABLE 'attribute' ADD '{0}' {1};", dataColumn1.ColumnName.Replace("'", "''"), str1);
+                        alterSql.AppendFormat("ALTER TABLE 'attribute' ADD '{0}' {1};", column.ColumnName.Replace("'", "''"), columnType);
                     }
-                    sQLiteCommand.CommandText = stringBuilder.ToString();
+                    sQLiteCommand.CommandText = alterSql.ToString();
                     sQLiteCommand.ExecuteNonQuery();
                 }
                 // Indexes are created only on a plain table, and only for fields that have an
@@ -799,7 +797,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 if (this.Config.FieldConfigs.IsAnalysable && !this.Config.IsFTS)
                 {
                     sQLiteCommand.Parameters.Clear();
-                    StringBuilder stringBuilder2 = new StringBuilder();
+                    StringBuilder indexSql = new StringBuilder();
                     foreach (FieldConfig fieldConfig in this.Config.FieldConfigs)
                     {
                         if (string.IsNullOrEmpty(fieldConfig.AnalysisName))
@@ -807,84 +805,81 @@ namespace ZalvaTia.DataProcess.Conversions
                             continue;
                         }
 
-                        string str2 = string.Format("attribute_{0}", fieldConfig.Name);
-                        string name1 = fieldConfig.Name;
-                        stringBuilder2.AppendFormat("CREATE INDEX \"{0}\" ON attribute (\"{1}\");", str2.Replace("\"", "\"\""), name1.Replace("\"", "\"\""));
+                        string indexName = string.Format("attribute_{0}", fieldConfig.Name);
+                        string fieldName = fieldConfig.Name;
+                        indexSql.AppendFormat("CREATE INDEX \"{0}\" ON attribute (\"{1}\");", indexName.Replace("\"", "\"\""), fieldName.Replace("\"", "\"\""));
                     }
-                    if (!string.IsNullOrEmpty(stringBuilder2.ToString()))
+                    if (!string.IsNullOrEmpty(indexSql.ToString()))
                     {
-                        sQLiteCommand.CommandText = stringBuilder2.ToString();
+                        sQLiteCommand.CommandText = indexSql.ToString();
                         sQLiteCommand.ExecuteNonQuery();
                     }
                 }
                 using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
                 {
                     sQLiteCommand.Parameters.Clear();
-                    StringBuilder stringBuilder3 = new StringBuilder();
-                    stringBuilder3.Append("INSERT INTO attribute(sp_id");
+                    StringBuilder insertSql = new StringBuilder();
+                    insertSql.Append("INSERT INTO attribute(sp_id");
                     // If the source has no dtTime column, a dtTime value is generated for every
                     // row.
-                    DataColumn dataColumn2 = ((IEnumerable<DataColumn>)array).FirstOrDefault<DataColumn>((DataColumn x) => x.ColumnName == "dtTime");
-                    if (dataColumn2 == null)
+                    DataColumn dtTimeColumn = columns.FirstOrDefault((DataColumn x) => x.ColumnName == "dtTime");
+                    if (dtTimeColumn == null)
                     {
-                        stringBuilder3.Append(",dtTime");
+                        insertSql.Append(",dtTime");
                     }
-                    DataColumn[] dataColumnArray = array;
-                    for (int k = 0; k < dataColumnArray.Length; k++)
+                    for (int k = 0; k < columns.Length; k++)
                     {
-                        DataColumn dataColumn3 = dataColumnArray[k];
-                        stringBuilder3.AppendFormat(",'{0}'", dataColumn3.ColumnName.Replace("'", "''"));
+                        DataColumn column = columns[k];
+                        insertSql.AppendFormat(",'{0}'", column.ColumnName.Replace("'", "''"));
                     }
-                    stringBuilder3.Append(") VALUES(@sp_id");
+                    insertSql.Append(") VALUES(@sp_id");
                     sQLiteCommand.Parameters.Add(new SQLiteParameter("sp_id"));
-                    if (dataColumn2 == null)
+                    if (dtTimeColumn == null)
                     {
-                        stringBuilder3.Append(",@dtTime");
+                        insertSql.Append(",@dtTime");
                         sQLiteCommand.Parameters.Add(new SQLiteParameter("dtTime"));
                     }
-                    DataColumn[] dataColumnArray1 = array;
-                    for (int l = 0; l < dataColumnArray1.Length; l++)
+                    for (int l = 0; l < columns.Length; l++)
                     {
-                        DataColumn dataColumn4 = dataColumnArray1[l];
+                        DataColumn column = columns[l];
                         // Parameters are named after the raw column names, so each name must be
                         // valid as a parameter name.
-                        stringBuilder3.AppendFormat(",@{0}", dataColumn4.ColumnName);
-                        sQLiteCommand.Parameters.Add(new SQLiteParameter(dataColumn4.ColumnName));
+                        insertSql.AppendFormat(",@{0}", column.ColumnName);
+                        sQLiteCommand.Parameters.Add(new SQLiteParameter(column.ColumnName));
                     }
-                    stringBuilder3.Append(");");
-                    sQLiteCommand.CommandText = stringBuilder3.ToString();
-                    int num = 0;
-                    bool featureType = fs.FeatureType == FeatureType.MultiPoint || fs.FeatureType == FeatureType.Point;
-                    foreach (IFeature dataTable in fs.GetFeatures())
+                    insertSql.Append(");");
+                    sQLiteCommand.CommandText = insertSql.ToString();
+                    int secondIndex = 0;
+                    bool isPoint = fs.FeatureType == FeatureType.MultiPoint || fs.FeatureType == FeatureType.Point;
+                    foreach (IFeature feature in fs.GetFeatures())
                     {
                         if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                         {
                             break;
                         }
-                        int fid = dataTable.Fid;
+                        int fid = feature.Fid;
                         sQLiteCommand.Parameters["sp_id"].Value = fid;
-                        if (dataColumn2 == null)
+                        if (dtTimeColumn == null)
                         {
-                            sQLiteCommand.Parameters["dtTime"].Value = this.GetDtTimeString(ref num, featureType);
+                            sQLiteCommand.Parameters["dtTime"].Value = this.GetDtTimeString(ref secondIndex, isPoint);
                         }
-                        DataColumn[] dataColumnArray2 = array;
-                        for (int m = 0; m < dataColumnArray2.Length; m++)
+                        for (int m = 0; m < columns.Length; m++)
                         {
-                            DataColumn dataColumn5 = dataColumnArray2[m];
+                            DataColumn column = columns[m];
                             // The source sp_id column is never copied. The sp_id parameter always
                             // keeps the feature Fid set above.
-                            if (!dataColumn5.ColumnName.Equals("sp_id"))
+                            if (!column.ColumnName.Equals("sp_id"))
                             {
-                                sQLiteCommand.Parameters[dataColumn5.ColumnName].Value = dataTable.DataRow[dataColumn5.ColumnName];
+                                sQLiteCommand.Parameters[column.ColumnName].Value = feature.DataRow[column.ColumnName];
                             }
                             // A null or empty dtTime in the source is replaced with a generated
                             // value, so every row gets a non-empty dtTime.
-                            if (dataColumn5.ColumnName == "dtTime")
+                            if (column.ColumnName == "dtTime")
                             {
-                                string str3 = sQLiteCommand.Parameters[dataColumn5.ColumnName].Value?.ToString();
-                                if (string.IsNullOrEmpty(str3))
+                                string dtTime = sQLiteCommand.Parameters[column.ColumnName].Value?.ToString();
+                                if (string.IsNullOrEmpty(dtTime))
                                 {
-                                    sQLiteCommand.Parameters[dataColumn5.ColumnName].Value = this.GetDtTimeString(ref num, featureType);
+                                    sQLiteCommand.Parameters[column.ColumnName].Value = this.GetDtTimeString(ref secondIndex, isPoint);
                                 }
                             }
                         }
@@ -906,13 +901,13 @@ namespace ZalvaTia.DataProcess.Conversions
         /// </summary>
         private void WritePictureTable(IFeatureSet fs, SQLiteConnection conn, CancellationTokenSource cancellationTokenSource)
         {
-            string str = Path.ChangeExtension(((DotSpatial.Data.DataSet)fs).Filename, ".csv");
-            if (!File.Exists(str))
+            string csvPath = Path.ChangeExtension(((DotSpatial.Data.DataSet)fs).Filename, ".csv");
+            if (!File.Exists(csvPath))
             {
                 return;
             }
 
-            Dictionary<string, List<string>> strs = new Dictionary<string, List<string>>();
+            Dictionary<string, List<string>> picIdsByDtTime = new Dictionary<string, List<string>>();
             using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
             {
                 sQLiteCommand.CommandText = "INSERT INTO picture VALUES(@pic_id,@pic_value,@pic_x,@pic_y,@pic_z,@pic_angle);";
@@ -924,26 +919,26 @@ namespace ZalvaTia.DataProcess.Conversions
                 sQLiteCommand.Parameters.Add(new SQLiteParameter("pic_angle"));
                 using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
                 {
-                    using (StreamReader streamReader = new StreamReader(str, Encoding.UTF8))
+                    using (StreamReader streamReader = new StreamReader(csvPath, Encoding.UTF8))
                     {
-                        string str1;
-                        string str2;
-                        string str3;
-                        string str4;
-                        string str5;
-                        string str6;
-                        string str7;
-                        string directoryName = Path.GetDirectoryName(str);
-                        string empty = string.Empty;
-                        string i = string.Empty;
+                        string fileName;
+                        string subFolder;
+                        string x;
+                        string y;
+                        string z;
+                        string angle;
+                        string dtTime;
+                        string directoryName = Path.GetDirectoryName(csvPath);
+                        string picPath = string.Empty;
+                        string line = string.Empty;
                         while (!streamReader.EndOfStream)
                         {
                             if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                             {
                                 break;
                             }
-                            i = streamReader.ReadLine();
-                            if (string.IsNullOrEmpty(i))
+                            line = streamReader.ReadLine();
+                            if (string.IsNullOrEmpty(line))
                             {
                                 continue;
                             }
@@ -951,41 +946,41 @@ namespace ZalvaTia.DataProcess.Conversions
                             // Each line is split on every comma and must give exactly 7 fields:
                             // file name, sub-folder, x, y, z, angle and dtTime. Any other field
                             // count skips the line, including lines with a comma inside a field.
-                            string[] strArrays = i.Split(new char[] { ',' });
-                            if (strArrays.Length != 7)
+                            string[] fields = line.Split(new char[] { ',' });
+                            if (fields.Length != 7)
                             {
                                 continue;
                             }
 
-                            str1 = strArrays[0];
-                            str2 = strArrays[1];
-                            str3 = strArrays[2];
-                            str4 = strArrays[3];
-                            str5 = strArrays[4];
-                            str6 = strArrays[5];
-                            str7 = strArrays[6];
+                            fileName = fields[0];
+                            subFolder = fields[1];
+                            x = fields[2];
+                            y = fields[3];
+                            z = fields[4];
+                            angle = fields[5];
+                            dtTime = fields[6];
                             // Photo ids are grouped by dtTime before the file's existence is
                             // checked. A missing photo file is still listed in dtPic even though
                             // no picture row is written for it.
-                            if (!strs.ContainsKey(str7))
+                            if (!picIdsByDtTime.ContainsKey(dtTime))
                             {
-                                strs.Add(str7, new List<string>());
+                                picIdsByDtTime.Add(dtTime, new List<string>());
                             }
-                            strs[str7].Add(string.Concat("/", str1));
+                            picIdsByDtTime[dtTime].Add(string.Concat("/", fileName));
                             // The photo path is the CSV file's folder, then the sub-folder, then
                             // the file name.
-                            empty = Path.Combine(directoryName, str2, str1);
-                            if (!File.Exists(empty))
+                            picPath = Path.Combine(directoryName, subFolder, fileName);
+                            if (!File.Exists(picPath))
                             {
                                 continue;
                             }
 
-                            sQLiteCommand.Parameters["pic_id"].Value = string.Concat("/", str1);
-                            sQLiteCommand.Parameters["pic_value"].Value = this.ReadFileToByte(empty);
-                            sQLiteCommand.Parameters["pic_x"].Value = str3;
-                            sQLiteCommand.Parameters["pic_y"].Value = str4;
-                            sQLiteCommand.Parameters["pic_z"].Value = str5;
-                            sQLiteCommand.Parameters["pic_angle"].Value = str6;
+                            sQLiteCommand.Parameters["pic_id"].Value = string.Concat("/", fileName);
+                            sQLiteCommand.Parameters["pic_value"].Value = this.ReadFileToByte(picPath);
+                            sQLiteCommand.Parameters["pic_x"].Value = x;
+                            sQLiteCommand.Parameters["pic_y"].Value = y;
+                            sQLiteCommand.Parameters["pic_z"].Value = z;
+                            sQLiteCommand.Parameters["pic_angle"].Value = angle;
                             sQLiteCommand.ExecuteNonQuery();
                         }
                     }
@@ -996,16 +991,16 @@ namespace ZalvaTia.DataProcess.Conversions
             }
             // Each dtTime key gets the ids of its photos, joined with "|", such as
             // "/a.jpg|/b.jpg". Rows whose dtTime matches no attribute row are left unchanged.
-            foreach (KeyValuePair<string, List<string>> str8 in strs)
+            foreach (KeyValuePair<string, List<string>> entry in picIdsByDtTime)
             {
-                using (SQLiteCommand sQLiteCommand1 = new SQLiteCommand(conn))
+                using (SQLiteCommand updateCommand = new SQLiteCommand(conn))
                 {
-                    sQLiteCommand1.CommandText = "UPDATE attribute SET dtPic=@dtPic WHERE dtTime=@dtTime;";
-                    sQLiteCommand1.Parameters.Add(new SQLiteParameter("dtTime"));
-                    sQLiteCommand1.Parameters.Add(new SQLiteParameter("dtPic"));
-                    sQLiteCommand1.Parameters["dtTime"].Value = str8.Key;
-                    sQLiteCommand1.Parameters["dtPic"].Value = string.Join("|", str8.Value);
-                    int num = sQLiteCommand1.ExecuteNonQuery();
+                    updateCommand.CommandText = "UPDATE attribute SET dtPic=@dtPic WHERE dtTime=@dtTime;";
+                    updateCommand.Parameters.Add(new SQLiteParameter("dtTime"));
+                    updateCommand.Parameters.Add(new SQLiteParameter("dtPic"));
+                    updateCommand.Parameters["dtTime"].Value = entry.Key;
+                    updateCommand.Parameters["dtPic"].Value = string.Join("|", entry.Value);
+                    updateCommand.ExecuteNonQuery();
                 }
             }
         }
@@ -1029,43 +1024,43 @@ namespace ZalvaTia.DataProcess.Conversions
                 sQLiteCommand.Parameters.Add(new SQLiteParameter("zmax"));
                 using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
                 {
-                    IEnumerable<IFeature> feature =
+                    IEnumerable<IFeature> features =
                         from f in fs.GetFeatures()
                         where !f.Geometry.IsEmpty
                         select f;
-                    string empty = string.Empty;
+                    string geometryJson = string.Empty;
                     SShape sShape = null;
-                    Dictionary<string, object> item = null;
-                    foreach (IFeature feature1 in feature)
+                    Dictionary<string, object> geometryDictionary = null;
+                    foreach (IFeature feature in features)
                     {
                         if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                         {
                             break;
                         }
-                        empty = feature1.Geometry.GeometryToJsonStr();
-                        sQLiteCommand.Parameters["sp_id"].Value = feature1.Fid;
+                        geometryJson = feature.Geometry.GeometryToJsonStr();
+                        sQLiteCommand.Parameters["sp_id"].Value = feature.Fid;
                         // In byte mode, the shape is stored as the SShape binary form of the
                         // geometry JSON. Otherwise, the JSON text itself is stored.
                         if (this.Config.IsByte)
                         {
-                            item = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(empty);
-                            sShape = new SShape(item);
+                            geometryDictionary = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(geometryJson);
+                            sShape = new SShape(geometryDictionary);
                             sQLiteCommand.Parameters["shape"].Value = sShape.toBytes();
                         }
                         else
                         {
-                            sQLiteCommand.Parameters["shape"].Value = empty;
+                            sQLiteCommand.Parameters["shape"].Value = geometryJson;
                         }
-                        sQLiteCommand.Parameters["xmin"].Value = feature1.Geometry.EnvelopeInternal.MinX;
-                        sQLiteCommand.Parameters["ymin"].Value = feature1.Geometry.EnvelopeInternal.MinY;
+                        sQLiteCommand.Parameters["xmin"].Value = feature.Geometry.EnvelopeInternal.MinX;
+                        sQLiteCommand.Parameters["ymin"].Value = feature.Geometry.EnvelopeInternal.MinY;
                         // Z bounds are always written as 0.
                         sQLiteCommand.Parameters["zmin"].Value = 0;
-                        sQLiteCommand.Parameters["xmax"].Value = feature1.Geometry.EnvelopeInternal.MaxX;
-                        sQLiteCommand.Parameters["ymax"].Value = feature1.Geometry.EnvelopeInternal.MaxY;
+                        sQLiteCommand.Parameters["xmax"].Value = feature.Geometry.EnvelopeInternal.MaxX;
+                        sQLiteCommand.Parameters["ymax"].Value = feature.Geometry.EnvelopeInternal.MaxY;
                         sQLiteCommand.Parameters["zmax"].Value = 0;
                         sQLiteCommand.ExecuteNonQuery();
                         sShape = null;
-                        item = null;
+                        geometryDictionary = null;
                     }
                     sQLiteTransaction.Commit();
                 }
