@@ -1076,78 +1076,76 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             IFeatureSet dataSet = layer.DataSet;
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(this.Config.LayerPath);
-            string empty = string.Empty;
-            string s = string.Empty;
-            string str1 = string.Empty;
-            string s1 = "1.0";
-            string str2 = string.Empty;
-            string str3 = "256 * 256";
-            string str4 = "96";
-            string str5 = string.Empty;
-            string str6 = string.Empty;
-            string str7 = string.Empty;
-            string str8 = string.Empty;
-            string str9 = string.Empty;
-            string str10 = string.Empty;
-            string str11 = string.Empty;
-            string str12 = string.Empty;
-            double num = 0;
-            double num1 = 0;
-            double num2 = 0;
-            double num3 = 0;
-            double num4 = 0;
-            double num5 = 0;
-            double num6 = 0;
+            string attribution = string.Empty;
+            string url = string.Empty;
+            string description = string.Empty;
+            string version = "1.0";
+            string service = string.Empty;
+            string tileSize = "256 * 256";
+            string dpi = "96";
+            string minScale = string.Empty;
+            string maxScale = string.Empty;
+            string lods = string.Empty;
+            string wkt = string.Empty;
+            string wkid = string.Empty;
+            string units = string.Empty;
+            string projectName = string.Empty;
+            string projectType = string.Empty;
+            double majorAxis = 0;
+            double minorAxis = 0;
+            double flattening = 0;
+            double falseEasting = 0;
+            double falseNorthing = 0;
+            double centralMeridian = 0;
+            double latitudeOfOrigin = 0;
             // The package type depends on the editable, byte and FTS flags. Editable packages use
             // the Panorama types, and the others use the Normal types.
-            string item = (!this.Config.IsEditable ? SolyType.Normal.ToString() : SolyType.Panorama.ToString());
+            string solyType = (!this.Config.IsEditable ? SolyType.Normal.ToString() : SolyType.Panorama.ToString());
             if (this.Config.IsByte)
             {
-                item = (!this.Config.IsEditable ? (!this.Config.IsFTS ? SolyType.NormalByte.ToString() : SolyType.NormalByteFTS.ToString()) : (!this.Config.IsFTS ? SolyType.PanoramaByte.ToString() : SolyType.PanoramaByteFTS.ToString()));
+                solyType = (!this.Config.IsEditable ? (!this.Config.IsFTS ? SolyType.NormalByte.ToString() : SolyType.NormalByteFTS.ToString()) : (!this.Config.IsFTS ? SolyType.PanoramaByte.ToString() : SolyType.PanoramaByteFTS.ToString()));
             }
-            string empty1 = string.Empty;
-            double item1 = 0;
-            double item2 = 0;
-            this.GetStartPosition(out item1, out item2);
-            double minX = (layer.Extent.MaxX - layer.Extent.MinX) / 1024;
-            double minX1 = 0;
-            double maxY = 0;
+            string shapeType = string.Empty;
+            double originX = 0;
+            double originY = 0;
+            this.GetStartPosition(out originX, out originY);
+            double resolution = (layer.Extent.MaxX - layer.Extent.MinX) / 1024;
+            double xMin = 0;
+            double yMin = 0;
             // When the data set extent is empty, the extent is written as (0, 0) to (1, 1).
-            // Despite their names, maxY holds the minimum y and minY holds the maximum y, which is
-            // why ymin is written from maxY and ymax from minY.
-            double minVisibility = 0;
-            double maxX = 1;
-            double minY = 1;
-            double maxVisibility = 0;
+            double zMin = 0;
+            double xMax = 1;
+            double yMax = 1;
+            double zMax = 0;
             if (!dataSet.Extent.IsEmpty())
             {
-                minX1 = dataSet.Extent.MinX;
-                maxY = dataSet.Extent.MinY;
-                maxX = dataSet.Extent.MaxX;
-                minY = dataSet.Extent.MaxY;
+                xMin = dataSet.Extent.MinX;
+                yMin = dataSet.Extent.MinY;
+                xMax = dataSet.Extent.MaxX;
+                yMax = dataSet.Extent.MaxY;
             }
-            string str13 = string.Empty;
-            string item3 = (this.Config.FieldConfigs.IsAnalysable ? "1" : "0");
+            string editable = string.Empty;
+            string isAnalysis = (this.Config.FieldConfigs.IsAnalysable ? "1" : "0");
             string fieldsString = string.Empty;
             string rendererString = string.Empty;
             string renderFieldsString = "[]";
             string labelRendererString = string.Empty;
             ProjectionClass projection = this.Config.Projection;
             double semimajor = projection.Semimajor;
-            str5 = string.Format("1:{0}", this.GetScaleFactor(minLevel, semimajor));
-            str6 = string.Format("1:{0}", this.GetScaleFactor(maxLevel, semimajor));
-            str8 = projection.Wkt;
-            str10 = projection.Unit.ToString();
-            str11 = projection.Projectname;
-            str12 = projection.ProjectType;
-            num = projection.Semimajor;
-            num1 = projection.Semiminor;
-            num2 = projection.Flattening;
-            num3 = projection.FalseEasting;
-            num4 = projection.FalseNorthing;
-            num5 = projection.CentralMeridian;
-            num6 = projection.LatitudeOfOrigin;
-            str7 = this.GetGroundResolutions(minLevel, maxLevel, projection);
+            minScale = string.Format("1:{0}", this.GetScaleFactor(minLevel, semimajor));
+            maxScale = string.Format("1:{0}", this.GetScaleFactor(maxLevel, semimajor));
+            wkt = projection.Wkt;
+            units = projection.Unit.ToString();
+            projectName = projection.Projectname;
+            projectType = projection.ProjectType;
+            majorAxis = projection.Semimajor;
+            minorAxis = projection.Semiminor;
+            flattening = projection.Flattening;
+            falseEasting = projection.FalseEasting;
+            falseNorthing = projection.FalseNorthing;
+            centralMeridian = projection.CentralMeridian;
+            latitudeOfOrigin = projection.LatitudeOfOrigin;
+            lods = this.GetGroundResolutions(minLevel, maxLevel, projection);
             // Only Point, Line and Polygon get a shapetype. MultiPoint and any other type leave it
             // empty.
             FeatureType? featureType = dataSet.FeatureType;
@@ -1157,30 +1155,30 @@ namespace ZalvaTia.DataProcess.Conversions
                 {
                     case FeatureType.Point:
                         {
-                            empty1 = "point";
+                            shapeType = "point";
                             break;
                         }
                     case FeatureType.Line:
                         {
-                            empty1 = "polyline";
+                            shapeType = "polyline";
                             break;
                         }
                     case FeatureType.Polygon:
                         {
-                            empty1 = "polygon";
+                            shapeType = "polygon";
                             break;
                         }
                 }
             }
-            str13 = (!this.Config.IsEditable ? "0" : "1");
+            editable = (!this.Config.IsEditable ? "0" : "1");
             fieldsString = FieldPropertyClass.GetFieldsString(dataSet, this.Config.IsEditable, this.Config);
             // This is the renderer field's column index, or -1 when no renderer field is set.
-            int num7 = -1;
+            int renderFieldIndex = -1;
             if (!string.IsNullOrEmpty(this.Config.Symbology.EditorSettings.FieldName))
             {
                 renderFieldsString = this.GetRenderFieldsString(this.Config.Symbology.EditorSettings.FieldName);
-                DataColumn item4 = dataSet.DataTable.Columns[this.Config.Symbology.EditorSettings.FieldName];
-                num7 = dataSet.DataTable.Columns.IndexOf(item4);
+                DataColumn renderColumn = dataSet.DataTable.Columns[this.Config.Symbology.EditorSettings.FieldName];
+                renderFieldIndex = dataSet.DataTable.Columns.IndexOf(renderColumn);
             }
             rendererString = this.GetRendererString(dataSet);
             // The label and symbology settings are loaded into the caller's conversion config (this
@@ -1204,105 +1202,105 @@ namespace ZalvaTia.DataProcess.Conversions
                 expression = expression.Replace("[", "").Replace("]", "");
             }
             // A label style is written only when the expression names exactly one existing column.
-            bool count = (mapLabelLayer.Symbology.Categories.Count <= 0 ? false : !string.IsNullOrEmpty(expression));
-            if (count)
+            bool writeLabel = (mapLabelLayer.Symbology.Categories.Count <= 0 ? false : !string.IsNullOrEmpty(expression));
+            if (writeLabel)
             {
-                count = dataSet.DataTable.Columns.Contains(expression);
+                writeLabel = dataSet.DataTable.Columns.Contains(expression);
             }
             string labelFieldString = string.Empty;
-            if (count)
+            if (writeLabel)
             {
-                object obj = this.javaScriptSerializer.Deserialize<object>(rendererString);
-                string str15 = "Middle";
-                string str16 = "Center";
+                object renderer = this.javaScriptSerializer.Deserialize<object>(rendererString);
+                string vertical = "Middle";
+                string horizontal = "Center";
                 // The label alignment is split into vertical and horizontal parts. For example,
                 // TopLeft gives top and left, and anything not listed gives middle and center.
                 switch (layer.LabelLayer.Symbolizer.Orientation)
                 {
                     case ContentAlignment.TopLeft:
                         {
-                            str15 = "Top";
-                            str16 = "Left";
+                            vertical = "Top";
+                            horizontal = "Left";
                             break;
                         }
                     case ContentAlignment.TopCenter:
                         {
-                            str15 = "Top";
-                            str16 = "Center";
+                            vertical = "Top";
+                            horizontal = "Center";
                             break;
                         }
                     case ContentAlignment.TopRight:
                         {
-                            str15 = "Top";
-                            str16 = "Right";
+                            vertical = "Top";
+                            horizontal = "Right";
                             break;
                         }
                     case ContentAlignment.MiddleLeft:
                         {
-                            str15 = "Middle";
-                            str16 = "Left";
+                            vertical = "Middle";
+                            horizontal = "Left";
                             break;
                         }
                     case ContentAlignment.MiddleCenter:
                         {
-                            str15 = "Middle";
-                            str16 = "Center";
+                            vertical = "Middle";
+                            horizontal = "Center";
                             break;
                         }
                     case ContentAlignment.MiddleRight:
                         {
-                            str15 = "Middle";
-                            str16 = "Right";
+                            vertical = "Middle";
+                            horizontal = "Right";
                             break;
                         }
                     case ContentAlignment.BottomLeft:
                         {
-                            str15 = "Bottom";
-                            str16 = "Left";
+                            vertical = "Bottom";
+                            horizontal = "Left";
                             break;
                         }
                     case ContentAlignment.BottomCenter:
                         {
-                            str15 = "Bottom";
-                            str16 = "Center";
+                            vertical = "Bottom";
+                            horizontal = "Center";
                             break;
                         }
                     case ContentAlignment.BottomRight:
                         {
-                            str15 = "Bottom";
-                            str16 = "Right";
+                            vertical = "Bottom";
+                            horizontal = "Right";
                             break;
                         }
                 }
                 Color fontColor = layer.LabelLayer.Symbolizer.FontColor;
                 Color borderColor = layer.LabelLayer.Symbolizer.BorderColor;
-                int num8 = 0;
+                int borderVisible = 0;
                 if (layer.LabelLayer.Symbolizer.BorderVisible)
                 {
-                    num8 = 1;
+                    borderVisible = 1;
                 }
                 // Without a background, the background colour is fully transparent black.
-                Color color = Color.FromArgb(0, 0, 0, 0);
+                Color backColor = Color.FromArgb(0, 0, 0, 0);
                 if (layer.LabelLayer.Symbolizer.BackColorEnabled)
                 {
-                    color = layer.LabelLayer.Symbolizer.BackColor;
+                    backColor = layer.LabelLayer.Symbolizer.BackColor;
                 }
-                string str17 = mapLabelLayer.Symbology.Categories[0].Expression.Replace("[", "").Replace("]", "");
-                object obj1 = new
+                string labelField = mapLabelLayer.Symbology.Categories[0].Expression.Replace("[", "").Replace("]", "");
+                object textSymbol = new
                 {
                     type = "esriTS",
                     color = new int[] { fontColor.R, fontColor.G, fontColor.B, fontColor.A },
                     angle = layer.LabelLayer.Symbolizer.Angle,
                     borderColor = new int[] { borderColor.R, borderColor.G, borderColor.B, borderColor.A },
-                    hasBorder = num8,
+                    hasBorder = borderVisible,
                     size = layer.LabelLayer.Symbolizer.FontSize,
                     xoffset = layer.LabelLayer.Symbolizer.OffsetX,
                     yoffset = layer.LabelLayer.Symbolizer.OffsetY,
-                    verticalAlignment = str15.ToLower(),
-                    horizontalAlignment = str16.ToLower(),
+                    verticalAlignment = vertical.ToLower(),
+                    horizontalAlignment = horizontal.ToLower(),
                     rightToLeft = 0,
-                    backgroundColor = new int[] { color.R, color.G, color.B, color.A },
-                    text = string.Format("[{0}]", str17),
+                    backgroundColor = new int[] { backColor.R, backColor.G, backColor.B, backColor.A },
+                    text = string.Format("[{0}]", labelField),
                     maxScale = layer.LabelLayer.MaxVisibilityScaleFactor,
                     minScale = layer.LabelLayer.MinVisibilityScaleFactor
                 };
@@ -1311,33 +1309,33 @@ namespace ZalvaTia.DataProcess.Conversions
                 if (layer.LabelLayer.Symbolizer.HaloEnabled)
                 {
                     Color haloColor = layer.LabelLayer.Symbolizer.HaloColor;
-                    Dictionary<string, object> nums = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(this.javaScriptSerializer.Serialize(obj1));
-                    nums.Add("strokeColor", new int[] { haloColor.R, haloColor.G, haloColor.B, haloColor.A });
-                    obj1 = nums;
+                    Dictionary<string, object> textSymbolDictionary = this.javaScriptSerializer.Deserialize<Dictionary<string, object>>(this.javaScriptSerializer.Serialize(textSymbol));
+                    textSymbolDictionary.Add("strokeColor", new int[] { haloColor.R, haloColor.G, haloColor.B, haloColor.A });
+                    textSymbol = textSymbolDictionary;
                 }
                 labelFieldString = this.javaScriptSerializer.Serialize(new List<string>()
                 {
-                    str17
+                    labelField
                 });
                 // The label renderer is the layer renderer with every symbol replaced by the text
                 // symbol. A simple renderer has one symbol, and a unique-value renderer has a
                 // default symbol plus one per value.
-                if ((obj as Dictionary<string, object>).ContainsKey("symbol"))
+                if ((renderer as Dictionary<string, object>).ContainsKey("symbol"))
                 {
-                    (obj as Dictionary<string, object>)["symbol"] = obj1;
-                    labelRendererString = this.javaScriptSerializer.Serialize(obj);
+                    (renderer as Dictionary<string, object>)["symbol"] = textSymbol;
+                    labelRendererString = this.javaScriptSerializer.Serialize(renderer);
                 }
-                else if ((obj as Dictionary<string, object>).ContainsKey("defaultSymbol"))
+                else if ((renderer as Dictionary<string, object>).ContainsKey("defaultSymbol"))
                 {
-                    (obj as Dictionary<string, object>)["defaultSymbol"] = obj1;
-                    foreach (object item7 in (IEnumerable)(obj as Dictionary<string, object>)["uniqueValueInfos"])
+                    (renderer as Dictionary<string, object>)["defaultSymbol"] = textSymbol;
+                    foreach (object uniqueValueInfo in (IEnumerable)(renderer as Dictionary<string, object>)["uniqueValueInfos"])
                     {
-                        (item7 as Dictionary<string, object>)["symbol"] = obj1;
+                        (uniqueValueInfo as Dictionary<string, object>)["symbol"] = textSymbol;
                     }
-                    labelRendererString = this.javaScriptSerializer.Serialize(obj);
+                    labelRendererString = this.javaScriptSerializer.Serialize(renderer);
                 }
             }
-            byte[] item9 = null;
+            byte[] thumbnail = null;
             // The thumbnail is the whole layer drawn on a white 512x512 image.
             using (Bitmap bitmap = new Bitmap(512, 512, PixelFormat.Format24bppRgb))
             {
@@ -1351,10 +1349,10 @@ namespace ZalvaTia.DataProcess.Conversions
                     };
                     layer.DrawRegions(mapArg, extents, null);
                 }
-                item9 = LayerConversion.BitmapToBuffer(bitmap, -1, false);
+                thumbnail = LayerConversion.BitmapToBuffer(bitmap, -1, false);
             }
             // righttype is always written as an empty string.
-            string empty2 = string.Empty;
+            string rightType = string.Empty;
             using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
             {
                 using (SQLiteCommand sQLiteCommand = new SQLiteCommand(conn))
@@ -1365,11 +1363,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     stringBuilder.Append("INSERT INTO metadata VALUES('description',@description);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('version',@version);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('service',@service);");
-                    sQLiteCommand.Parameters.AddWithValue("attribution", empty);
-                    sQLiteCommand.Parameters.AddWithValue("url", s);
-                    sQLiteCommand.Parameters.AddWithValue("description", str1);
-                    sQLiteCommand.Parameters.AddWithValue("version", s1);
-                    sQLiteCommand.Parameters.AddWithValue("service", str2);
+                    sQLiteCommand.Parameters.AddWithValue("attribution", attribution);
+                    sQLiteCommand.Parameters.AddWithValue("url", url);
+                    sQLiteCommand.Parameters.AddWithValue("description", description);
+                    sQLiteCommand.Parameters.AddWithValue("version", version);
+                    sQLiteCommand.Parameters.AddWithValue("service", service);
                     stringBuilder.Append("INSERT INTO metadata VALUES('format',@format);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('tilesize',@tilesize);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('dpi',@dpi);");
@@ -1379,23 +1377,23 @@ namespace ZalvaTia.DataProcess.Conversions
                     stringBuilder.Append("INSERT INTO metadata VALUES('maxscale',@maxscale);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('lods',@lods);");
                     sQLiteCommand.Parameters.AddWithValue("format", "png");
-                    sQLiteCommand.Parameters.AddWithValue("tilesize", str3);
-                    sQLiteCommand.Parameters.AddWithValue("dpi", str4);
+                    sQLiteCommand.Parameters.AddWithValue("tilesize", tileSize);
+                    sQLiteCommand.Parameters.AddWithValue("dpi", dpi);
                     sQLiteCommand.Parameters.AddWithValue("minlevel", minLevel);
                     sQLiteCommand.Parameters.AddWithValue("maxlevel", maxLevel);
-                    sQLiteCommand.Parameters.AddWithValue("minscale", str5);
-                    sQLiteCommand.Parameters.AddWithValue("maxscale", str6);
-                    sQLiteCommand.Parameters.AddWithValue("lods", str7);
+                    sQLiteCommand.Parameters.AddWithValue("minscale", minScale);
+                    sQLiteCommand.Parameters.AddWithValue("maxscale", maxScale);
+                    sQLiteCommand.Parameters.AddWithValue("lods", lods);
                     stringBuilder.Append("INSERT INTO metadata VALUES('wkt',@wkt);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('wkid',@wkid);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('units',@units);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('projectname',@projectname);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('projecttype',@projecttype);");
-                    sQLiteCommand.Parameters.AddWithValue("wkt", str8);
-                    sQLiteCommand.Parameters.AddWithValue("wkid", str9);
-                    sQLiteCommand.Parameters.AddWithValue("units", str10);
-                    sQLiteCommand.Parameters.AddWithValue("projectname", str11);
-                    sQLiteCommand.Parameters.AddWithValue("projecttype", str12);
+                    sQLiteCommand.Parameters.AddWithValue("wkt", wkt);
+                    sQLiteCommand.Parameters.AddWithValue("wkid", wkid);
+                    sQLiteCommand.Parameters.AddWithValue("units", units);
+                    sQLiteCommand.Parameters.AddWithValue("projectname", projectName);
+                    sQLiteCommand.Parameters.AddWithValue("projecttype", projectType);
                     stringBuilder.Append("INSERT INTO metadata VALUES('ta',@ta);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('tb',@tb);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('tf',@tf);");
@@ -1403,19 +1401,19 @@ namespace ZalvaTia.DataProcess.Conversions
                     stringBuilder.Append("INSERT INTO metadata VALUES('falsenorthing',@falsenorthing);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('centralmeridian',@centralmeridian);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('latitudeoforigin',@latitudeoforigin);");
-                    sQLiteCommand.Parameters.AddWithValue("ta", num);
-                    sQLiteCommand.Parameters.AddWithValue("tb", num1);
-                    sQLiteCommand.Parameters.AddWithValue("tf", num2);
-                    sQLiteCommand.Parameters.AddWithValue("falseeasting", num3);
-                    sQLiteCommand.Parameters.AddWithValue("falsenorthing", num4);
-                    sQLiteCommand.Parameters.AddWithValue("centralmeridian", num5);
-                    sQLiteCommand.Parameters.AddWithValue("latitudeoforigin", num6);
+                    sQLiteCommand.Parameters.AddWithValue("ta", majorAxis);
+                    sQLiteCommand.Parameters.AddWithValue("tb", minorAxis);
+                    sQLiteCommand.Parameters.AddWithValue("tf", flattening);
+                    sQLiteCommand.Parameters.AddWithValue("falseeasting", falseEasting);
+                    sQLiteCommand.Parameters.AddWithValue("falsenorthing", falseNorthing);
+                    sQLiteCommand.Parameters.AddWithValue("centralmeridian", centralMeridian);
+                    sQLiteCommand.Parameters.AddWithValue("latitudeoforigin", latitudeOfOrigin);
                     stringBuilder.Append("INSERT INTO metadata VALUES('name',@name);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('type',@type);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('shapetype',@shapetype);");
                     sQLiteCommand.Parameters.AddWithValue("name", fileNameWithoutExtension);
-                    sQLiteCommand.Parameters.AddWithValue("type", item);
-                    sQLiteCommand.Parameters.AddWithValue("shapetype", empty1);
+                    sQLiteCommand.Parameters.AddWithValue("type", solyType);
+                    sQLiteCommand.Parameters.AddWithValue("shapetype", shapeType);
                     stringBuilder.Append("INSERT INTO metadata VALUES('originx',@originx);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('originy',@originy);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('xmin',@xmin);");
@@ -1424,28 +1422,28 @@ namespace ZalvaTia.DataProcess.Conversions
                     stringBuilder.Append("INSERT INTO metadata VALUES('ymax',@ymax);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('zmin',@zmin);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('zmax',@zmax);");
-                    sQLiteCommand.Parameters.AddWithValue("originx", item1);
-                    sQLiteCommand.Parameters.AddWithValue("originy", item2);
-                    sQLiteCommand.Parameters.AddWithValue("xmin", minX1);
-                    sQLiteCommand.Parameters.AddWithValue("xmax", maxX);
-                    sQLiteCommand.Parameters.AddWithValue("ymin", maxY);
-                    sQLiteCommand.Parameters.AddWithValue("ymax", minY);
-                    sQLiteCommand.Parameters.AddWithValue("zmin", minVisibility);
-                    sQLiteCommand.Parameters.AddWithValue("zmax", maxVisibility);
+                    sQLiteCommand.Parameters.AddWithValue("originx", originX);
+                    sQLiteCommand.Parameters.AddWithValue("originy", originY);
+                    sQLiteCommand.Parameters.AddWithValue("xmin", xMin);
+                    sQLiteCommand.Parameters.AddWithValue("xmax", xMax);
+                    sQLiteCommand.Parameters.AddWithValue("ymin", yMin);
+                    sQLiteCommand.Parameters.AddWithValue("ymax", yMax);
+                    sQLiteCommand.Parameters.AddWithValue("zmin", zMin);
+                    sQLiteCommand.Parameters.AddWithValue("zmax", zMax);
                     stringBuilder.Append("INSERT INTO metadata VALUES('editable',@editable);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('isanalysis',@isanalysis);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('fields',@fields);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('renderer',@renderer);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('rendererfield',@rendererfield);");
                     stringBuilder.Append("INSERT INTO metadata VALUES('thumbnail',@thumbnail);");
-                    sQLiteCommand.Parameters.AddWithValue("editable", str13);
-                    sQLiteCommand.Parameters.AddWithValue("isanalysis", item3);
+                    sQLiteCommand.Parameters.AddWithValue("editable", editable);
+                    sQLiteCommand.Parameters.AddWithValue("isanalysis", isAnalysis);
                     sQLiteCommand.Parameters.AddWithValue("fields", fieldsString);
                     sQLiteCommand.Parameters.AddWithValue("renderer", rendererString);
                     sQLiteCommand.Parameters.AddWithValue("rendererfield", renderFieldsString);
-                    sQLiteCommand.Parameters.AddWithValue("thumbnail", item9);
+                    sQLiteCommand.Parameters.AddWithValue("thumbnail", thumbnail);
                     stringBuilder.Append("INSERT INTO metadata VALUES('righttype',@righttype);");
-                    sQLiteCommand.Parameters.AddWithValue("righttype", empty2);
+                    sQLiteCommand.Parameters.AddWithValue("righttype", rightType);
                     stringBuilder.Append("INSERT INTO metadata VALUES('labelfield',@labelfield);");
                     sQLiteCommand.Parameters.AddWithValue("labelfield", labelFieldString);
                     stringBuilder.Append("INSERT INTO metadata VALUES('labelrenderer',@labelrenderer);");
