@@ -1460,13 +1460,13 @@ namespace ZalvaTia.DataProcess.Conversions
         /// </summary>
         protected string GetRenderFieldsString(string fieldName)
         {
-            List<string> strs = new List<string>();
+            List<string> fieldNames = new List<string>();
             if (fieldName != null)
             {
-                strs.Add(fieldName);
+                fieldNames.Add(fieldName);
             }
             JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-            return javaScriptSerializer.Serialize(strs);
+            return javaScriptSerializer.Serialize(fieldNames);
         }
 
         /// <summary>
@@ -1477,37 +1477,37 @@ namespace ZalvaTia.DataProcess.Conversions
         protected string GetRendererString(IFeatureSet featureSet)
         {
             JavaScriptSerializer javaScriptSerializer;
-            Dictionary<string, object> strs = new Dictionary<string, object>();
+            Dictionary<string, object> renderer = new Dictionary<string, object>();
             if (string.IsNullOrEmpty(this.Config.Symbology.EditorSettings.FieldName))
             {
-                strs.Add("symbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, this.Config.Symbolizer));
-                strs.Add("label", string.Empty);
-                strs.Add("description", string.Empty);
-                strs.Add("type", "simple");
+                renderer.Add("symbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, this.Config.Symbolizer));
+                renderer.Add("label", string.Empty);
+                renderer.Add("description", string.Empty);
+                renderer.Add("type", "simple");
             }
             else
             {
-                strs.Add("defaultLabel", "默认");
-                strs.Add("fieldDelimiter", string.Empty);
-                strs.Add("type", "uniqueValue");
-                strs.Add("field1", this.Config.Symbology.EditorSettings.FieldName);
-                strs.Add("defaultSymbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, this.Config.Symbolizer));
-                List<object> objs = new List<object>();
-                List<IFeatureCategory> list = this.Config.Symbology.GetCategories().ToList();
-                foreach (IFeatureCategory featureCategory in list)
+                renderer.Add("defaultLabel", "默认");
+                renderer.Add("fieldDelimiter", string.Empty);
+                renderer.Add("type", "uniqueValue");
+                renderer.Add("field1", this.Config.Symbology.EditorSettings.FieldName);
+                renderer.Add("defaultSymbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, this.Config.Symbolizer));
+                List<object> uniqueValueInfos = new List<object>();
+                List<IFeatureCategory> categories = this.Config.Symbology.GetCategories().ToList();
+                foreach (IFeatureCategory featureCategory in categories)
                 {
-                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
-                    string str = (featureCategory.LegendText != null ? featureCategory.LegendText : string.Empty);
-                    strs1.Add("symbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, featureCategory.Symbolizer));
-                    strs1.Add("value", str);
-                    strs1.Add("label", str);
-                    strs1.Add("description", str);
-                    objs.Add(strs1);
+                    Dictionary<string, object> uniqueValueInfo = new Dictionary<string, object>();
+                    string legendText = (featureCategory.LegendText != null ? featureCategory.LegendText : string.Empty);
+                    uniqueValueInfo.Add("symbol", FeatureConversion.ShapeDrawingOptionsToDictionary(featureSet.FeatureType, featureCategory.Symbolizer));
+                    uniqueValueInfo.Add("value", legendText);
+                    uniqueValueInfo.Add("label", legendText);
+                    uniqueValueInfo.Add("description", legendText);
+                    uniqueValueInfos.Add(uniqueValueInfo);
                 }
-                strs.Add("uniqueValueInfos", objs);
+                renderer.Add("uniqueValueInfos", uniqueValueInfos);
             }
             javaScriptSerializer = new JavaScriptSerializer();
-            return javaScriptSerializer.Serialize(strs);
+            return javaScriptSerializer.Serialize(renderer);
         }
 
         /// <summary>
@@ -1521,11 +1521,11 @@ namespace ZalvaTia.DataProcess.Conversions
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     image.Save(memoryStream, ImageFormat.Png);
-                    memoryStream.Seek((long)0, SeekOrigin.Begin);
+                    memoryStream.Seek(0, SeekOrigin.Begin);
                     int length = (int)memoryStream.Length;
-                    byte[] numArray = new byte[length];
-                    memoryStream.Read(numArray, 0, length);
-                    base64String = Convert.ToBase64String(numArray);
+                    byte[] bytes = new byte[length];
+                    memoryStream.Read(bytes, 0, length);
+                    base64String = Convert.ToBase64String(bytes);
                 }
             }
             return base64String;
@@ -1538,14 +1538,14 @@ namespace ZalvaTia.DataProcess.Conversions
         /// </summary>
         public static Dictionary<string, object> ShapeDrawingOptionsToDictionary(FeatureType featureType, IFeatureSymbolizer symbolizer)
         {
-            Dictionary<string, object> strs = new Dictionary<string, object>();
+            Dictionary<string, object> symbolDictionary = new Dictionary<string, object>();
             {
                 switch (featureType)
                 {
                     case FeatureType.Point:
                         {
                             IPointSymbolizer pointSymbolizer = symbolizer as IPointSymbolizer;
-                            Action<ISymbol, Dictionary<string, object>> action = (symbol, dic) =>
+                            Action<ISymbol, Dictionary<string, object>> addSymbol = (symbol, dic) =>
                             {
                                 Color color = symbol.GetColor();
                                 double angle = symbol.Angle;
@@ -1604,15 +1604,14 @@ namespace ZalvaTia.DataProcess.Conversions
                                     dic.Add("size", simpleSymbol.Size.Width);
                                     dic.Add("width", simpleSymbol.Size.Width);
                                     dic.Add("height", simpleSymbol.Size.Height);
-                                    Dictionary<string, object> strs1 = new Dictionary<string, object>()
+                                    Dictionary<string, object> outline = new Dictionary<string, object>()
                         {
                             { "type", "esriSLS" },
                             { "style", "esriSLSSolid" },
                             { "width", (simpleSymbol.UseOutline ? simpleSymbol.OutlineWidth : 0) },
                             { "color", new int[] { simpleSymbol.OutlineColor.R, simpleSymbol.OutlineColor.G, simpleSymbol.OutlineColor.B, simpleSymbol.OutlineColor.A } }
                         };
-                                    Dictionary<string, object> strs2 = strs1;
-                                    dic.Add("outline", strs2);
+                                    dic.Add("outline", outline);
                                     dic.Add("color", new int[] { color.R, color.G, color.B, color.A });
                                 }
                             };
@@ -1620,20 +1619,20 @@ namespace ZalvaTia.DataProcess.Conversions
                             {
                                 if (pointSymbolizer.Symbols.Count == 1)
                                 {
-                                    ISymbol item = pointSymbolizer.Symbols[0];
-                                    action(item, strs);
+                                    ISymbol symbol = pointSymbolizer.Symbols[0];
+                                    addSymbol(symbol, symbolDictionary);
                                 }
                             }
                             else
                             {
-                                strs.Add("type", "esriCS");
-                                List<object> objs = new List<object>();
-                                strs.Add("symbols", objs);
+                                symbolDictionary.Add("type", "esriCS");
+                                List<object> symbols = new List<object>();
+                                symbolDictionary.Add("symbols", symbols);
                                 foreach (ISymbol symbol in pointSymbolizer.Symbols)
                                 {
-                                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
-                                    action(symbol, strs1);
-                                    objs.Add(strs1);
+                                    Dictionary<string, object> entry = new Dictionary<string, object>();
+                                    addSymbol(symbol, entry);
+                                    symbols.Add(entry);
                                 }
                             }
                             break;
@@ -1641,7 +1640,7 @@ namespace ZalvaTia.DataProcess.Conversions
                     case FeatureType.Line:
                         {
                             ILineSymbolizer lineSymbolizer = symbolizer as ILineSymbolizer;
-                            Action<IStroke, Dictionary<string, object>> action1 = (stroke, dic) =>
+                            Action<IStroke, Dictionary<string, object>> addStroke = (stroke, dic) =>
                             {
                                 switch (stroke.StrokeStyle)
                                 {
@@ -1695,20 +1694,20 @@ namespace ZalvaTia.DataProcess.Conversions
                             {
                                 if (lineSymbolizer.Strokes.Count == 1)
                                 {
-                                    IStroke item1 = lineSymbolizer.Strokes[0];
-                                    action1(item1, strs);
+                                    IStroke stroke = lineSymbolizer.Strokes[0];
+                                    addStroke(stroke, symbolDictionary);
                                 }
                             }
                             else
                             {
-                                strs.Add("type", "esriCS");
-                                List<object> objs1 = new List<object>();
-                                strs.Add("symbols", objs1);
+                                symbolDictionary.Add("type", "esriCS");
+                                List<object> symbols = new List<object>();
+                                symbolDictionary.Add("symbols", symbols);
                                 foreach (IStroke stroke in lineSymbolizer.Strokes)
                                 {
-                                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
-                                    action1(stroke, strs1);
-                                    objs1.Add(strs1);
+                                    Dictionary<string, object> entry = new Dictionary<string, object>();
+                                    addStroke(stroke, entry);
+                                    symbols.Add(entry);
                                 }
                             }
                             break;
@@ -1716,12 +1715,12 @@ namespace ZalvaTia.DataProcess.Conversions
                     case FeatureType.Polygon:
                         {
                             IPolygonSymbolizer polygonSymbolizer = symbolizer as IPolygonSymbolizer;
-                            Action<IPattern, Dictionary<string, object>> action2 = (pattern, dic) =>
+                            Action<IPattern, Dictionary<string, object>> addPattern = (pattern, dic) =>
                             {
                                 Color fillColor = pattern.GetFillColor();
                                 ILineSymbolizer outlineSymbolizer = polygonSymbolizer.OutlineSymbolizer;
-                                Color color1 = outlineSymbolizer.GetFillColor();
-                                string str = "esriSLSSolid";
+                                Color outlineColor = outlineSymbolizer.GetFillColor();
+                                string outlineStyle = "esriSLSSolid";
                                 // The outline dash style comes from the pattern's first stroke. If
                                 // that stroke is missing or is not a simple stroke, the style is
                                 // solid.
@@ -1733,28 +1732,28 @@ namespace ZalvaTia.DataProcess.Conversions
                                     {
                                         case DashStyle.Dash:
                                             {
-                                                str = "esriSLSDash";
+                                                outlineStyle = "esriSLSDash";
                                                 break;
                                             }
                                         case DashStyle.DashDot:
                                             {
-                                                str = "esriSLSDashDot";
+                                                outlineStyle = "esriSLSDashDot";
                                                 break;
                                             }
                                         case DashStyle.DashDotDot:
                                             {
-                                                str = "esriSLSDashDotDot";
+                                                outlineStyle = "esriSLSDashDotDot";
                                                 break;
                                             }
                                         case DashStyle.Dot:
                                             {
-                                                str = "esriSLSDot";
+                                                outlineStyle = "esriSLSDot";
                                                 break;
                                             }
                                         case DashStyle.Solid:
                                         case DashStyle.Custom:
                                             {
-                                                str = "esriSLSSolid";
+                                                outlineStyle = "esriSLSSolid";
                                                 break;
                                             }
                                     }
@@ -1792,12 +1791,11 @@ namespace ZalvaTia.DataProcess.Conversions
                                             Dictionary<string, object> outline = new Dictionary<string, object>()
                             {
                                 { "type", "esriSLS" },
-                                { "style", str },
+                                { "style", outlineStyle },
                                 { "width", outlineSymbolizer.GetWidth() },
-                                { "color", new int[] { color1.R, color1.G, color1.B, color1.A } }
+                                { "color", new int[] { outlineColor.R, outlineColor.G, outlineColor.B, outlineColor.A } }
                             };
-                                            Dictionary<string, object> strs1 = outline;
-                                            dic.Add("outline", strs1);
+                                            dic.Add("outline", outline);
                                             dic.Add("color", new int[] { fillColor.R, fillColor.G, fillColor.B, fillColor.A });
                                         }
                                     }
@@ -1807,52 +1805,51 @@ namespace ZalvaTia.DataProcess.Conversions
                                         if (hatchPattern != null)
                                         {
                                             dic.Add("type", "esriSFS");
-                                            string str1 = "esriSFSSolid";
+                                            string fillStyle = "esriSFSSolid";
                                             // Hatch styles with no counterpart here are written as
                                             // solid fills.
                                             switch (hatchPattern.HatchStyle)
                                             {
                                                 case HatchStyle.Cross:
                                                     {
-                                                        str1 = "esriSFSCross";
+                                                        fillStyle = "esriSFSCross";
                                                         break;
                                                     }
                                                 case HatchStyle.DiagonalCross:
                                                     {
-                                                        str1 = "esriSFSDiagonalCross";
+                                                        fillStyle = "esriSFSDiagonalCross";
                                                         break;
                                                     }
                                                 case HatchStyle.BackwardDiagonal:
                                                     {
-                                                        str1 = "esriSFSBackwardDiagonal";
+                                                        fillStyle = "esriSFSBackwardDiagonal";
                                                         break;
                                                     }
                                                 case HatchStyle.ForwardDiagonal:
                                                     {
-                                                        str1 = "esriSFSForwardDiagonal";
+                                                        fillStyle = "esriSFSForwardDiagonal";
                                                         break;
                                                     }
                                                 case HatchStyle.Horizontal:
                                                     {
-                                                        str1 = "esriSFSHorizontal";
+                                                        fillStyle = "esriSFSHorizontal";
                                                         break;
                                                     }
                                                 case HatchStyle.Vertical:
                                                     {
-                                                        str1 = "esriSFSVertical";
+                                                        fillStyle = "esriSFSVertical";
                                                         break;
                                                     }
                                             }
-                                            dic.Add("style", str1);
-                                            Dictionary<string, object> strs2 = new Dictionary<string, object>()
+                                            dic.Add("style", fillStyle);
+                                            Dictionary<string, object> outline = new Dictionary<string, object>()
                             {
                                 { "type", "esriSLS" },
-                                { "style", str },
+                                { "style", outlineStyle },
                                 { "width", outlineSymbolizer.GetWidth() },
-                                { "color", new int[] { color1.R, color1.G, color1.B, color1.A } }
+                                { "color", new int[] { outlineColor.R, outlineColor.G, outlineColor.B, outlineColor.A } }
                             };
-                                            Dictionary<string, object> strs3 = strs2;
-                                            dic.Add("outline", strs3);
+                                            dic.Add("outline", outline);
                                             dic.Add("color", new int[] { fillColor.R, fillColor.G, fillColor.B, fillColor.A });
                                         }
                                     }
@@ -1864,15 +1861,14 @@ namespace ZalvaTia.DataProcess.Conversions
                                     {
                                         dic.Add("type", "esriSFS");
                                         dic.Add("style", "esriSFSSolid");
-                                        Dictionary<string, object> strs4 = new Dictionary<string, object>()
+                                        Dictionary<string, object> outline = new Dictionary<string, object>()
                         {
                             { "type", "esriSLS" },
-                            { "style", str },
+                            { "style", outlineStyle },
                             { "width", outlineSymbolizer.GetWidth() },
-                            { "color", new int[] { color1.R, color1.G, color1.B, color1.A } }
+                            { "color", new int[] { outlineColor.R, outlineColor.G, outlineColor.B, outlineColor.A } }
                         };
-                                        Dictionary<string, object> strs5 = strs4;
-                                        dic.Add("outline", strs5);
+                                        dic.Add("outline", outline);
                                         dic.Add("color", new int[] { fillColor.R, fillColor.G, fillColor.B, fillColor.A });
                                     }
                                 }
@@ -1881,27 +1877,27 @@ namespace ZalvaTia.DataProcess.Conversions
                             {
                                 if (polygonSymbolizer.Patterns.Count == 1)
                                 {
-                                    IPattern item2 = polygonSymbolizer.Patterns[0];
-                                    action2(item2, strs);
+                                    IPattern pattern = polygonSymbolizer.Patterns[0];
+                                    addPattern(pattern, symbolDictionary);
                                 }
                             }
                             else
                             {
-                                strs.Add("type", "esriCS");
-                                List<object> objs2 = new List<object>();
-                                strs.Add("symbols", objs2);
+                                symbolDictionary.Add("type", "esriCS");
+                                List<object> symbols = new List<object>();
+                                symbolDictionary.Add("symbols", symbols);
                                 foreach (IPattern pattern in polygonSymbolizer.Patterns)
                                 {
-                                    Dictionary<string, object> strs1 = new Dictionary<string, object>();
-                                    action2(pattern, strs1);
-                                    objs2.Add(strs1);
+                                    Dictionary<string, object> entry = new Dictionary<string, object>();
+                                    addPattern(pattern, entry);
+                                    symbols.Add(entry);
                                 }
                             }
                             break;
                         }
                 }
             }
-            return strs;
+            return symbolDictionary;
         }
 
         /// <summary>
@@ -1912,14 +1908,14 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             FileStream fileStream = null;
             BinaryReader binaryReader = null;
-            byte[] numArray = new byte[0];
+            byte[] bytes = new byte[0];
             try
             {
                 fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 binaryReader = new BinaryReader(fileStream);
-                binaryReader.BaseStream.Seek((long)0, SeekOrigin.Begin);
-                numArray = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
-                return numArray;
+                binaryReader.BaseStream.Seek(0, SeekOrigin.Begin);
+                bytes = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
+                return bytes;
             }
             catch
             {
@@ -1933,8 +1929,8 @@ namespace ZalvaTia.DataProcess.Conversions
                     binaryReader.Close();
                     binaryReader.Dispose();
                 }
-                numArray = null;
-                return numArray;
+                bytes = null;
+                return bytes;
             }
             finally
             {
