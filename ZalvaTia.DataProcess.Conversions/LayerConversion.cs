@@ -80,7 +80,7 @@ namespace ZalvaTia.DataProcess.Conversions
         public static ILayerConversion OpenFile(string fileName, IProgressHandler progressHandler)
         {
             //推导文件类型，获取对应的图形处理对象
-            ILayerConversion _conversion = null;
+            ILayerConversion conversion = null;
             // Returns null when the file does not exist, when the extension is not handled, or
             // when the chosen conversion's Open returns false. Callers must check for null.
             if (System.IO.File.Exists(fileName))
@@ -92,63 +92,63 @@ namespace ZalvaTia.DataProcess.Conversions
                     case ".shp":
                         // Only the shapefile header is read here, to pick a point, line or polygon
                         // conversion before the full file is opened.
-                        ShapefileHeader _header = new ShapefileHeader();
-                        _header.Open(fileName);
-                        switch (_header.ShapeType)
+                        ShapefileHeader header = new ShapefileHeader();
+                        header.Open(fileName);
+                        switch (header.ShapeType)
                         {
                             // Null and multipatch geometries are rejected with an exception
                             // instead of returning null, so the caller sees which file and which
                             // type failed.
                             case ShapeType.NullShape:
                             case ShapeType.MultiPatch:
-                                throw new NotImplementedException(string.Format("不支持{0}的类型：{1}", fileName, _header.ShapeType));
+                                throw new NotImplementedException(string.Format("不支持{0}的类型：{1}", fileName, header.ShapeType));
                             case ShapeType.Point:
                             case ShapeType.MultiPoint:
                             case ShapeType.PointZ:
                             case ShapeType.MultiPointZ:
                             case ShapeType.PointM:
                             case ShapeType.MultiPointM:
-                                PointConversion _pointConversion = new PointConversion();
-                                if (_pointConversion.Open(fileName, progressHandler))
+                                PointConversion pointConversion = new PointConversion();
+                                if (pointConversion.Open(fileName, progressHandler))
                                 {
-                                    _conversion = _pointConversion;
+                                    conversion = pointConversion;
                                 }
                                 break;
                             case ShapeType.PolyLine:
                             case ShapeType.PolyLineM:
                             case ShapeType.PolyLineZ:
-                                LineConversion _lineConversion = new LineConversion();
-                                if (_lineConversion.Open(fileName, progressHandler))
+                                LineConversion lineConversion = new LineConversion();
+                                if (lineConversion.Open(fileName, progressHandler))
                                 {
-                                    _conversion = _lineConversion;
+                                    conversion = lineConversion;
                                 }
                                 break;
                             case ShapeType.Polygon:
                             case ShapeType.PolygonM:
                             case ShapeType.PolygonZ:
-                                PolygonConversion _polygonConversion = new PolygonConversion();
-                                if (_polygonConversion.Open(fileName, progressHandler))
+                                PolygonConversion polygonConversion = new PolygonConversion();
+                                if (polygonConversion.Open(fileName, progressHandler))
                                 {
-                                    _conversion = _polygonConversion;
+                                    conversion = polygonConversion;
                                 }
                                 break;
                         }
                         // Column names are checked only after a feature conversion has opened. Any
                         // name starting with a digit, or containing a newline, aborts the whole
                         // open with an exception that lists every offending name.
-                        if (_conversion is FeatureConversion)
+                        if (conversion is FeatureConversion)
                         {
                             // The pattern is anchored to the start of the name, so "1abc" is
                             // rejected and "abc1" is accepted.
                             Regex regex = new Regex(@"^\d+", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
-                            string[] colNames = ((IFeatureLayer)((FeatureConversion)_conversion).Layer).DataSet.GetColumns().Where(f => regex.IsMatch(f.ColumnName.ToString())).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
+                            string[] colNames = ((IFeatureLayer)((FeatureConversion)conversion).Layer).DataSet.GetColumns().Where(f => regex.IsMatch(f.ColumnName.ToString())).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
                             string names = string.Join("，", colNames);
                             if (colNames.Count() > 0)
                             {
                                 throw new NotImplementedException(string.Format("列名不能以数字开头：[{0}]，请删除或修改后再创建", names));
                             }
 
-                            colNames = ((IFeatureLayer)((FeatureConversion)_conversion).Layer).DataSet.GetColumns().Where(f => f.ColumnName.ToString().Contains("\n")).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
+                            colNames = ((IFeatureLayer)((FeatureConversion)conversion).Layer).DataSet.GetColumns().Where(f => f.ColumnName.ToString().Contains("\n")).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
                             names = string.Join("，", colNames);
                             if (colNames.Count() > 0)
                             {
@@ -159,30 +159,30 @@ namespace ZalvaTia.DataProcess.Conversions
                     case ".img":
                     case ".tif":
                     case ".jpg":
-                        ImageConversion _ImageConversion = new ImageConversion();
-                        if (_ImageConversion.Open(fileName, progressHandler))
+                        ImageConversion imageConversion = new ImageConversion();
+                        if (imageConversion.Open(fileName, progressHandler))
                         {
-                            _conversion = _ImageConversion;
+                            conversion = imageConversion;
                         }
                         break;
                     case ".dwg":
-                        DwgConversion _DwgConversion = new DwgConversion();
-                        if (_DwgConversion.Open(fileName, progressHandler))
+                        DwgConversion dwgConversion = new DwgConversion();
+                        if (dwgConversion.Open(fileName, progressHandler))
                         {
-                            _conversion = _DwgConversion;
+                            conversion = dwgConversion;
                         }
                         break;
                 }
             }
-            return _conversion;
+            return conversion;
         }
 
         /// <summary>
         /// Both fields start at 4, the share of the progress bar already used before tiling starts.
         /// Worker progress is added on top of this base.
         /// </summary>
-        private double CurrentProcessPer = 4;
-        private int progress = 4;
+        private double peakProgress = 4;
+        private int baseProgress = 4;
 
 
         /// <summary>
@@ -215,48 +215,48 @@ namespace ZalvaTia.DataProcess.Conversions
                     comm.ExecuteNonQuery();
                     using (SQLiteTransaction tran = conn.BeginTransaction())
                     {
-                        StringBuilder _StringBuilder = new StringBuilder();
+                        StringBuilder sql = new StringBuilder();
                         // Tile bytes live in images and their grid position lives in map, joined
                         // by tile_id. The tiles view below rejoins them into one row per tile.
-                        _StringBuilder.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
-                        _StringBuilder.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
-                        _StringBuilder.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
-                        _StringBuilder.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
+                        sql.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
+                        sql.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
+                        sql.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
+                        sql.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
                         // When the config asks for FTS, the attribute table and its unique index
                         // are both left out. Both checks must stay in step.
                         if (_config == null || !_config.IsFTS)
                         {
-                            _StringBuilder.Append("CREATE TABLE attribute(sp_id INTEGER,dtTime TEXT,dtPic TEXT,dtDoc TEXT,dtMark TEXT,dtVersion TEXT,dtAuthor TEXT);");
+                            sql.Append("CREATE TABLE attribute(sp_id INTEGER,dtTime TEXT,dtPic TEXT,dtDoc TEXT,dtMark TEXT,dtVersion TEXT,dtAuthor TEXT);");
                         }
-                        _StringBuilder.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
-                        _StringBuilder.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
+                        sql.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
+                        sql.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
                         // Every worker's temporary package is made here with the same column
                         // order. AppendTmpSolyData copies rows with SELECT *, which depends on
                         // that order.
-                        _StringBuilder.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
+                        sql.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
 
-                        comm.CommandText = _StringBuilder.ToString();
+                        comm.CommandText = sql.ToString();
                         comm.ExecuteNonQuery();
 
-                        _StringBuilder = new StringBuilder();
-                        _StringBuilder.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
+                        sql = new StringBuilder();
+                        sql.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
                         if (_config == null || !_config.IsFTS)
                         {
-                            _StringBuilder.Append("CREATE UNIQUE INDEX attribute_id ON attribute (sp_id);");
+                            sql.Append("CREATE UNIQUE INDEX attribute_id ON attribute (sp_id);");
                         }
-                        _StringBuilder.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
+                        sql.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
                         // The unique index allows only one tile per zoom, column and row. A second
                         // insert at the same position fails and its batch transaction is not
                         // committed.
-                        _StringBuilder.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
-                        _StringBuilder.Append("CREATE INDEX map_id ON map (tile_id);");
+                        sql.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
+                        sql.Append("CREATE INDEX map_id ON map (tile_id);");
                         // The unique index on metadata name means each metadata key can be stored
                         // only once.
-                        _StringBuilder.Append("CREATE UNIQUE INDEX name ON metadata (name);");
-                        _StringBuilder.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
-                        _StringBuilder.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
+                        sql.Append("CREATE UNIQUE INDEX name ON metadata (name);");
+                        sql.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
+                        sql.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
 
-                        comm.CommandText = _StringBuilder.ToString();
+                        comm.CommandText = sql.ToString();
                         comm.ExecuteNonQuery();
                         tran.Commit();
                     }
@@ -293,29 +293,29 @@ namespace ZalvaTia.DataProcess.Conversions
 
                     using (SQLiteTransaction tran = conn.BeginTransaction())
                     {
-                        StringBuilder _StringBuilder = new StringBuilder();
-                        _StringBuilder.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
-                        _StringBuilder.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
-                        _StringBuilder.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
-                        _StringBuilder.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
-                        _StringBuilder.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
-                        _StringBuilder.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
-                        _StringBuilder.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
+                        StringBuilder sql = new StringBuilder();
+                        sql.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
+                        sql.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
+                        sql.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
+                        sql.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
+                        sql.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
+                        sql.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
+                        sql.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
 
-                        comm.CommandText = _StringBuilder.ToString();
+                        comm.CommandText = sql.ToString();
                         comm.ExecuteNonQuery();
 
-                        _StringBuilder = new StringBuilder();
-                        _StringBuilder.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
+                        sql = new StringBuilder();
+                        sql.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
 
-                        _StringBuilder.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
-                        _StringBuilder.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
-                        _StringBuilder.Append("CREATE INDEX map_id ON map (tile_id);");
-                        _StringBuilder.Append("CREATE UNIQUE INDEX name ON metadata (name);");
-                        _StringBuilder.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
-                        _StringBuilder.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
+                        sql.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
+                        sql.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
+                        sql.Append("CREATE INDEX map_id ON map (tile_id);");
+                        sql.Append("CREATE UNIQUE INDEX name ON metadata (name);");
+                        sql.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
+                        sql.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
 
-                        comm.CommandText = _StringBuilder.ToString();
+                        comm.CommandText = sql.ToString();
                         comm.ExecuteNonQuery();
                         tran.Commit();
                     }
@@ -332,35 +332,35 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <returns></returns>
         protected double GetScaleFactor(int level, double semimajor)
         {
-            double _DpiScale = 0.0;
-            double _screenDpi = 96.0;
+            double scale = 0.0;
+            double screenDpi = 96.0;
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
             {
-                _screenDpi = g.DpiX;
+                screenDpi = g.DpiX;
             }
 
             // Ground size of one pixel at this level, with 256 pixels per tile. For semimajor
             // 6378137 at level 0 this is about 40075016.7 / 256 ≈ 156543 m.
-            double tileWidth = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, level));
+            double resolution = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, level));
             // Dividing by 0.0254 m per inch and multiplying by pixels per inch gives the scale
             // denominator. At 96 DPI and level 0 this is about 156543 × 96 / 0.0254 ≈ 5.9e8.
-            _DpiScale = tileWidth * _screenDpi / 0.0254;
-            return _DpiScale;
+            scale = resolution * screenDpi / 0.0254;
+            return scale;
         }
 
         protected void DeleteSolyAndTmpFiles(string solyPath)
         {
-            string _filnName = Path.GetFileName(solyPath);
+            string solyFileName = Path.GetFileName(solyPath);
             // Every file in the folder whose name starts with the package name is deleted. This
             // covers the numbered worker files "name_0", "name_1" and so on, and also any
             // unrelated file that happens to share that prefix.
             string[] files = Directory.GetFiles(Path.GetDirectoryName(solyPath));
-            foreach (string m_file in files)
+            foreach (string file in files)
             {
-                string _FilnName = Path.GetFileName(m_file);
-                if (_FilnName.StartsWith(_filnName))
+                string fileName = Path.GetFileName(file);
+                if (fileName.StartsWith(solyFileName))
                 {
-                    File.Delete(m_file);
+                    File.Delete(file);
                 }
             }
         }
@@ -385,11 +385,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     int bytesPerPixel = 4; // 根据你的图像格式调整字节数
                     // The stride can be wider than width × 4. This padding is skipped at the end
                     // of each row so the next row starts on its first pixel.
-                    int p = bitmapData.Stride - (bmp.Width * bytesPerPixel);
+                    int rowPadding = bitmapData.Stride - (bmp.Width * bytesPerPixel);
                     unsafe
                     {
                         byte* ptr = (byte*)bitmapData.Scan0;
-                        int _Transparent = 0;
+                        int transparentCount = 0;
                         bool isRgbShp = false;
                         for (int i = 0; i < 256; i++)
                         {
@@ -427,56 +427,56 @@ namespace ZalvaTia.DataProcess.Conversions
                                     ptr[0] = 255;
                                     ptr[1] = 255;
                                     ptr[2] = 255;
-                                    _Transparent++;
+                                    transparentCount++;
                                 }
 
                                 ptr += bytesPerPixel;
 
                             }
-                            ptr += p;//挪动指针
+                            ptr += rowPadding;//挪动指针
                         }
                         // The bits must be unlocked before Save, because Save cannot run on a
                         // locked bitmap.
                         bmp.UnlockBits(bitmapData);
-                        using (MemoryStream m_stream = new MemoryStream())
+                        using (MemoryStream stream = new MemoryStream())
                         {
-                            int numb = 256;
+                            int transparentLimit = 256;
                             // 65536 is 256 × 256, which means every pixel is transparent. No bytes
                             // are produced and null is returned, so an empty tile can be left out.
-                            if (_Transparent == 65536) {
+                            if (transparentCount == 65536) {
                                 return imgByte; 
                             }
                             // More than 256 transparent pixels, or a shapefile tile with partial
                             // alpha, is saved as PNG to keep the transparency. Otherwise JPEG is
                             // used because it gives smaller files. The single "|" evaluates both
                             // sides, which gives the same result here as "||".
-                            if (_Transparent > numb | isRgbShp) 
+                            if (transparentCount > transparentLimit | isRgbShp) 
                             {
-                                bmp.Save(m_stream, ImageFormat.Png);
+                                bmp.Save(stream, ImageFormat.Png);
                             }
                             else
                             {
-                                bmp.Save(m_stream, ImageFormat.Jpeg);
+                                bmp.Save(stream, ImageFormat.Jpeg);
                             }
 
-                            imgByte = new byte[m_stream.Length];
-                            m_stream.Position = 0;
-                            m_stream.Read(imgByte, 0, (int)m_stream.Length);
-                            m_stream.Close();
+                            imgByte = new byte[stream.Length];
+                            stream.Position = 0;
+                            stream.Read(imgByte, 0, (int)stream.Length);
+                            stream.Close();
                         }
                     }
 
                     break;
                 // 24bpp images have no alpha channel, so they always go straight to JPEG.
                 case PixelFormat.Format24bppRgb:
-                        using (MemoryStream m_stream = new MemoryStream())
+                        using (MemoryStream stream = new MemoryStream())
                         {
-                            bmp.Save(m_stream, ImageFormat.Jpeg);
+                            bmp.Save(stream, ImageFormat.Jpeg);
 
-                            imgByte = new byte[m_stream.Length];
-                            m_stream.Position = 0;
-                            m_stream.Read(imgByte, 0, (int)m_stream.Length);
-                            m_stream.Close();
+                            imgByte = new byte[stream.Length];
+                            stream.Position = 0;
+                            stream.Read(imgByte, 0, (int)stream.Length);
+                            stream.Close();
                         }
                     break;
             }
@@ -592,10 +592,9 @@ namespace ZalvaTia.DataProcess.Conversions
                 // This count uses the extent size rounded up, not the grid-aligned bounds. When
                 // the extent straddles a tile edge it can be one row or one column less per level
                 // than the bound-based count.
-                int colum = (int)Math.Ceiling((extent.MaxY - extent.MinY) / tileWidth);
-                int row = (int)Math.Ceiling((extent.MaxX - extent.MinX) / tileWidth);
-                int num = colum * row;
-                count += num;
+                int rowCount = (int)Math.Ceiling((extent.MaxY - extent.MinY) / tileWidth);
+                int colCount = (int)Math.Ceiling((extent.MaxX - extent.MinX) / tileWidth);
+                count += rowCount * colCount;
             }
             return count;
         }
@@ -691,7 +690,7 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             // Splits the whole tile walk, across all levels, into consecutive chunks in row-major
             // order. One worker process gets one chunk.
-            List<LevelRange> levelTasks = new List<LevelRange>();
+            List<LevelRange> levelRanges = new List<LevelRange>();
             int processorCount = Environment.ProcessorCount;
             double startX = 0.0, startY = 0.0;
             if (isLatLon)
@@ -707,34 +706,34 @@ namespace ZalvaTia.DataProcess.Conversions
 
             // The + 1 keeps the number of chunks no higher than the processor count. For example,
             // 1000 tiles on 8 processors gives 126 per chunk: seven full chunks and one of 118.
-            int singleTasksCount = (int)((double)tilesCount / processorCount) + 1;
+            int chunkSize = (int)((double)tilesCount / processorCount) + 1;
 
-            int innnerCount = 0;
-            LevelRange levelTask = null;
+            int countInChunk = 0;
+            LevelRange levelRange = null;
             for (int i = minLevel; i <= maxLevel; i++)
             {
                 int colStart, colEnd, rowStart, rowEnd;
                 GetExtentBound(isLatLon, semimajor, i, extent, out colStart, out colEnd, out rowStart, out rowEnd);
                 // A chunk can cross into the next level. Its MaxLevel then moves forward, while
                 // MinLevel keeps the level where it began.
-                if (levelTask != null)
+                if (levelRange != null)
                 {
-                    levelTask.MaxLevel = i;
+                    levelRange.MaxLevel = i;
                 }
                 for (int j = rowStart; j <= rowEnd; j++)
                 {
-                    if (levelTask != null)
+                    if (levelRange != null)
                     {
                         // The chunk end is recorded as the last row and column reached. Across a
                         // level change these bounds mix rows and columns from different levels, so
                         // the worker must read them together with MinLevel and MaxLevel.
-                        levelTask.MaxLevelRow = j;
+                        levelRange.MaxLevelRow = j;
                     }
                     for (int k = colStart; k <= colEnd; k++)
                     {
-                        if (levelTask == null)
+                        if (levelRange == null)
                         {
-                            levelTask = new LevelRange()
+                            levelRange = new LevelRange()
                             {
                                 MinLevel = i,
                                 MaxLevel = i,
@@ -743,24 +742,24 @@ namespace ZalvaTia.DataProcess.Conversions
                                 MaxLevelRow = j,
                                 MaxLevelCol = k
                             };
-                            levelTasks.Add(levelTask);
+                            levelRanges.Add(levelRange);
                         }
                         else
                         {
-                            levelTask.MaxLevelCol = k;
+                            levelRange.MaxLevelCol = k;
                         }
-                        innnerCount++;
+                        countInChunk++;
                         // When a chunk reaches its size, it is closed and the next tile starts a
                         // new one.
-                        if (innnerCount == singleTasksCount)
+                        if (countInChunk == chunkSize)
                         {
-                            innnerCount = 0;
-                            levelTask = null;
+                            countInChunk = 0;
+                            levelRange = null;
                         }
                     }
                 }
             }
-            return levelTasks;
+            return levelRanges;
         }
 
         /// <summary>
@@ -781,8 +780,8 @@ namespace ZalvaTia.DataProcess.Conversions
             int tilesCount = this.GetTilesCount(extent, minLevel, maxLevel);
             // Same chunk sizing as AllotTaskLevelRange, but it uses the extent-size count from the
             // instance GetTilesCount.
-            int tmpCount = tilesCount / processorCount + 1;
-            int innnerCount = 0;
+            int chunkSize = tilesCount / processorCount + 1;
+            int countInChunk = 0;
             int totalCount = 0;
             for (int i = minLevel; i <= maxLevel; i++)
             {
@@ -817,11 +816,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     for (var k = colStart; k <= colEnd; k++)
                     {
                         taskArgs.ColEnd = k;
-                        innnerCount++;
+                        countInChunk++;
                         totalCount++;
-                        if (innnerCount == tmpCount)
+                        if (countInChunk == chunkSize)
                         {
-                            innnerCount = 0;
+                            countInChunk = 0;
                             // A new chunk is opened only while tiles remain. This avoids an empty
                             // trailing chunk when the count divides exactly.
                             if (totalCount < tilesCount)
@@ -869,11 +868,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     sb.Append("INSERT INTO map VALUES(@zoom_level,@tile_column,@tile_row,@tile_id)");
                     cmd.CommandText = sb.ToString();
 
-                    var fmt_data = cmd.Parameters.Add("tile_data", DbType.Binary);
-                    var fmt_id = cmd.Parameters.Add("tile_id", DbType.String);
-                    var fmt_zoom = cmd.Parameters.Add("zoom_level", DbType.Int32);
-                    var fmt_column = cmd.Parameters.Add("tile_column", DbType.Int32);
-                    var fmt_row = cmd.Parameters.Add("tile_row", DbType.Int32);
+                    var tileDataParam = cmd.Parameters.Add("tile_data", DbType.Binary);
+                    var tileIdParam = cmd.Parameters.Add("tile_id", DbType.String);
+                    var zoomLevelParam = cmd.Parameters.Add("zoom_level", DbType.Int32);
+                    var tileColumnParam = cmd.Parameters.Add("tile_column", DbType.Int32);
+                    var tileRowParam = cmd.Parameters.Add("tile_row", DbType.Int32);
 
                     foreach (var tileInfo in tiles)
                     {
@@ -884,11 +883,11 @@ namespace ZalvaTia.DataProcess.Conversions
                             // batch.
                             break;
                         }
-                        fmt_data.Value = tileInfo.imgByte;
-                        fmt_id.Value = tileInfo.GUID;
-                        fmt_zoom.Value = tileInfo.zoom_level;
-                        fmt_column.Value = tileInfo.column;
-                        fmt_row.Value = tileInfo.row;
+                        tileDataParam.Value = tileInfo.imgByte;
+                        tileIdParam.Value = tileInfo.GUID;
+                        zoomLevelParam.Value = tileInfo.zoom_level;
+                        tileColumnParam.Value = tileInfo.column;
+                        tileRowParam.Value = tileInfo.row;
                         cmd.ExecuteNonQuery();
                     }
                     if (cancellationTokenSource?.IsCancellationRequested != true)
@@ -938,10 +937,7 @@ namespace ZalvaTia.DataProcess.Conversions
 
         protected static string GetGUID()
         {
-            Guid m_Guid = new Guid();
-            m_Guid = Guid.NewGuid();
-            string strGuid = m_Guid.ToString();
-            return strGuid;
+            return Guid.NewGuid().ToString();
         }
 
         /// <summary>
@@ -966,31 +962,30 @@ namespace ZalvaTia.DataProcess.Conversions
             for (int i = minLevel; i <= maxLevel; i++)
             {
                 var cell = new List<object>();
-                double tileWidth = 0.0;
+                double resolution = 0.0;
                 double scale = 0.0;
                 switch (projectionInfo.Unit)
                 {
                     case Units.DecimalDegrees:
                         // In degrees, one pixel at level i is 360 / (256 × 2^i). Level 0 gives
                         // about 1.40625°.
-                        tileWidth = 360 / (256.0 * Math.Pow(2.0, i));
-                        scale = tileWidth * screenDpi / 2.2817208216987997E-07;
+                        resolution = 360 / (256.0 * Math.Pow(2.0, i));
+                        scale = resolution * screenDpi / 2.2817208216987997E-07;
                         break;
                     case Units.Meters:
                         var semimajor = projectionInfo.Semimajor;
                         // Same pixel size and scale as GetScaleFactor, for projected data.
-                        tileWidth = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, i));
-                        scale = tileWidth * screenDpi / 0.0254;
+                        resolution = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, i));
+                        scale = resolution * screenDpi / 0.0254;
                         break;
                 }
                 cell.Add(i);
-                cell.Add(tileWidth);
+                cell.Add(resolution);
                 cell.Add(scale);
                 resolutions.Add(cell);
             }
             JavaScriptSerializer js = new JavaScriptSerializer();
-            var jsonString = js.Serialize(resolutions);
-            return jsonString;
+            return js.Serialize(resolutions);
         }
 
         /// <summary>
@@ -1009,27 +1004,26 @@ namespace ZalvaTia.DataProcess.Conversions
             for (int i = minLevel; i <= maxLevel; i++)
             {
                 var cell = new List<object>();
-                double tileWidth = 0.0;
+                double resolution = 0.0;
                 double scale = 0.0;
                 if (projectionInfo.IsLatLon)
                 {
-                    tileWidth = 360 / (256.0 * Math.Pow(2.0, i));
-                    scale = tileWidth * screenDpi / 2.2817208216987997E-07;
+                    resolution = 360 / (256.0 * Math.Pow(2.0, i));
+                    scale = resolution * screenDpi / 2.2817208216987997E-07;
                 }
                 else
                 {
                     var semimajor = projectionInfo.GeographicInfo.Datum.Spheroid.EquatorialRadius;
-                    tileWidth = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, i));
-                    scale = tileWidth * screenDpi / 0.0254;
+                    resolution = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, i));
+                    scale = resolution * screenDpi / 0.0254;
                 }
                 cell.Add(i);
-                cell.Add(tileWidth);
+                cell.Add(resolution);
                 cell.Add(scale);
                 resolutions.Add(cell);
             }
             JavaScriptSerializer js = new JavaScriptSerializer();
-            var jsonString = js.Serialize(resolutions);
-            return jsonString;
+            return js.Serialize(resolutions);
         }
 
         /// <summary>
@@ -1063,59 +1057,59 @@ namespace ZalvaTia.DataProcess.Conversions
         public void DoCreateTilesProcess(string exePath, string args, SQLiteConnection conn, string tmpSolyPath, string passWords, ConcurrentDictionary<string, double> progressDic, ConcurrentDictionary<string, Process> processesDic, ReportProgressHandler reportProgressHandler = null, CancellationTokenSource cancellationTokenSource = null)
         {
             // The progress high-water mark is reset to the base share each time a worker starts.
-            CurrentProcessPer = this.progress;
-            var m_Process = new Process();
-            m_Process.StartInfo.FileName = exePath;
-            m_Process.StartInfo.Arguments = args;
-            m_Process.StartInfo.UseShellExecute = false;
-            m_Process.StartInfo.CreateNoWindow = true;
-            m_Process.StartInfo.RedirectStandardOutput = true;
-            m_Process.Start();
+            peakProgress = baseProgress;
+            var process = new Process();
+            process.StartInfo.FileName = exePath;
+            process.StartInfo.Arguments = args;
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.CreateNoWindow = true;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.Start();
             // If a process is already stored under this path, the existing entry is kept.
-            processesDic.AddOrUpdate(tmpSolyPath, m_Process, (key, value) =>
+            processesDic.AddOrUpdate(tmpSolyPath, process, (key, value) =>
             {
                 return value;
             });
 
-            string switchString = string.Empty;
-            double progress = 0.0;
+            string line = string.Empty;
+            double totalProgress = 0.0;
             string progressKey = string.Empty;
             string progressValue = string.Empty;
 
             // Worker package paths are built as "<solyPath>_<index>", so the extension is
             // ".soly_3" and the part after "_" is the worker index, "3". A path with no "_" in its
             // extension throws here.
-            string numb = Path.GetExtension(tmpSolyPath).Split('_')[1];
+            string workerIndex = Path.GetExtension(tmpSolyPath).Split('_')[1];
             // Reading stdout until it ends is what makes this call wait for the worker. The merge
             // in WriteImagesTableByProcess runs only after the loop ends.
-            while (!m_Process.StandardOutput.EndOfStream)
+            while (!process.StandardOutput.EndOfStream)
             {
                 if (cancellationTokenSource?.IsCancellationRequested == true)
                 {
                     // Cancellation kills every worker stored so far, not just this one, so a
                     // single check stops the whole run. Each thread then reads its own worker's
                     // output to the end, and the processes are released once all threads are done.
-                    foreach (var child in processesDic)
+                    foreach (var entry in processesDic)
                     {
-                        if (!child.Value.HasExited)
+                        if (!entry.Value.HasExited)
                         {
 
-                            child.Value.Kill();
+                            entry.Value.Kill();
                         }
                     }
                     return;
                 }
-                switchString = m_Process.StandardOutput.ReadLine();
-                Console.WriteLine(numb + "：" + switchString);
+                line = process.StandardOutput.ReadLine();
+                Console.WriteLine(workerIndex + "：" + line);
 
                 // Progress lines are comma-separated, with the key first and the value second.
                 // Each key holds the latest value its worker reported, not a running sum.
-                if (switchString.Contains(",increment"))
+                if (line.Contains(",increment"))
                 {
                     // The worker index is put in front of the key so that equal keys from
                     // different workers do not overwrite each other.
-                    progressKey = numb + "_" + switchString.Split(',')[0];
-                    progressValue = switchString.Split(',')[1];
+                    progressKey = workerIndex + "_" + line.Split(',')[0];
+                    progressValue = line.Split(',')[1];
                     if (progressDic.ContainsKey(progressKey))
                     {
                         // double.Parse uses the current culture. A value written with a different
@@ -1131,20 +1125,20 @@ namespace ZalvaTia.DataProcess.Conversions
                         });
                     }
                     // Overall progress is the base share plus every worker's latest value.
-                    progress = 0;
-                    progress += this.progress;
-                    foreach (var child in progressDic.Values)
+                    totalProgress = 0;
+                    totalProgress += baseProgress;
+                    foreach (var workerProgress in progressDic.Values)
                     {
-                        progress += child;
+                        totalProgress += workerProgress;
                     }
                     // Progress is reported only when it rises above the previous peak, so the bar
                     // never moves backwards when workers report out of step.
                     lock (progressDic)
                     {
-                        if (progress > CurrentProcessPer)
+                        if (totalProgress > peakProgress)
                         {
-                            CurrentProcessPer = progress;
-                            reportProgressHandler?.Invoke("写入图形信息", (int)Math.Floor(CurrentProcessPer), 100);
+                            peakProgress = totalProgress;
+                            reportProgressHandler?.Invoke("写入图形信息", (int)Math.Floor(peakProgress), 100);
                         }
                     }
                 }
@@ -1157,20 +1151,18 @@ namespace ZalvaTia.DataProcess.Conversions
             // Worker arguments are joined with commas into one command line with no quoting, so
             // spaces would split them. A path that already contains "_space" turns into a space on
             // decoding.
-            string str = filePath.Replace(" ", "_space");
-            return str;
+            return filePath.Replace(" ", "_space");
         }
 
         public static string TmpStringToFileName(string tmpString)
         {
-            string filePath = tmpString.Replace("_space", " ");
-            return filePath;
+            return tmpString.Replace("_space", " ");
         }
 
         public void WriteImagesTableByProcess(SQLiteConnection mainConn, string solyPath, string passWords, Extent extent, ReportProgressHandler reportProgressHandler = null, CancellationTokenSource cancellationTokenSource = null)
         {
             object lockObj = new object();
-            Dictionary<string, string> argsParms = new Dictionary<string, string>();
+            Dictionary<string, string> argsByTmpSolyPath = new Dictionary<string, string>();
 
             // Anything other than decimal degrees is treated as projected and uses the semimajor
             // axis.
@@ -1185,43 +1177,43 @@ namespace ZalvaTia.DataProcess.Conversions
             string configFilePath = Path.Combine(Path.GetDirectoryName(Config.OutPath), "tmp.cfg");
             // The progress left over after the base share is split evenly between workers. With
             // base 4 and 8 ranges, each worker adds 96 / 8 = 12.
-            Config.increment = (double)(100 - progress) / levelRanges.Count;
+            Config.increment = (double)(100 - baseProgress) / levelRanges.Count;
             Config.SaveAs(configFilePath);
             foreach (var levelRange in levelRanges)
             {
-                var item = levelRanges.IndexOf(levelRange);
+                var index = levelRanges.IndexOf(levelRange);
                 // The suffix "_<index>" is what DoCreateTilesProcess parses to get the worker
                 // number.
-                var targetSolyPath = string.Format("{0}_{1}", solyPath, item);
+                var targetSolyPath = string.Format("{0}_{1}", solyPath, index);
                 CreateSoly(targetSolyPath, passWords);
 
-                var argParms = new StringBuilder();
+                var args = new StringBuilder();
 
                 var layerPath = FileNameToTmpString(Config.LayerPath);
-                argParms.Append(layerPath + ",");
+                args.Append(layerPath + ",");
 
                 var configPath = FileNameToTmpString(configFilePath);
-                argParms.Append(configPath + ",");
+                args.Append(configPath + ",");
 
                 var outPath = FileNameToTmpString(targetSolyPath);
-                argParms.Append(outPath + ",");
+                args.Append(outPath + ",");
 
                 // The password travels on the command line. It goes through the same space
                 // encoding, and it must not contain commas or it would split the argument list.
-                argParms.Append(FileNameToTmpString(passWords) + ",");
-                argParms.Append(levelRange.MinLevel + ",");
-                argParms.Append(levelRange.MaxLevel + ",");
-                argParms.Append(levelRange.MinLevelCol + ",");
-                argParms.Append(levelRange.MinLevelRow + ",");
-                argParms.Append(levelRange.MaxLevelCol + ",");
-                argParms.Append(levelRange.MaxLevelRow + ",");
-                argParms.Append(isLatLon.ToString() + ",");
+                args.Append(FileNameToTmpString(passWords) + ",");
+                args.Append(levelRange.MinLevel + ",");
+                args.Append(levelRange.MaxLevel + ",");
+                args.Append(levelRange.MinLevelCol + ",");
+                args.Append(levelRange.MinLevelRow + ",");
+                args.Append(levelRange.MaxLevelCol + ",");
+                args.Append(levelRange.MaxLevelRow + ",");
+                args.Append(isLatLon.ToString() + ",");
                 // Arguments are positional: layer, config, output, password, min and max level,
                 // min col and row, max col and row, isLatLon, semimajor. The worker must read them
                 // in this order.
-                argParms.Append(semimajor);
+                args.Append(semimajor);
 
-                argsParms.Add(targetSolyPath, argParms.ToString());
+                argsByTmpSolyPath.Add(targetSolyPath, args.ToString());
             }
 
             ConcurrentDictionary<string, double> progressDic = new ConcurrentDictionary<string, double>();
@@ -1231,14 +1223,13 @@ namespace ZalvaTia.DataProcess.Conversions
             {
                 if (cancellationTokenSource?.IsCancellationRequested != true)
                 {
-                    string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalvaTia.DataProcess.Conversions.TileCreator.exe");
-                    string array = item.Value;
+                    string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalvaTia.DataProcess.Conversions.TileCreator.exe");
                     string tmpSolyPath = item.Key;
 
                     
                     // This blocks until the worker closes its output. Only then is its package
                     // merged.
-                    DoCreateTilesProcess(filePath, item.Value, mainConn, tmpSolyPath, passWords, progressDic, processesDic, reportProgressHandler, cancellationTokenSource);
+                    DoCreateTilesProcess(exePath, item.Value, mainConn, tmpSolyPath, passWords, progressDic, processesDic, reportProgressHandler, cancellationTokenSource);
 
 
                     // All merges share one connection and the fixed alias db2, so only one attach,
@@ -1265,23 +1256,23 @@ namespace ZalvaTia.DataProcess.Conversions
             // per processor, which matches how many ranges were made.
             if (!Config.UseFastMode)
             {
-                foreach (var child in argsParms)
+                foreach (var entry in argsByTmpSolyPath)
                 {
-                    action(child);
+                    action(entry);
                 }
             }
             else
             {
-                Parallel.ForEach(argsParms, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount }, item => action(item));
+                Parallel.ForEach(argsByTmpSolyPath, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount }, item => action(item));
             }
-            foreach (var child in processesDic.Values)
+            foreach (var process in processesDic.Values)
             {
-                child.Dispose();
+                process.Dispose();
             }
 
             File.Delete(configFilePath);
             // Reports the base share, not 100. The caller must move the bar on after this call.
-            reportProgressHandler?.Invoke("写入图形信息", progress, 100);
+            reportProgressHandler?.Invoke("写入图形信息", baseProgress, 100);
         }
         public static string GetPassWords(string filePath)
         {
