@@ -122,9 +122,9 @@ namespace ZalvaTia.DataProcess.Conversions
         }
         public override bool Open(string fileName, IProgressHandler progressHandler = null)
         {
-            bool reValue = false;
+            bool opened = false;
             Config.LayerPath = fileName;
-            string resumeName = Path.GetFileNameWithoutExtension(fileName);
+            string layerName = Path.GetFileNameWithoutExtension(fileName);
             // A missing file is not an error here. The method returns false and Layer is left
             // unchanged.
             if (File.Exists(fileName))
@@ -138,18 +138,18 @@ namespace ZalvaTia.DataProcess.Conversions
                     {
                         Layer = new DotSpatial.Controls.MapImageLayer(gdalImage);
                         Config.Projection = Config.GetProjection(fileName);
-                        reValue = true;
+                        opened = true;
                     }
                     else
                         throw new Exception();
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception($"打开失败！请检查图层“{resumeName}”是否有金字塔数据。{ex.Message}");
+                    throw new Exception($"打开失败！请检查图层“{layerName}”是否有金字塔数据。{ex.Message}");
                 }
             }
 
-            return reValue;
+            return opened;
         }
         public static void WriteTilesToSoly(string layerPath,
              string configPath,
@@ -180,9 +180,9 @@ namespace ZalvaTia.DataProcess.Conversions
                     // truncates.
                     var increment = imageConfig.increment / (maxLevel - minLevel + 1);
 
-                    double xavg, yavg, tileWidth;
-                    int rowcount, processvalue;
-                    double preincrement;
+                    double minX, maxY, tileWidth;
+                    int rowSteps, rowsDone;
+                    double levelProgress;
                     for (int level = minLevel; level <= maxLevel; level++)
                     {
                         tileWidth = 0;
@@ -204,41 +204,41 @@ namespace ZalvaTia.DataProcess.Conversions
                         // first level starts at the given start row and the last level ends at the
                         // given end row. This lets a caller resume part way through, or limit the
                         // work to a slice.
-                        int ymin = minRowNumber;
-                        int ymax = maxRowNumber;
+                        int firstRow = minRowNumber;
+                        int lastRow = maxRowNumber;
                         if (level == minLevel)
                         {
-                            ymin = minLevelRow;
+                            firstRow = minLevelRow;
                         }
                         if (level == maxLevel)
                         {
-                            ymax = maxLevelRow;
+                            lastRow = maxLevelRow;
                         }
 
                         // This is the number of row steps, not the number of rows, so 0 means a
                         // single row. The division below depends on that.
-                        rowcount = ymax - ymin;
-                        processvalue = 0;
-                        preincrement = 0.0;
-                        for (int row = ymin; row <= ymax; row++)
+                        rowSteps = lastRow - firstRow;
+                        rowsDone = 0;
+                        levelProgress = 0.0;
+                        for (int row = firstRow; row <= lastRow; row++)
                         {
-                            processvalue = row - ymin;
-                            if (ymax == 0 || maxColNumber == 0 || rowcount == 0)
+                            rowsDone = row - firstRow;
+                            if (lastRow == 0 || maxColNumber == 0 || rowSteps == 0)
                             {
-                                preincrement = increment;
+                                levelProgress = increment;
                             }
                             else
                             {
                                 // Progress within a level is the share of rows done times the
                                 // level's share of the budget. For example, with increment 30,
                                 // rows 10 to 20 and row 15, the value is 5/10*30 = 15. The guard
-                                // above stops a divide by zero when a level has one row (rowcount
+                                // above stops a divide by zero when a level has one row (rowSteps
                                 // 0); in that case the full share is used at once.
-                                preincrement = (processvalue * 1.0 / rowcount * 1.0) * increment;
+                                levelProgress = (rowsDone * 1.0 / rowSteps * 1.0) * increment;
                             }
-                            if (preincrement > 1)
+                            if (levelProgress > 1)
                             {
-                                Console.WriteLine($"{level},{preincrement},increment");
+                                Console.WriteLine($"{level},{levelProgress},increment");
                             }
                             if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                             {
@@ -248,10 +248,10 @@ namespace ZalvaTia.DataProcess.Conversions
                             // (r+1)*w up to yStart - r*w. Columns count rightward: col c covers
                             // xStart + c*w up to xStart + (c+1)*w. For example, with w = 10, row 2
                             // spans yStart-30 to yStart-20.
-                            yavg = yStart - row * tileWidth;
+                            maxY = yStart - row * tileWidth;
                             double minY = yStart - (row + 1) * tileWidth;
-                            var xmin = minColNumber;
-                            var xmax = maxColNumber;
+                            var firstCol = minColNumber;
+                            var lastCol = maxColNumber;
 
                             // The column start is narrowed only on the first row of the first
                             // level, and the column end only on the last row of the last level.
@@ -261,25 +261,25 @@ namespace ZalvaTia.DataProcess.Conversions
                             {
                                 if (row == minLevelRow)
                                 {
-                                    xmin = minLevelCol;
+                                    firstCol = minLevelCol;
                                 }
                             }
                             if (level == maxLevel)
                             {
                                 if (row == maxLevelRow)
                                 {
-                                    xmax = maxLevelCol;
+                                    lastCol = maxLevelCol;
                                 }
                             }
-                            for (int col = xmin; col <= xmax; col++)
+                            for (int col = firstCol; col <= lastCol; col++)
                             {
                                 if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                                 {
                                     break;
                                 }
-                                xavg = xStart + col * tileWidth;
+                                minX = xStart + col * tileWidth;
                                 double maxX = xStart + (col + 1) * tileWidth;
-                                Extent extent = new Extent(xavg, minY, maxX, yavg);
+                                Extent extent = new Extent(minX, minY, maxX, maxY);
                                 TileInfo tileInfo = new TileInfo
                                 {
                                     GUID = GetGUID(),
@@ -383,7 +383,7 @@ namespace ZalvaTia.DataProcess.Conversions
             // This is because a single GdalImage and a single SQLite connection are not shared
             // across threads. The results are merged into the main connection one at a time under
             // the lock.
-            var result = Parallel.ForEach(totalTasks, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, (tasks) =>
+            Parallel.ForEach(totalTasks, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, (tasks) =>
             {
                 if (cancellationTokenSource?.IsCancellationRequested != true)
                 {
@@ -391,11 +391,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     // IndexOf finds the first equal entry, so two equal groups would collide on
                     // the same name.
                     var index = totalTasks.IndexOf(tasks);
-                    var tmpsolypath = $"{solyPath}_{index}";
-                    CreateSoly(tmpsolypath, passWords);
-                    using (var tgdalImage = GdalImageProvider.Open(Config.LayerPath) as GdalImage)
+                    var tmpSolyPath = $"{solyPath}_{index}";
+                    CreateSoly(tmpSolyPath, passWords);
+                    using (var tmpGdalImage = GdalImageProvider.Open(Config.LayerPath) as GdalImage)
                     {
-                        using (SQLiteConnection tmpconn = OpenSoly(tmpsolypath, passWords))
+                        using (SQLiteConnection tmpConn = OpenSoly(tmpSolyPath, passWords))
                         {
                             foreach (var task in tasks)
                             {
@@ -403,11 +403,11 @@ namespace ZalvaTia.DataProcess.Conversions
                                 {
                                     break;
                                 }
-                                WriteTilesToTmpSoly(tgdalImage, tmpconn, task, cancellationTokenSource);
+                                WriteTilesToTmpSoly(tmpGdalImage, tmpConn, task, cancellationTokenSource);
                             }
-                            tmpconn.Close();
+                            tmpConn.Close();
                         }
-                        tgdalImage.Close();
+                        tmpGdalImage.Close();
                     }
                     if (cancellationTokenSource?.IsCancellationRequested != true)
                     {
@@ -419,7 +419,7 @@ namespace ZalvaTia.DataProcess.Conversions
                             if (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested)
                             {
                                 reportProgressHandler?.Invoke("写入图形信息", progress, 100);
-                                AppendTmpSolyData(conn, tmpsolypath, passWords);
+                                AppendTmpSolyData(conn, tmpSolyPath, passWords);
 
                                 // The increment is truncated to an int on each step. For example,
                                 // 70/8 = 8.75 adds 8 per group, so the total can finish below 100.
@@ -429,7 +429,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         }
                     }
                     // The temporary file is deleted whether or not the group was merged.
-                    File.Delete(tmpsolypath);
+                    File.Delete(tmpSolyPath);
 
                 }
             });
@@ -441,14 +441,14 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             double tileWidth = GetTileWidth(taskArgs.Level);
             //原点
-            double x_origin = 0;
-            double y_origin = 0;
-            GetStartPosition(out x_origin, out y_origin);
+            double originX = 0;
+            double originY = 0;
+            GetStartPosition(out originX, out originY);
             // The column range comes from the image extent measured against the tiling origin. For
             // example, MinX 25 with origin 0 and width 10 gives column 2. RowStart and RowEnd come
             // from the task itself, and ColStart and ColEnd cut only its first and last rows.
-            int minimumX = (int)Math.Floor((gdalImage.Extent.MinX - x_origin) / tileWidth);
-            int maximumX = (int)Math.Floor((gdalImage.Extent.MaxX - x_origin) / tileWidth);
+            int minCol = (int)Math.Floor((gdalImage.Extent.MinX - originX) / tileWidth);
+            int maxCol = (int)Math.Floor((gdalImage.Extent.MaxX - originX) / tileWidth);
             List<TileInfo> tileInfos = new List<TileInfo>();
             Rectangle rect = new Rectangle(0, 0, 256, 256);
 
@@ -458,27 +458,27 @@ namespace ZalvaTia.DataProcess.Conversions
                 {
                     break;
                 }
-                double y_avg = y_origin - j * tileWidth;
-                double minY = y_origin - (j + 1) * tileWidth;
-                var minimumXc = minimumX;
+                double maxY = originY - j * tileWidth;
+                double minY = originY - (j + 1) * tileWidth;
+                var colStart = minCol;
                 if (j == taskArgs.RowStart)
                 {
-                    minimumXc = taskArgs.ColStart;
+                    colStart = taskArgs.ColStart;
                 }
-                var maximumXc = maximumX;
+                var colEnd = maxCol;
                 if (j == taskArgs.RowEnd)
                 {
-                    maximumXc = taskArgs.ColEnd;
+                    colEnd = taskArgs.ColEnd;
                 }
-                for (int i = minimumXc; i <= maximumXc; i++)
+                for (int i = colStart; i <= colEnd; i++)
                 {
                     if (cancellationTokenSource?.IsCancellationRequested == true)
                     {
                         break;
                     }
-                    double x_avg = x_origin + i * tileWidth;
-                    double maxX = x_origin + (i + 1) * tileWidth;
-                    Extent extent = new Extent(x_avg, minY, maxX, y_avg);
+                    double minX = originX + i * tileWidth;
+                    double maxX = originX + (i + 1) * tileWidth;
+                    Extent extent = new Extent(minX, minY, maxX, maxY);
                     TileInfo tileInfo = new TileInfo
                     {
                         GUID = GetGUID(),
@@ -551,7 +551,7 @@ namespace ZalvaTia.DataProcess.Conversions
             double xmax = gdalImage.Extent.MaxX;
             double ymax = gdalImage.Extent.MaxY;
             double zmax = 0;
-            string editalButl = string.Empty;
+            string editable = string.Empty;
             string isanalysis = string.Empty;
             string fields = string.Empty;
             string renderer = string.Empty;
@@ -601,7 +601,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 }
                 thumbnail= BitmapToBuffer(bmp,-1);
             }
-            string rigkind = string.Empty;
+            string rightType = string.Empty;
 
             // All metadata rows are inserted in one batched command inside one transaction. As a
             // result, either every key is written or none is.
@@ -694,7 +694,7 @@ namespace ZalvaTia.DataProcess.Conversions
                     sb.Append("INSERT INTO metadata VALUES('renderer',@renderer);");
                     sb.Append("INSERT INTO metadata VALUES('rendererfield',@rendererfield);");
                     sb.Append("INSERT INTO metadata VALUES('thumbnail',@thumbnail);");
-                    cmd.Parameters.AddWithValue("editable", editalButl);
+                    cmd.Parameters.AddWithValue("editable", editable);
                     cmd.Parameters.AddWithValue("isanalysis", isanalysis);
                     cmd.Parameters.AddWithValue("fields", fields);
                     cmd.Parameters.AddWithValue("renderer", renderer);
@@ -702,7 +702,7 @@ namespace ZalvaTia.DataProcess.Conversions
                     cmd.Parameters.AddWithValue("thumbnail", thumbnail);
 
                     sb.Append("INSERT INTO metadata VALUES('righttype',@righttype);");
-                    cmd.Parameters.AddWithValue("righttype", rigkind);
+                    cmd.Parameters.AddWithValue("righttype", rightType);
 
                     cmd.CommandText = sb.ToString();
                     cmd.ExecuteNonQuery();
