@@ -68,7 +68,7 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <param name="progressHandler">进度处理器</param>
         public override bool Open(string fileName, IProgressHandler progressHandler)
         {
-            bool b = false;
+            bool opened = false;
             // LayerPath is set before the existence check, so it records the path even when the
             // method returns false.
             Config.LayerPath = fileName;
@@ -146,10 +146,10 @@ namespace ZalvaTia.DataProcess.Conversions
                         }
                     }
                     // True means a layer was built, even when the file holds no features.
-                    b = true;
+                    opened = true;
                 }
             }
-            return b;
+            return opened;
         }
     }
 }
