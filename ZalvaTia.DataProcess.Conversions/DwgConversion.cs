@@ -111,10 +111,10 @@ namespace ZalvaTia.DataProcess.Conversions
                     int lastRow = level == maxLevel ? maxLevelRow : maxRow;
                     for (int row = firstRow; row <= lastRow && cancellationTokenSource?.IsCancellationRequested != true; row++)
                     {
-                        double preincrement = lastRow == firstRow ? increment : (row - firstRow) * 1.0 / (lastRow - firstRow) * increment;
-                        if (preincrement > 1)
+                        double levelProgress = lastRow == firstRow ? increment : (row - firstRow) * 1.0 / (lastRow - firstRow) * increment;
+                        if (levelProgress > 1)
                         {
-                            System.Console.WriteLine($"{level},{preincrement},increment");
+                            System.Console.WriteLine($"{level},{levelProgress},increment");
                         }
                         int firstCol = level == minLevel && row == minLevelRow ? minLevelCol : minCol;
                         int lastCol = level == maxLevel && row == maxLevelRow ? maxLevelCol : maxCol;
