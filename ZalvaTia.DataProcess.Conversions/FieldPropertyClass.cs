@@ -198,22 +198,22 @@ namespace ZalvaTia.DataProcess.Conversions
                         };
                         // Stays true only while no domain has children. A single nested domain
                         // leaves Values as the empty list set above.
-                        bool flag = true;
+                        bool domainsAreFlat = true;
                         foreach (FieldDomain fieldDomain in fieldConfig.FieldDomains)
                         {
                             if (fieldDomain != null)
                             {
                                 if (fieldDomain.Children.Count > 0)
-                                    flag = false;
-                                KeyValuePair<string, object> keyValuePair = FieldDomain.FieldCategoryToKeyValuePair(fieldDomain);
+                                    domainsAreFlat = false;
+                                KeyValuePair<string, object> domainEntry = FieldDomain.FieldCategoryToKeyValuePair(fieldDomain);
                                 // Dictionary.Add throws ArgumentException on a repeated key, which
                                 // aborts the whole build.
-                                fieldPropertyClass.Domain.Add(keyValuePair.Key, keyValuePair.Value);
+                                fieldPropertyClass.Domain.Add(domainEntry.Key, domainEntry.Value);
                             }
                         }
                         // The non-short-circuit & evaluates both sides. Values is filled only when
                         // there is at least one domain and all of them are flat.
-                        if (fieldConfig.FieldDomains.Count > 0 & flag)
+                        if (fieldConfig.FieldDomains.Count > 0 & domainsAreFlat)
                             fieldPropertyClass.Values = fieldConfig.FieldDomains.Select<FieldDomain, string>((Func<FieldDomain, string>)(f => f.Name)).ToList<string>();
                         fieldPropertyClass.Caption = fieldConfig.Caption;
                         fieldPropertyClass.Name = columnName;
@@ -256,7 +256,7 @@ namespace ZalvaTia.DataProcess.Conversions
           bool Editable,
           IFeatureConfig config)
         {
-            List<Dictionary<string, object>> dictionaryList = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> fieldDescriptors = new List<Dictionary<string, object>>();
             List<FieldPropertyClass> fieldsProperty = FieldPropertyClass.GetFieldsProperty(featureSet, config);
             List<string> defaultFields = new List<string>()
             {
@@ -274,21 +274,21 @@ namespace ZalvaTia.DataProcess.Conversions
                 if (fieldsProperty.Any<FieldPropertyClass>((Func<FieldPropertyClass, bool>)(x => x.Name == defaultFields[index])))
                     defaultFields.RemoveAt(index);
             }
-            foreach (string str in defaultFields)
+            foreach (string defaultField in defaultFields)
             {
                 // A default field that exists as a table column but has no configuration is also
                 // left out. A lookup by name falls back to a case-insensitive match.
-                if (featureSet.DataTable.Columns[str] == null)
+                if (featureSet.DataTable.Columns[defaultField] == null)
                 {
-                    Dictionary<string, object> dictionary = new Dictionary<string, object>()
+                    Dictionary<string, object> fieldDescriptor = new Dictionary<string, object>()
                     {
                         {
                             "name",
-                            (object) str
+                            (object) defaultField
                         },
                         {
                             "editable",
-                            str.Equals("dtMark") ? (object) 1 : (object) 0
+                            defaultField.Equals("dtMark") ? (object) 1 : (object) 0
                         },
                         {
                             "type",
@@ -308,7 +308,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         },
                         {
                             "caption",
-                            (object) str
+                            (object) defaultField
                         },
                         {
                             "pluglayer",
@@ -328,7 +328,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         }
                     };
                     // Default-field entries come before all configured fields in the output.
-                    dictionaryList.Add(dictionary);
+                    fieldDescriptors.Add(fieldDescriptor);
                 }
             }
             foreach (FieldPropertyClass fieldPropertyClass in fieldsProperty)
@@ -337,7 +337,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 // Visible.
                 if (fieldPropertyClass.Visible)
                 {
-                    Dictionary<string, object> dictionary = new Dictionary<string, object>()
+                    Dictionary<string, object> fieldDescriptor = new Dictionary<string, object>()
                     {
                         {
                             "name",
@@ -384,10 +384,10 @@ namespace ZalvaTia.DataProcess.Conversions
                             (object) fieldPropertyClass.Analysis
                         }
                     };
-                    dictionaryList.Add(dictionary);
+                    fieldDescriptors.Add(fieldDescriptor);
                 }
             }
-            return FieldPropertyClass.JavaScriptSerializer.Serialize((object) dictionaryList);
+            return FieldPropertyClass.JavaScriptSerializer.Serialize((object) fieldDescriptors);
         }
     }
 }
