@@ -180,7 +180,7 @@ namespace ZalvaTia.DataProcess.Conversions
             // "dtPic" followed by digits (e.g. "DTPIC3", "dtPic12") is dropped. A bare "dtPic"
             // with no digits is kept.
             Regex picsRegex = new Regex("dtPic\\d+", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.CultureInvariant);
-            foreach (DataColumn column in ((IAttributeSource)featureSet).GetColumns().Where<DataColumn>((Func<DataColumn, bool>)(f => !picsRegex.IsMatch(f.ColumnName))).ToArray<DataColumn>())
+            foreach (DataColumn column in featureSet.GetColumns().Where(f => !picsRegex.IsMatch(f.ColumnName)).ToArray())
             {
                 string columnName = column.ColumnName;
                 // The "sp_id" column is skipped in any letter case.
@@ -188,7 +188,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 {
                     // Matching is exact and case-sensitive. A column with no matching FieldConfig
                     // gets no entry at all, so the output describes only configured columns.
-                    FieldConfig fieldConfig = config.FieldConfigs.FirstOrDefault<FieldConfig>((Func<FieldConfig, bool>)(x => x.Name == column.ColumnName));
+                    FieldConfig fieldConfig = config.FieldConfigs.FirstOrDefault(x => x.Name == column.ColumnName);
                     if (fieldConfig != null)
                     {
                         FieldPropertyClass fieldPropertyClass = new FieldPropertyClass()
@@ -214,12 +214,12 @@ namespace ZalvaTia.DataProcess.Conversions
                         // The non-short-circuit & evaluates both sides. Values is filled only when
                         // there is at least one domain and all of them are flat.
                         if (fieldConfig.FieldDomains.Count > 0 & domainsAreFlat)
-                            fieldPropertyClass.Values = fieldConfig.FieldDomains.Select<FieldDomain, string>((Func<FieldDomain, string>)(f => f.Name)).ToList<string>();
+                            fieldPropertyClass.Values = fieldConfig.FieldDomains.Select(f => f.Name).ToList();
                         fieldPropertyClass.Caption = fieldConfig.Caption;
                         fieldPropertyClass.Name = columnName;
                         // DataColumn.MaxLength is -1 unless a length was set, so non-string
                         // columns usually report a width of -1.
-                        fieldPropertyClass.Width = (double)column.MaxLength;
+                        fieldPropertyClass.Width = column.MaxLength;
                         fieldPropertyClass.PlugField = "";
                         fieldPropertyClass.PlugLayer = "";
                         fieldPropertyClass.Plugwhere = "";
@@ -271,7 +271,7 @@ namespace ZalvaTia.DataProcess.Conversions
             // default field that is already configured is described by its configuration instead.
             for (int index = defaultFields.Count - 1; index >= 0; --index)
             {
-                if (fieldsProperty.Any<FieldPropertyClass>((Func<FieldPropertyClass, bool>)(x => x.Name == defaultFields[index])))
+                if (fieldsProperty.Any(x => x.Name == defaultFields[index]))
                     defaultFields.RemoveAt(index);
             }
             foreach (string defaultField in defaultFields)
@@ -284,47 +284,47 @@ namespace ZalvaTia.DataProcess.Conversions
                     {
                         {
                             "name",
-                            (object) defaultField
+                            defaultField
                         },
                         {
                             "editable",
-                            defaultField.Equals("dtMark") ? (object) 1 : (object) 0
+                            defaultField.Equals("dtMark") ? 1 : 0
                         },
                         {
                             "type",
-                            (object) "string"
+                            "string"
                         },
                         {
                             "width",
-                            (object) 255
+                            255
                         },
                         {
                             "values",
-                            (object) new List<string>()
+                            new List<string>()
                         },
                         {
                             "domain",
-                            (object) new Dictionary<string, object>()
+                            new Dictionary<string, object>()
                         },
                         {
                             "caption",
-                            (object) defaultField
+                            defaultField
                         },
                         {
                             "pluglayer",
-                            (object) ""
+                            ""
                         },
                         {
                             "plugfield",
-                            (object) ""
+                            ""
                         },
                         {
                             "plugwhere",
-                            (object) ""
+                            ""
                         },
                         {
                             "analysis",
-                            (object) ""
+                            ""
                         }
                     };
                     // Default-field entries come before all configured fields in the output.
@@ -341,53 +341,53 @@ namespace ZalvaTia.DataProcess.Conversions
                     {
                         {
                             "name",
-                            (object) fieldPropertyClass.Name
+                            fieldPropertyClass.Name
                         },
                         {
                             "editable",
-                            Editable ? (object) 1 : (object) 0
+                            Editable ? 1 : 0
                         },
                         {
                             "type",
-                            (object) fieldPropertyClass.Type
+                            fieldPropertyClass.Type
                         },
                         {
                             "width",
-                            (object) fieldPropertyClass.Width
+                            fieldPropertyClass.Width
                         },
                         {
                             "values",
-                            (object) fieldPropertyClass.Values
+                            fieldPropertyClass.Values
                         },
                         {
                             "domain",
-                            (object) fieldPropertyClass.Domain
+                            fieldPropertyClass.Domain
                         },
                         {
                             "caption",
-                            (object) fieldPropertyClass.Caption
+                            fieldPropertyClass.Caption
                         },
                         {
                             "pluglayer",
-                            (object) fieldPropertyClass.PlugLayer
+                            fieldPropertyClass.PlugLayer
                         },
                         {
                             "plugfield",
-                            (object) fieldPropertyClass.PlugField
+                            fieldPropertyClass.PlugField
                         },
                         {
                             "plugwhere",
-                            (object) fieldPropertyClass.Plugwhere
+                            fieldPropertyClass.Plugwhere
                         },
                         {
                             "analysis",
-                            (object) fieldPropertyClass.Analysis
+                            fieldPropertyClass.Analysis
                         }
                     };
                     fieldDescriptors.Add(fieldDescriptor);
                 }
             }
-            return FieldPropertyClass.JavaScriptSerializer.Serialize((object) fieldDescriptors);
+            return FieldPropertyClass.JavaScriptSerializer.Serialize(fieldDescriptors);
         }
     }
 }
