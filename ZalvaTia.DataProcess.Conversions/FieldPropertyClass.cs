@@ -180,7 +180,7 @@ namespace ZalvaTia.DataProcess.Conversions
             // "dtPic" followed by digits (e.g. "DTPIC3", "dtPic12") is dropped. A bare "dtPic"
             // with no digits is kept.
             Regex picsRegex = new Regex("dtPic\\d+", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.CultureInvariant);
-            foreach (DataColumn column in ((IAttributeSource)featureSet).GetColumns().Where<DataColumn>((Func<DataColumn, bool>)(f => !picsRegex.IsMatch(f.ColumnName))).ToArray<DataColumn>())
+            foreach (DataColumn column in featureSet.GetColumns().Where(f => !picsRegex.IsMatch(f.ColumnName)).ToArray())
             {
                 string columnName = column.ColumnName;
                 // The "sp_id" column is skipped in any letter case.
@@ -188,7 +188,7 @@ namespace ZalvaTia.DataProcess.Conversions
                 {
                     // Matching is exact and case-sensitive. A column with no matching FieldConfig
                     // gets no entry at all, so the output describes only configured columns.
-                    FieldConfig fieldConfig = config.FieldConfigs.FirstOrDefault<FieldConfig>((Func<FieldConfig, bool>)(x => x.Name == column.ColumnName));
+                    FieldConfig fieldConfig = config.FieldConfigs.FirstOrDefault(x => x.Name == column.ColumnName);
                     if (fieldConfig != null)
                     {
                         FieldPropertyClass fieldPropertyClass = new FieldPropertyClass()
@@ -198,28 +198,28 @@ namespace ZalvaTia.DataProcess.Conversions
                         };
                         // Stays true only while no domain has children. A single nested domain
                         // leaves Values as the empty list set above.
-                        bool flag = true;
+                        bool domainsAreFlat = true;
                         foreach (FieldDomain fieldDomain in fieldConfig.FieldDomains)
                         {
                             if (fieldDomain != null)
                             {
                                 if (fieldDomain.Children.Count > 0)
-                                    flag = false;
-                                KeyValuePair<string, object> keyValuePair = FieldDomain.FieldCategoryToKeyValuePair(fieldDomain);
+                                    domainsAreFlat = false;
+                                KeyValuePair<string, object> domainEntry = FieldDomain.FieldCategoryToKeyValuePair(fieldDomain);
                                 // Dictionary.Add throws ArgumentException on a repeated key, which
                                 // aborts the whole build.
-                                fieldPropertyClass.Domain.Add(keyValuePair.Key, keyValuePair.Value);
+                                fieldPropertyClass.Domain.Add(domainEntry.Key, domainEntry.Value);
                             }
                         }
                         // The non-short-circuit & evaluates both sides. Values is filled only when
                         // there is at least one domain and all of them are flat.
-                        if (fieldConfig.FieldDomains.Count > 0 & flag)
-                            fieldPropertyClass.Values = fieldConfig.FieldDomains.Select<FieldDomain, string>((Func<FieldDomain, string>)(f => f.Name)).ToList<string>();
+                        if (fieldConfig.FieldDomains.Count > 0 & domainsAreFlat)
+                            fieldPropertyClass.Values = fieldConfig.FieldDomains.Select(f => f.Name).ToList();
                         fieldPropertyClass.Caption = fieldConfig.Caption;
                         fieldPropertyClass.Name = columnName;
                         // DataColumn.MaxLength is -1 unless a length was set, so non-string
                         // columns usually report a width of -1.
-                        fieldPropertyClass.Width = (double)column.MaxLength;
+                        fieldPropertyClass.Width = column.MaxLength;
                         fieldPropertyClass.PlugField = "";
                         fieldPropertyClass.PlugLayer = "";
                         fieldPropertyClass.Plugwhere = "";
@@ -256,7 +256,7 @@ namespace ZalvaTia.DataProcess.Conversions
           bool Editable,
           IFeatureConfig config)
         {
-            List<Dictionary<string, object>> dictionaryList = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> fieldDescriptors = new List<Dictionary<string, object>>();
             List<FieldPropertyClass> fieldsProperty = FieldPropertyClass.GetFieldsProperty(featureSet, config);
             List<string> defaultFields = new List<string>()
             {
@@ -271,64 +271,64 @@ namespace ZalvaTia.DataProcess.Conversions
             // default field that is already configured is described by its configuration instead.
             for (int index = defaultFields.Count - 1; index >= 0; --index)
             {
-                if (fieldsProperty.Any<FieldPropertyClass>((Func<FieldPropertyClass, bool>)(x => x.Name == defaultFields[index])))
+                if (fieldsProperty.Any(x => x.Name == defaultFields[index]))
                     defaultFields.RemoveAt(index);
             }
-            foreach (string str in defaultFields)
+            foreach (string defaultField in defaultFields)
             {
                 // A default field that exists as a table column but has no configuration is also
                 // left out. A lookup by name falls back to a case-insensitive match.
-                if (featureSet.DataTable.Columns[str] == null)
+                if (featureSet.DataTable.Columns[defaultField] == null)
                 {
-                    Dictionary<string, object> dictionary = new Dictionary<string, object>()
+                    Dictionary<string, object> fieldDescriptor = new Dictionary<string, object>()
                     {
                         {
                             "name",
-                            (object) str
+                            defaultField
                         },
                         {
                             "editable",
-                            str.Equals("dtMark") ? (object) 1 : (object) 0
+                            defaultField.Equals("dtMark") ? 1 : 0
                         },
                         {
                             "type",
-                            (object) "string"
+                            "string"
                         },
                         {
                             "width",
-                            (object) 255
+                            255
                         },
                         {
                             "values",
-                            (object) new List<string>()
+                            new List<string>()
                         },
                         {
                             "domain",
-                            (object) new Dictionary<string, object>()
+                            new Dictionary<string, object>()
                         },
                         {
                             "caption",
-                            (object) str
+                            defaultField
                         },
                         {
                             "pluglayer",
-                            (object) ""
+                            ""
                         },
                         {
                             "plugfield",
-                            (object) ""
+                            ""
                         },
                         {
                             "plugwhere",
-                            (object) ""
+                            ""
                         },
                         {
                             "analysis",
-                            (object) ""
+                            ""
                         }
                     };
                     // Default-field entries come before all configured fields in the output.
-                    dictionaryList.Add(dictionary);
+                    fieldDescriptors.Add(fieldDescriptor);
                 }
             }
             foreach (FieldPropertyClass fieldPropertyClass in fieldsProperty)
@@ -337,57 +337,57 @@ namespace ZalvaTia.DataProcess.Conversions
                 // Visible.
                 if (fieldPropertyClass.Visible)
                 {
-                    Dictionary<string, object> dictionary = new Dictionary<string, object>()
+                    Dictionary<string, object> fieldDescriptor = new Dictionary<string, object>()
                     {
                         {
                             "name",
-                            (object) fieldPropertyClass.Name
+                            fieldPropertyClass.Name
                         },
                         {
                             "editable",
-                            Editable ? (object) 1 : (object) 0
+                            Editable ? 1 : 0
                         },
                         {
                             "type",
-                            (object) fieldPropertyClass.Type
+                            fieldPropertyClass.Type
                         },
                         {
                             "width",
-                            (object) fieldPropertyClass.Width
+                            fieldPropertyClass.Width
                         },
                         {
                             "values",
-                            (object) fieldPropertyClass.Values
+                            fieldPropertyClass.Values
                         },
                         {
                             "domain",
-                            (object) fieldPropertyClass.Domain
+                            fieldPropertyClass.Domain
                         },
                         {
                             "caption",
-                            (object) fieldPropertyClass.Caption
+                            fieldPropertyClass.Caption
                         },
                         {
                             "pluglayer",
-                            (object) fieldPropertyClass.PlugLayer
+                            fieldPropertyClass.PlugLayer
                         },
                         {
                             "plugfield",
-                            (object) fieldPropertyClass.PlugField
+                            fieldPropertyClass.PlugField
                         },
                         {
                             "plugwhere",
-                            (object) fieldPropertyClass.Plugwhere
+                            fieldPropertyClass.Plugwhere
                         },
                         {
                             "analysis",
-                            (object) fieldPropertyClass.Analysis
+                            fieldPropertyClass.Analysis
                         }
                     };
-                    dictionaryList.Add(dictionary);
+                    fieldDescriptors.Add(fieldDescriptor);
                 }
             }
-            return FieldPropertyClass.JavaScriptSerializer.Serialize((object) dictionaryList);
+            return FieldPropertyClass.JavaScriptSerializer.Serialize(fieldDescriptors);
         }
     }
 }
