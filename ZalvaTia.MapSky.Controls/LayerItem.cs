@@ -111,8 +111,8 @@ namespace ZalvaTia.MapSky.Controls
                 var basename = Path.GetFileNameWithoutExtension(fileName);
                 if (basename.Contains('@'))//有分组
                 {
-                    var array = basename.Split('@');
-                    Text = array[0];
+                    var nameParts = basename.Split('@');
+                    Text = nameParts[0];
                 }
                 else
                 {
@@ -238,9 +238,9 @@ namespace ZalvaTia.MapSky.Controls
                 // property, so bound views re-read Size, CreateTime, LastWriteTime and the rest
                 // from the new file; Name itself is skipped because it has already been raised.
                 var properties = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).DistinctNames();
-                foreach (var item in properties.Where(x => x.Name != "Name"))
+                foreach (var property in properties.Where(x => x.Name != "Name"))
                 {
-                    OnPropertyChanged(item.Name);
+                    OnPropertyChanged(property.Name);
                 }
             }
         }
