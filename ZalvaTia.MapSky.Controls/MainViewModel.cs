@@ -61,9 +61,9 @@ namespace ZalvaTia.MapSky.Controls
             get => base.Owner;
             set
             {
-                var oldVal = base.Owner;
+                var oldOwner = base.Owner;
                 base.Owner = value;
-                OnOwnerChanged(oldVal, value);
+                OnOwnerChanged(oldOwner, value);
             }
         }
         #region doglog
@@ -742,15 +742,15 @@ namespace ZalvaTia.MapSky.Controls
             try
             {
                 var eccLevel = QRCodeGenerator.ECCLevel.L;
-                using (QRCodeGenerator qRCodeGenerator = new QRCodeGenerator())
+                using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
                 {
-                    using (QRCodeData qRCodeData = qRCodeGenerator.CreateQrCode(_httpServer.UriPrefix, eccLevel, false, false))
+                    using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(_httpServer.UriPrefix, eccLevel, false, false))
                     {
-                        using (QRCode qRCode = new QRCode(qRCodeData))
+                        using (QRCode qrCodeRenderer = new QRCode(qrCodeData))
                         {
-                            using (Bitmap bitMap = qRCode.GetGraphic(5, System.Drawing.Color.Black, System.Drawing.Color.White, false))
+                            using (Bitmap bitmap = qrCodeRenderer.GetGraphic(5, System.Drawing.Color.Black, System.Drawing.Color.White, false))
                             {
-                                QrCode = BitmapHelper.BitmapToBitmapImage(bitMap, null);
+                                QrCode = BitmapHelper.BitmapToBitmapImage(bitmap, null);
                             }
                         }
                     }
@@ -790,7 +790,7 @@ namespace ZalvaTia.MapSky.Controls
                     // layer of that name exists and the file passes CheckSoly, creating the
                     // project when it is missing. An existing layer just raises CreateTime so
                     // bound views refresh.
-                    Action newLayerInvoke = () =>
+                    Action addNewLayer = () =>
                     {
                         var newLayerItem = Application.Current.Dispatcher.Invoke(() => newProjectItem?.Children.FirstOrDefault(x => x.Text == newLayerName), DispatcherPriority.Background);
                         if (newLayerItem == null)
@@ -822,7 +822,7 @@ namespace ZalvaTia.MapSky.Controls
                         else
                         {
                             //触发PropertyChanged
-                            var lastWriteTime = newLayerItem.CreateTime;
+                            var createTime = newLayerItem.CreateTime;
                             newLayerItem.OnPropertyChanged("CreateTime");
                         }
                     };
@@ -833,7 +833,7 @@ namespace ZalvaTia.MapSky.Controls
                         switch (e.ChangeType)
                         {
                             case WatcherChangeTypes.Created:
-                                newLayerInvoke();
+                                addNewLayer();
                                 break;
                             case WatcherChangeTypes.Deleted:
                                 if (newProjectItem != null)
@@ -866,7 +866,7 @@ namespace ZalvaTia.MapSky.Controls
                                         }));
                                     }
                                 }
-                                newLayerInvoke();
+                                addNewLayer();
                                 break;
                             default:
                                 break;
@@ -942,9 +942,9 @@ namespace ZalvaTia.MapSky.Controls
                         var directory = folderBrowser.SelectedPath;
                         foreach (var layerItem in SelectedProjectItem.Children.Where(x => x.IsSelected).ToList())
                         {
-                            var layerName = layerItem.Name;
-                            var fileName = Path.GetFileName(layerName);
-                            var text = Path.GetFileNameWithoutExtension(layerName);
+                            var layerPath = layerItem.Name;
+                            var fileName = Path.GetFileName(layerPath);
+                            var text = Path.GetFileNameWithoutExtension(layerPath);
                             if (text.Contains('@'))
                             {
                                 text = text.Split('@')[0];
@@ -968,8 +968,8 @@ namespace ZalvaTia.MapSky.Controls
                                 try
                                 {
                                     var sourceFileName = item.Key;
-                                    var sourceFileNameName = Path.GetFileName(sourceFileName);
-                                    var destFileName = Path.Combine(directory, sourceFileNameName);
+                                    var fileName = Path.GetFileName(sourceFileName);
+                                    var destFileName = Path.Combine(directory, fileName);
                                     //复制文件
                                     FileManagement.CopyFile(sourceFileName, destFileName, new ReportProgressHandler(item.Value.ReportProgress), null);
                                 }
@@ -1009,16 +1009,16 @@ namespace ZalvaTia.MapSky.Controls
                         var selectedProjects = ProjectItems.Where(x => x.IsSelected).ToList();
                         for (int i = selectedProjects.Count - 1; i >= 0; i--)
                         {
-                            var item = selectedProjects[i];
+                            var projectItem = selectedProjects[i];
                             // Children is walked backwards. The watcher may remove items as files
                             // disappear, and a reverse index keeps the loop from skipping entries.
-                            for (int j = item.Children.Count - 1; j >= 0; j--)
+                            for (int j = projectItem.Children.Count - 1; j >= 0; j--)
                             {
-                                File.Delete(item.Children[j].Name);
+                                File.Delete(projectItem.Children[j].Name);
                             }
                             // Removing the project here makes ProjectItems_CollectionChanged clear
                             // the selection when it was the selected one.
-                            ProjectItems.Remove(item);
+                            ProjectItems.Remove(projectItem);
                         }
 
                         UpdateSolmFile();
@@ -1544,15 +1544,15 @@ namespace ZalvaTia.MapSky.Controls
                             Application.Current.Dispatcher.Invoke(DispatcherPriority.Background,
                          new Action(delegate
                          {
-                             string sourceLinkData = File.ReadAllText(solmFile[0]);
-                             if (!string.IsNullOrEmpty(sourceLinkData))
+                             string solmText = File.ReadAllText(solmFile[0]);
+                             if (!string.IsNullOrEmpty(solmText))
                              {
                                  // The map list file holds a JSON array of project names, e.g.
                                  // ["city","farm"], in the same form UpdateSolmFile writes.
-                                 var projects = JavaScriptSerializer.Deserialize<List<string>>(sourceLinkData);
-                                 foreach (var item in projects)
+                                 var projectNames = JavaScriptSerializer.Deserialize<List<string>>(solmText);
+                                 foreach (var projectName in projectNames)
                                  {
-                                     projectItem = new ProjectItem(item);
+                                     projectItem = new ProjectItem(projectName);
                                      ProjectItems.Add(projectItem);
                                      projectItem.PropertyChanged += ProjectItem_PropertyChanged;
                                      projectItem.Children.CollectionChanged += ProjectItemChildren_CollectionChanged;
@@ -1563,10 +1563,10 @@ namespace ZalvaTia.MapSky.Controls
                     }
                     foreach (var fileName in FileManagement.GetFiles(".soly"))
                     {
-                        var fileNameName = Path.GetFileNameWithoutExtension(fileName);
-                        if (fileNameName.Contains('@'))
+                        var baseName = Path.GetFileNameWithoutExtension(fileName);
+                        if (baseName.Contains('@'))
                         {
-                            var projectName = fileNameName.Split('@')[1];
+                            var projectName = baseName.Split('@')[1];
                             // Each file is opened and its table list checked on this pool thread.
                             // Only files that pass CheckSoly are shown.
                             var checkResult = CheckSoly(fileName);//soly文件内容检测
@@ -1627,9 +1627,9 @@ namespace ZalvaTia.MapSky.Controls
         /// </summary>
         public static T FindChild<T>(DependencyObject obj, string name) where T : FrameworkElement
         {
-            for (int iloop = 0; iloop < VisualTreeHelper.GetChildrenCount(obj); iloop++)
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
             {
-                DependencyObject child = VisualTreeHelper.GetChild(obj, iloop);
+                DependencyObject child = VisualTreeHelper.GetChild(obj, i);
                 if (child != null && child is T && (child as T).Name.Equals(name))
                 {
                     return (T)child;
@@ -1650,11 +1650,11 @@ namespace ZalvaTia.MapSky.Controls
             // _fileManagement.Directory is the Datas folder beside the executable, set in the
             // constructor.
             var solmPath = Path.Combine(_fileManagement.Directory, solmName);
-            var allText = ProjectItems.Select(p => p.Text).ToList();
-            var text = JavaScriptSerializer.Serialize(allText);
+            var projectNames = ProjectItems.Select(p => p.Text).ToList();
+            var solmText = JavaScriptSerializer.Serialize(projectNames);
             //编辑文本方式创建
             File.Delete(solmPath);
-            File.WriteAllText(solmPath, text);
+            File.WriteAllText(solmPath, solmText);
         }
         /// <summary>
         /// A layer becomes SelectedLayerItem when it is ticked. Unticking does not clear the
