@@ -207,67 +207,67 @@ namespace ZalvaTia.MapSky.Controls
                 dbTables = new string[] { "attribute", "attributeplus", "card", "geometry" };
             }
 
-            StringBuilder str = new StringBuilder();
-            int id = -1;
+            StringBuilder insertSql = new StringBuilder();
+            int spIdOffset = -1;
             foreach (string tableName in dbTables)
             {
                 if (cancellationTokenSource?.IsCancellationRequested == true)
                 {
                     break;
                 }
-                List<string> columnsA = GetColumns(cmd, tableName);
-                List<string> columnsB = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
+                List<string> mainColumns = GetColumns(cmd, tableName);
+                List<string> attachColumns = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
 
                 // The default comparer is case-sensitive. For every table except "attribute", only
                 // columns present on both sides are copied.
-                IEnumerable<string> columns = columnsB.Intersect(columnsA);
+                IEnumerable<string> columns = attachColumns.Intersect(mainColumns);
                 if (tableName.Equals("attribute"))
                 {
-                    // Example: if the main maximum sp_id is 41, id becomes 42 and an attached
-                    // sp_id of 5 is stored as 47.
+                    // Example: if the main maximum sp_id is 41, spIdOffset becomes 42 and an
+                    // attached sp_id of 5 is stored as 47.
                     cmd.CommandText = "SELECT max(sp_id) FROM attribute;";
-                    object scalarObj = cmd.ExecuteScalar();
-                    if (scalarObj != null && scalarObj != System.DBNull.Value)
+                    object maxSpId = cmd.ExecuteScalar();
+                    if (maxSpId != null && maxSpId != System.DBNull.Value)
                     {
-                        int.TryParse(scalarObj.ToString(), out id);
+                        int.TryParse(maxSpId.ToString(), out spIdOffset);
                     }
-                    // An empty main table gives id = 0. No shift is applied then, because the
-                    // offset is only added when id > 0.
-                    id += 1;
+                    // An empty main table gives spIdOffset = 0. No shift is applied then, because
+                    // the offset is only added when spIdOffset > 0.
+                    spIdOffset += 1;
                     // 不相同的列
-                    IEnumerable<string> diffColumns = columnsB.Except(columnsA, StringComparer.OrdinalIgnoreCase);
+                    IEnumerable<string> diffColumns = attachColumns.Except(mainColumns, StringComparer.OrdinalIgnoreCase);
                     if (diffColumns.Count() > 0)
                     {
-                        StringBuilder strA = new StringBuilder();
+                        StringBuilder alterSql = new StringBuilder();
                         foreach (string columnName in diffColumns)
                         {
                             string fieldType = "TEXT";
-                            strA.AppendFormat("ALTER TABLE 'attribute' ADD {0} {1};", QuoteIdentifier(columnName), fieldType);
+                            alterSql.AppendFormat("ALTER TABLE 'attribute' ADD {0} {1};", QuoteIdentifier(columnName), fieldType);
                         }
-                        cmd.CommandText = strA.ToString();
+                        cmd.CommandText = alterSql.ToString();
                         cmd.ExecuteNonQuery();
                     }
                     // 需要被合并的列
-                    columns = columnsB;
+                    columns = attachColumns;
                     //合并metadata填报类赋值
                     cmd.CommandText = "SELECT value FROM metadata WHERE name='fields';";  // 获取被合并项目的所有列
-                    object fieldList1 = cmd.ExecuteScalar();
+                    object mainFields = cmd.ExecuteScalar();
                     // Attached 'fields' entries whose name is not already in main are appended
                     // after main's own entries. Because they were filtered by name first, no name
                     // appears twice. Nothing changes if either side's value is missing or empty.
-                    if (fieldList1 != null && fieldList1.ToString() != "")
+                    if (mainFields != null && mainFields.ToString() != "")
                     {
                         cmd.CommandText = string.Format("SELECT value FROM {0}.metadata WHERE name='fields';", attachDatabaseName);
-                        object fieldList2 = cmd.ExecuteScalar();
-                        if (fieldList2 != null && fieldList2.ToString() != "")
+                        object attachFields = cmd.ExecuteScalar();
+                        if (attachFields != null && attachFields.ToString() != "")
                         {
-                            List<MetadataField> metadataFields1 = JavaScriptSerializer.Deserialize<List<MetadataField>>(fieldList1.ToString());
-                            List<MetadataField> metadataFields2 = JavaScriptSerializer.Deserialize<List<MetadataField>>(fieldList2.ToString());
-                            metadataFields2 = metadataFields2.Where(m => !metadataFields1.Any(n => n.name == m.name)).ToList();
-                            if (metadataFields2.Count > 0)
+                            List<MetadataField> mainMetadataFields = JavaScriptSerializer.Deserialize<List<MetadataField>>(mainFields.ToString());
+                            List<MetadataField> attachMetadataFields = JavaScriptSerializer.Deserialize<List<MetadataField>>(attachFields.ToString());
+                            attachMetadataFields = attachMetadataFields.Where(m => !mainMetadataFields.Any(n => n.name == m.name)).ToList();
+                            if (attachMetadataFields.Count > 0)
                             {
-                                List<MetadataField> metadataFields3 = metadataFields1.Union(metadataFields2).ToList();
-                                string value = JavaScriptSerializer.Serialize(metadataFields3);
+                                List<MetadataField> mergedMetadataFields = mainMetadataFields.Union(attachMetadataFields).ToList();
+                                string value = JavaScriptSerializer.Serialize(mergedMetadataFields);
                                 cmd.CommandText = "UPDATE metadata set value=@value WHERE name='fields';";
                                 cmd.Parameters.AddWithValue("@value", value);
                                 cmd.ExecuteNonQuery();
@@ -280,10 +280,10 @@ namespace ZalvaTia.MapSky.Controls
                 }
                 if (columns.Count() != 0)
                 {
-                    StringBuilder newcolumns = null;
+                    StringBuilder selectColumns = null;
                     StringBuilder insertColumns = null;
                     string columnName = "";
-                    string sp_idReplacePlus = "+" + id;
+                    string sp_idReplacePlus = "+" + spIdOffset;
                     foreach (string column in columns)
                     {
                         if (cancellationTokenSource?.IsCancellationRequested == true)
@@ -293,32 +293,32 @@ namespace ZalvaTia.MapSky.Controls
                         string quotedName = QuoteIdentifier(column);
                         columnName = quotedName;
                         // Only the column named sp_id, in any case, gets the offset. The SELECT
-                        // list holds "sp_id"+id while the INSERT list keeps the plain name; both
-                        // lists stay aligned by position.
-                        if (column.ToLower().Equals("sp_id") && id > 0)
+                        // list holds "sp_id"+spIdOffset while the INSERT list keeps the plain name;
+                        // both lists stay aligned by position.
+                        if (column.ToLower().Equals("sp_id") && spIdOffset > 0)
                         {
                             columnName = columnName + sp_idReplacePlus;
                         }
 
-                        if (newcolumns == null)
+                        if (selectColumns == null)
                         {
-                            newcolumns = new StringBuilder();
-                            newcolumns.Append(columnName);
+                            selectColumns = new StringBuilder();
+                            selectColumns.Append(columnName);
                             insertColumns = new StringBuilder();
                             insertColumns.Append(quotedName);
                         }
                         else
                         {
-                            newcolumns.Append(string.Format(",{0}", columnName));
+                            selectColumns.Append(string.Format(",{0}", columnName));
                             insertColumns.Append(string.Format(",{0}", quotedName));
                         }
 
                     }
 
-                    str = new StringBuilder();
-                    str.Append(string.Format("INSERT INTO {0}({1}) SELECT {3} FROM {2}.{0};",
-                        tableName, insertColumns.ToString(), attachDatabaseName, newcolumns.ToString()));
-                    cmd.CommandText = str.ToString();
+                    insertSql = new StringBuilder();
+                    insertSql.Append(string.Format("INSERT INTO {0}({1}) SELECT {3} FROM {2}.{0};",
+                        tableName, insertColumns.ToString(), attachDatabaseName, selectColumns.ToString()));
+                    cmd.CommandText = insertSql.ToString();
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -341,25 +341,25 @@ namespace ZalvaTia.MapSky.Controls
                 dbTables = new string[] { "attributeplus", "card", "geometry" };
             }
 
-            StringBuilder str = new StringBuilder();
-            int id = 0;
+            StringBuilder insertSql = new StringBuilder();
+            int spIdOffset = 0;
             foreach (string tableName in dbTables)
             {
                 if (cancellationTokenSource?.IsCancellationRequested == true)
                 {
                     break;
                 }
-                List<string> columnsA = GetColumns(cmd, tableName);
-                List<string> columnsB = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
+                List<string> mainColumns = GetColumns(cmd, tableName);
+                List<string> attachColumns = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
 
-                IEnumerable<string> columns = columnsB.Intersect(columnsA);
+                IEnumerable<string> columns = attachColumns.Intersect(mainColumns);
  
                 if (columns.Count() != 0)
                 {
-                    StringBuilder newcolumns = null;
+                    StringBuilder selectColumns = null;
                     StringBuilder insertColumns = null;
                     string columnName = "";
-                    string sp_idReplacePlus = "+" + id;
+                    string sp_idReplacePlus = "+" + spIdOffset;
                     foreach (string column in columns)
                     {
                         if (cancellationTokenSource?.IsCancellationRequested == true)
@@ -368,30 +368,30 @@ namespace ZalvaTia.MapSky.Controls
                         }
                         string quotedName = QuoteIdentifier(column);
                         columnName = quotedName;
-                        if (column.ToLower().Equals("sp_id") && id > 1)
+                        if (column.ToLower().Equals("sp_id") && spIdOffset > 1)
                         {
                             columnName = columnName + sp_idReplacePlus;
                         }
 
-                        if (newcolumns == null)
+                        if (selectColumns == null)
                         {
-                            newcolumns = new StringBuilder();
-                            newcolumns.Append(columnName);
+                            selectColumns = new StringBuilder();
+                            selectColumns.Append(columnName);
                             insertColumns = new StringBuilder();
                             insertColumns.Append(quotedName);
                         }
                         else
                         {
-                            newcolumns.Append(string.Format(",{0}", columnName));
+                            selectColumns.Append(string.Format(",{0}", columnName));
                             insertColumns.Append(string.Format(",{0}", quotedName));
                         }
 
                     }
 
-                    str = new StringBuilder();
-                    str.Append(string.Format("INSERT INTO {0}({1}) SELECT {3} FROM {2}.{0};",
-                        tableName, insertColumns.ToString(), attachDatabaseName, newcolumns.ToString()));
-                    cmd.CommandText = str.ToString();
+                    insertSql = new StringBuilder();
+                    insertSql.Append(string.Format("INSERT INTO {0}({1}) SELECT {3} FROM {2}.{0};",
+                        tableName, insertColumns.ToString(), attachDatabaseName, selectColumns.ToString()));
+                    cmd.CommandText = insertSql.ToString();
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -446,28 +446,27 @@ namespace ZalvaTia.MapSky.Controls
             BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadWrite, bmp.PixelFormat);
             // Padding bytes at the end of each scan line. For 32bpp the stride is usually width *
             // 4, so this is usually 0.
-            int c = bmpData.Stride - bmp.Width * 4;  // 间距=图片实际宽度-位图扫描宽度
-            IntPtr p = bmpData.Scan0;
-            byte* ps = (byte*)(void*)p;
-            int t = 0;
+            int rowPadding = bmpData.Stride - bmp.Width * 4;  // 间距=图片实际宽度-位图扫描宽度
+            IntPtr scan0 = bmpData.Scan0;
+            byte* pixel = (byte*)(void*)scan0;
+            int transparentCount = 0;
             for (int h = 0; h < bmp.Height; h++)
             {
                 for (int w = 0; w < bmp.Width; w++)
                 {
-                    if (ps[3] == 0) t++;
-                    ps += 4;
+                    if (pixel[3] == 0) transparentCount++;
+                    pixel += 4;
                 }
-                ps += c;   //  加上偏移
+                pixel += rowPadding;   //  加上偏移
             }
             bmp.UnlockBits(bmpData);
 
             using (MemoryStream data = new MemoryStream())
             {
-                int num = bmp.Width;
                 // Keeps PNG, and with it the alpha channel, only when more than one row's worth of
                 // pixels is transparent. A 256-wide tile needs at least 257. Otherwise JPEG is
                 // used.
-                if (t > num)
+                if (transparentCount > bmp.Width)
                 {
                     bmp.Save(data, ImageFormat.Png);
                 }
@@ -505,13 +504,13 @@ namespace ZalvaTia.MapSky.Controls
         /// <summary>
         /// 合成图片
         /// </summary>
-        /// <param name="imgBUffer1">图片1</param>
+        /// <param name="imgBuffer1">图片1</param>
         /// <param name="imgBuffer2">图片2</param>
         /// <returns>合成的图片</returns>
-        private byte[] CombineImage(byte[] imgBUffer1, byte[] imgBuffer2)
+        private byte[] CombineImage(byte[] imgBuffer1, byte[] imgBuffer2)
         {
-            byte[] imgBuffer3 = null;
-            using (var ms1 = new MemoryStream(imgBUffer1))
+            byte[] combinedBuffer = null;
+            using (var ms1 = new MemoryStream(imgBuffer1))
             {
                 using (var img1 = (Bitmap)Image.FromStream(ms1))
                 {
@@ -535,18 +534,18 @@ namespace ZalvaTia.MapSky.Controls
                     if (img1.PixelFormat == PixelFormat.Format24bppRgb)
                     {
 
-                        imgBuffer3 = JpgBitmapToBuffer(img1);
+                        combinedBuffer = JpgBitmapToBuffer(img1);
                     }
                     else
                     {
-                        imgBuffer3 = PngBitmapToBuffer(img1);
+                        combinedBuffer = PngBitmapToBuffer(img1);
                     }
                     img1.Dispose();
                 }
                 ms1.Close();
                 ms1.Dispose();
             }
-            return imgBuffer3;
+            return combinedBuffer;
         }
         /// <summary>
         /// 附加地图和图片数据
@@ -560,15 +559,15 @@ namespace ZalvaTia.MapSky.Controls
             // Copies image rows for positions that exist only in the attached map, once per tile_id
             // even when several positions share it. This must run before map rows are added, or
             // the EXCEPT would find nothing. Columns are taken by position: tile_data, then tile_id.
-            string insertSql = string.Format(@"INSERT INTO images SELECT j.tile_data, j.tile_id FROM {0}.images AS j, ( SELECT DISTINCT m.tile_id AS tileid FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT map.zoom_level AS zoomlevel, map.tile_column AS tilecol, map.tile_row AS tilerow FROM map ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow ) AS i WHERE i.tileid = j.tile_id",
+            string insertImagesSql = string.Format(@"INSERT INTO images SELECT j.tile_data, j.tile_id FROM {0}.images AS j, ( SELECT DISTINCT m.tile_id AS tileid FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT map.zoom_level AS zoomlevel, map.tile_column AS tilecol, map.tile_row AS tilerow FROM map ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow ) AS i WHERE i.tileid = j.tile_id",
             attachDatabaseName);
-            cmd.CommandText = insertSql;
+            cmd.CommandText = insertImagesSql;
             cmd.ExecuteNonQuery();
 
             // Pairs tiles at the same zoom/column/row. This runs before the new map rows are
             // inserted, so freshly added positions are not composited with themselves.
-            string queryComonSql = string.Format(@"SELECT m.tile_id AS tileid, m.tile_data AS data1, n.tile_data AS data2 FROM images AS m, {0}.images AS n, ( SELECT a.tile_id AS id1, b.tile_id AS id2 FROM map AS a, {0}.map AS b WHERE a.zoom_level = b.zoom_level AND a.tile_column = b.tile_column AND a.tile_row = b.tile_row ) AS s WHERE m.tile_id = s.id1 AND n.tile_id = s.id2", attachDatabaseName);
-            cmd.CommandText = queryComonSql;
+            string queryCommonSql = string.Format(@"SELECT m.tile_id AS tileid, m.tile_data AS data1, n.tile_data AS data2 FROM images AS m, {0}.images AS n, ( SELECT a.tile_id AS id1, b.tile_id AS id2 FROM map AS a, {0}.map AS b WHERE a.zoom_level = b.zoom_level AND a.tile_column = b.tile_column AND a.tile_row = b.tile_row ) AS s WHERE m.tile_id = s.id1 AND n.tile_id = s.id2", attachDatabaseName);
+            cmd.CommandText = queryCommonSql;
             using (SQLiteTransaction trans = conn.BeginTransaction())
             {
                 using (SQLiteDataAdapter da = new SQLiteDataAdapter(cmd))
@@ -597,10 +596,10 @@ namespace ZalvaTia.MapSky.Controls
                                     }
                                     DataRow dr = tb.Rows[i];
                                     var tileid = dr["tileid"].ToString();
-                                    var img1 = (byte[])dr["data1"];
-                                    var img2 = (byte[])dr["data2"];
-                                    var img = CombineImage(img1, img2);
-                                    dr["data1"] = img;
+                                    var data1 = (byte[])dr["data1"];
+                                    var data2 = (byte[])dr["data2"];
+                                    var combinedData = CombineImage(data1, data2);
+                                    dr["data1"] = combinedData;
                                 }
                                 // On cancel, the current page is not written. Pages already
                                 // updated are still committed below.
@@ -622,9 +621,9 @@ namespace ZalvaTia.MapSky.Controls
                 trans.Dispose();
             }
             // The new map rows point at the tile_ids copied in the first step.
-            string insertSql2 = string.Format(@"INSERT INTO map SELECT m.zoom_level, m.tile_column, m.tile_row, m.tile_id FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT a.zoom_level AS zoomlevel, a.tile_column AS tilecol, a.tile_row AS tilerow FROM main.map AS a ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow",
+            string insertMapSql = string.Format(@"INSERT INTO map SELECT m.zoom_level, m.tile_column, m.tile_row, m.tile_id FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT a.zoom_level AS zoomlevel, a.tile_column AS tilecol, a.tile_row AS tilerow FROM main.map AS a ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow",
              attachDatabaseName);
-            cmd.CommandText = insertSql2;
+            cmd.CommandText = insertMapSql;
             cmd.ExecuteNonQuery();
         }
         /// <summary>
@@ -635,14 +634,14 @@ namespace ZalvaTia.MapSky.Controls
         /// <param name="attachDatabaseName">附加数据的名称</param>
         private void UpdateMetadata(SQLiteConnection conn, SQLiteCommand cmd, string attachDatabaseName)
         {
-            string updateSqlA = string.Format(@"SELECT a.name AS name, a.value AS value1, b.value AS value2 FROM metadata AS a, {0}.metadata AS b WHERE ( a.name = 'xmin' OR a.name = 'xmax' OR a.name = 'ymin' OR a.name = 'ymax' ) AND a.name = b.name", attachDatabaseName);
-            cmd.CommandText = updateSqlA;
+            string querySql = string.Format(@"SELECT a.name AS name, a.value AS value1, b.value AS value2 FROM metadata AS a, {0}.metadata AS b WHERE ( a.name = 'xmin' OR a.name = 'xmax' OR a.name = 'ymin' OR a.name = 'ymax' ) AND a.name = b.name", attachDatabaseName);
+            cmd.CommandText = querySql;
             using (SQLiteTransaction trans = conn.BeginTransaction())
             {
                 using (SQLiteDataAdapter da = new SQLiteDataAdapter(cmd))
                 {
-                    string updateSqlB = "UPDATE metadata SET value = @value WHERE name = @name";
-                    da.UpdateCommand = new SQLiteCommand(updateSqlB, conn, trans);
+                    string updateSql = "UPDATE metadata SET value = @value WHERE name = @name";
+                    da.UpdateCommand = new SQLiteCommand(updateSql, conn, trans);
                     da.UpdateCommand.Parameters.Add("@value", DbType.String).SourceColumn = "value1";
                     da.UpdateCommand.Parameters.Add("@name", DbType.String).SourceColumn = "name";
                     using (DataSet ds = new DataSet())
@@ -796,12 +795,12 @@ namespace ZalvaTia.MapSky.Controls
                         cmd.CommandText = "SELECT shape,sp_id FROM geometry;";
                         using (SQLiteDataReader reader = cmd.ExecuteReader())
                         {
-                            string s = string.Empty;
+                            string shapeJson = string.Empty;
                             SShape shape = null;
                             while (reader.Read())
                             {
-                                s = Encoding.Default.GetString((byte[])reader[0]);
-                                shape = new SShape(JavaScriptSerializer.Deserialize<Dictionary<string, object>>(s));
+                                shapeJson = Encoding.Default.GetString((byte[])reader[0]);
+                                shape = new SShape(JavaScriptSerializer.Deserialize<Dictionary<string, object>>(shapeJson));
                                 geometryShapes.Add(
                                     new GeometryShape()
                                     {
@@ -812,13 +811,13 @@ namespace ZalvaTia.MapSky.Controls
                                 // remainder is flushed after the loop.
                                 if (geometryShapes.Count() == 2000)
                                 {
-                                    InserWKBData(conn, geometryShapes);
+                                    UpdateWKBData(conn, geometryShapes);
                                     geometryShapes.Clear();
                                 }
                             }
                             if (geometryShapes.Count() > 0)
                             {
-                                InserWKBData(conn, geometryShapes);
+                                UpdateWKBData(conn, geometryShapes);
                                 geometryShapes.Clear();
                             }
                         }
@@ -826,29 +825,29 @@ namespace ZalvaTia.MapSky.Controls
                 }
 
                 //创建全文索引表
-                string selectDSql = "SELECT * FROM db.attribute LIMIT 1;";
-                cmd.CommandText = selectDSql;
-                StringBuilder str = new StringBuilder();
+                string selectSql = "SELECT * FROM db.attribute LIMIT 1;";
+                cmd.CommandText = selectSql;
+                StringBuilder columnList = new StringBuilder();
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
                 {
                     // The FTS columns mirror the attached attribute table. Each name is quoted and
                     // the trailing comma is trimmed, e.g. "sp_id","name".
                     foreach (DataRow row in reader.GetSchemaTable().Rows)
                     {
-                        str.Append(string.Format("{0},", QuoteIdentifier(Convert.ToString(row["ColumnName"]))));
+                        columnList.Append(string.Format("{0},", QuoteIdentifier(Convert.ToString(row["ColumnName"]))));
                     }
                     reader.Close();
                 }
                 // The tokenizer named brilazo must be registered on this connection, or the
                 // CREATE fails. FTS5 columns carry no types or constraints.
                 string createFts = "CREATE VIRTUAL TABLE attribute USING fts5({0},tokenize='brilazo');";
-                createFts = string.Format(createFts, str.ToString().TrimEnd(','));
+                createFts = string.Format(createFts, columnList.ToString().TrimEnd(','));
                 cmd.CommandText = createFts;
                 cmd.ExecuteNonQuery();
 
                 //创建附加表数据
                 string copyDatas = string.Format("INSERT INTO attribute({0}) SELECT {1} FROM db.attribute;",
-                    str.ToString().TrimEnd(','), str.ToString().TrimEnd(','));
+                    columnList.ToString().TrimEnd(','), columnList.ToString().TrimEnd(','));
                 cmd.CommandText = copyDatas;
                 cmd.ExecuteNonQuery();
 
@@ -870,11 +869,11 @@ namespace ZalvaTia.MapSky.Controls
         /// <summary>
         /// Rows with no matching sp_id are left unchanged. One transaction covers the whole batch.
         /// </summary>
-        private static void InserWKBData(SQLiteConnection sQLiteConnection, IList<GeometryShape> geometryShapes)
+        private static void UpdateWKBData(SQLiteConnection conn, IList<GeometryShape> geometryShapes)
         {
-            using (SQLiteCommand cmd = sQLiteConnection.CreateCommand())
+            using (SQLiteCommand cmd = conn.CreateCommand())
             {
-                using (SQLiteTransaction transaction = sQLiteConnection.BeginTransaction())
+                using (SQLiteTransaction transaction = conn.BeginTransaction())
                 {
                     foreach (GeometryShape geometryShape in geometryShapes)
                     {
