@@ -172,46 +172,46 @@ namespace ZalvaTia.MapSky.Controls
                     // path passed to SvDataSet.Open.
                     var baseItem = (BaseItem)layerItem;
                     string text = baseItem.Text;
-                    string name = baseItem.Name;
+                    string solyPath = baseItem.Name;
                     // Layers with the same Text write to the same .shp and .csv, and the later one
                     // wins.
                     string destFileName = Path.Combine(saveDir, $"{text}.shp");
                     string destFileNameCsv = Path.Combine(saveDir, $"{text}.csv");
-                    ISvVectorSet svVectorSet = SvDataSet.Open(name) as ISvVectorSet;
+                    ISvVectorSet svVectorSet = SvDataSet.Open(solyPath) as ISvVectorSet;
                     featureTypeSoly = svVectorSet.Soly.GetFeatureType();
                     // A layer whose features mix geometry types is still exported, forced to its
                     // table type; only the first mismatch is reported per layer.
                     if (svVectorSet.Features.Any(f => f.FeatureType != featureTypeSoly))
                     {
                         var feature = svVectorSet.Features.Where(f => f.FeatureType != featureTypeSoly).FirstOrDefault();
-                        exceptionMsg.AppendLine($"“{Path.GetFileNameWithoutExtension(name)}”数据异常，原因：{featureTypeSoly} 存在 {feature.FeatureType}  ，");
+                        exceptionMsg.AppendLine($"“{Path.GetFileNameWithoutExtension(solyPath)}”数据异常，原因：{featureTypeSoly} 存在 {feature.FeatureType}  ，");
                         svVectorSet.FeatureType = featureTypeSoly;
                     }
-                    if (svVectorSet is ISvVectorSet svVectorset)
+                    if (svVectorSet != null)
                     {
-                        ISvVectorSet createVectorSet = svVectorset;
-                        string gdal_csharpOperationTmpPath = null;
+                        ISvVectorSet exportVectorSet = svVectorSet;
+                        string tmpSolyPath = null;
                         //转换坐标系
-                        if (name.Contains("@"))
+                        if (solyPath.Contains("@"))
                         {
-                            string str = Path.GetFileNameWithoutExtension(name).Split('@')[1];
-                            if (!string.IsNullOrEmpty(str))
+                            string projectName = Path.GetFileNameWithoutExtension(solyPath).Split('@')[1];
+                            if (!string.IsNullOrEmpty(projectName))
                             {
-                                if (str == "谷歌地图" || str == "高德地图")
+                                if (projectName == "谷歌地图" || projectName == "高德地图")
                                 {
-                                    string gdal_csharp_tmp = $"{AppDomain.CurrentDomain.BaseDirectory}tmp";
-                                    if (!Directory.Exists(gdal_csharp_tmp))
+                                    string tmpDirectory = $"{AppDomain.CurrentDomain.BaseDirectory}tmp";
+                                    if (!Directory.Exists(tmpDirectory))
                                     {
-                                        Directory.CreateDirectory(gdal_csharp_tmp);
+                                        Directory.CreateDirectory(tmpDirectory);
                                     }
                                     // Edits go to a copy in the shared tmp folder so the source
                                     // file is left untouched; the copy is deleted after export.
-                                    gdal_csharpOperationTmpPath = Path.Combine(gdal_csharp_tmp, Path.GetFileName(name));
-                                    File.Copy(name, gdal_csharpOperationTmpPath, true);
+                                    tmpSolyPath = Path.Combine(tmpDirectory, Path.GetFileName(solyPath));
+                                    File.Copy(solyPath, tmpSolyPath, true);
 
-                                    createVectorSet = SvDataSet.Open(gdal_csharpOperationTmpPath) as ISvVectorSet;
-                                    int count = createVectorSet.Soly.GetCount();
-                                    var features = createVectorSet.Soly.GetFeatures(0, count);
+                                    exportVectorSet = SvDataSet.Open(tmpSolyPath) as ISvVectorSet;
+                                    int count = exportVectorSet.Soly.GetCount();
+                                    var features = exportVectorSet.Soly.GetFeatures(0, count);
                                     for (int n = 0; n < features.Count; n++)
                                     {
                                         var feature = features[n];
@@ -223,7 +223,7 @@ namespace ZalvaTia.MapSky.Controls
                                             // The switch uses the set's declared type, so a stray
                                             // geometry of another type is converted by the rule
                                             // for the declared type.
-                                            switch (((IFeatureSet)createVectorSet).FeatureType)
+                                            switch (((IFeatureSet)exportVectorSet).FeatureType)
                                             {
                                                 case FeatureType.Unspecified:
                                                     break;
@@ -275,7 +275,7 @@ namespace ZalvaTia.MapSky.Controls
                                         }
                                         // Writes back the whole geometry, keyed by the feature's
                                         // sp_id column.
-                                        createVectorSet.Soly.EditeGeometry(oid, geometry);
+                                        exportVectorSet.Soly.EditeGeometry(oid, geometry);
                                     }
                                 }
                             }
@@ -283,17 +283,17 @@ namespace ZalvaTia.MapSky.Controls
 
                         // Export happens after the conversion loop, so the file holds converted
                         // coordinates when a copy was made.
-                        createVectorSet.SaveAs(destFileName, true);
+                        exportVectorSet.SaveAs(destFileName, true);
 
                         // Pictures come from the exported set, so for converted layers they are
                         // read from the tmp copy, before it is deleted below.
-                        SavePicture(createVectorSet, saveDir, destFileNameCsv, exceptionMsg);
+                        SavePicture(exportVectorSet, saveDir, destFileNameCsv, exceptionMsg);
 
                         // A non-null temp path marks a converted layer; only those get a WGS-84
                         // .prj, others keep whatever SaveAs writes.
-                        if (!string.IsNullOrEmpty(gdal_csharpOperationTmpPath))
+                        if (!string.IsNullOrEmpty(tmpSolyPath))
                         {
-                            File.Delete(gdal_csharpOperationTmpPath);
+                            File.Delete(tmpSolyPath);
                             string prjFilePath = Path.ChangeExtension(destFileName, ".prj");//使用prj的名称命名
                                                                                             //写入WGS-84空间参考信息
                             string prjContent = "GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433],AUTHORITY[\"EPSG\",4326]]";
@@ -370,7 +370,7 @@ namespace ZalvaTia.MapSky.Controls
         }
 
         //转换XYWebMercator坐标系到WGS84坐标系（纬度和经度）
-        private void xyWebMercatortoBL(double X, double Y, ref double B, ref double L)
+        private void xyWebMercatortoBL(double X, double Y, ref double lng, ref double lat)
         {
             // 20037508.34 m is half the equator's circumference, so it maps to 180°; 10018754.17 m
             // gives 90° of longitude.
@@ -378,9 +378,9 @@ namespace ZalvaTia.MapSky.Controls
             var y = Y / 20037508.3427892 * 180;
             // Inverse Mercator for latitude; 57.2958 is degrees per radian. y = 0 gives 0°.
             y = 57.29577951308232 * (2 * Math.Atan(Math.Exp((y * Math.PI / 180))) - Math.PI / 2);
-            // B is filled with longitude and L with latitude; the caller reads them in that order.
-            L = y;
-            B = x;
+            // lng is filled with longitude and lat with latitude, the order the caller reads them in.
+            lat = y;
+            lng = x;
         }
 
         private double transformlat(double lng, double lat)
@@ -429,8 +429,8 @@ namespace ZalvaTia.MapSky.Controls
                 {
                     // OpenOrCreate does not truncate, so a CSV longer than the new content keeps
                     // its old trailing lines.
-                    FileStream fs = new FileStream(destFileNameCsv, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-                    StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
+                    FileStream csvStream = new FileStream(destFileNameCsv, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    StreamWriter csvWriter = new StreamWriter(csvStream, System.Text.Encoding.UTF8);
 
                     // Pictures are matched when an attribute's dtPic text contains the pic_id, so
                     // one id that is a substring of another also matches; DISTINCT removes exact
@@ -457,7 +457,7 @@ namespace ZalvaTia.MapSky.Controls
                                                 string format = "yyyyMMddHHmmss";
                                                 // Falls back to the export time when no part of the
                                                 // file name parses as a date.
-                                                DateTime dtTimeParse = DateTime.Now;
+                                                DateTime captureTime = DateTime.Now;
 
                                                 // 使用Split函数分割字符串
                                                 string[] parts = name.Split('_');
@@ -481,7 +481,7 @@ namespace ZalvaTia.MapSky.Controls
 
                                                     if (success)
                                                     {
-                                                        dtTimeParse = result;
+                                                        captureTime = result;
                                                         break;
                                                     }
                                                 }
@@ -533,8 +533,8 @@ namespace ZalvaTia.MapSky.Controls
                                                 FileInfo fileInfo = new FileInfo(filePath);
                                                 // File times take the parsed capture time so sorting
                                                 // by date follows capture order.
-                                                fileInfo.CreationTime = dtTimeParse;
-                                                fileInfo.LastWriteTime = dtTimeParse;
+                                                fileInfo.CreationTime = captureTime;
+                                                fileInfo.LastWriteTime = captureTime;
 
                                                 if (!string.IsNullOrEmpty(name))
                                                 {
@@ -546,7 +546,7 @@ namespace ZalvaTia.MapSky.Controls
                                                     // Values are joined with plain commas and no
                                                     // quoting, so a comma inside a value shifts the
                                                     // columns.
-                                                    sw.WriteLine(name + "," + dtMarkName + "," + pic_x + "," + pic_y + "," + pic_z + "," + pic_angle + "," + dtTime);
+                                                    csvWriter.WriteLine(name + "," + dtMarkName + "," + pic_x + "," + pic_y + "," + pic_z + "," + pic_angle + "," + dtTime);
                                                 }
 
                                             }
@@ -556,8 +556,8 @@ namespace ZalvaTia.MapSky.Controls
                                     {
                                         // The CSV and a connection opened here are released before
                                         // the error is passed on.
-                                        sw.Close();
-                                        fs.Close();
+                                        csvWriter.Close();
+                                        csvStream.Close();
                                         if (!openState)
                                         {
                                             svVectorSet.Soly.CloseConnection();
@@ -570,8 +570,8 @@ namespace ZalvaTia.MapSky.Controls
                         reader.Close();
                     }
 
-                    sw.Close();
-                    fs.Close();
+                    csvWriter.Close();
+                    csvStream.Close();
                 }
             }
             // Closing the streams comes first so the CSV is complete before the connection is
@@ -585,7 +585,7 @@ namespace ZalvaTia.MapSky.Controls
         /// Names each photo as marker_picture in one flat folder and reads the time from the last
         /// underscore part of the id.
         /// </summary>
-        private void SavePicture1(ISvVectorSet svVectorSet, string directory)
+        private void SavePictureFlat(ISvVectorSet svVectorSet, string directory)
         {
             bool openState = svVectorSet.Soly.Connection.State == ConnectionState.Open;
             if (!openState)
@@ -626,7 +626,7 @@ namespace ZalvaTia.MapSky.Controls
                                             string[] parts = name.Split('_');
                                             // Expects the last part to hold at least 17 digits:
                                             // yyyyMMddHHmmss then milliseconds.
-                                            string gidTimeStr = Path.GetFileNameWithoutExtension(parts[parts.Length - 1]);
+                                            string timeStr = Path.GetFileNameWithoutExtension(parts[parts.Length - 1]);
                                             //解析图片的时间
                                             int year = 0;
                                             int month = 0;
@@ -637,23 +637,23 @@ namespace ZalvaTia.MapSky.Controls
                                             int millisecond = 0;
                                             int index = 0;
                                             int len = 4;
-                                            year = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            year = Convert.ToInt32(timeStr.Substring(index, len));
                                             index += len;
                                             len = 2;
-                                            month = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            month = Convert.ToInt32(timeStr.Substring(index, len));
                                             index += len;
-                                            day = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            day = Convert.ToInt32(timeStr.Substring(index, len));
                                             index += len;
-                                            hour = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            hour = Convert.ToInt32(timeStr.Substring(index, len));
                                             index += len;
-                                            minute = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            minute = Convert.ToInt32(timeStr.Substring(index, len));
                                             index += len;
-                                            second = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            second = Convert.ToInt32(timeStr.Substring(index, len));
                                             index += len;
                                             len = 3;
-                                            millisecond = Convert.ToInt32(gidTimeStr.Substring(index, len));
+                                            millisecond = Convert.ToInt32(timeStr.Substring(index, len));
                                             // 使用Date构造函数创建日期对象
-                                            DateTime dtTimeParse = new DateTime(year, month, day, hour, minute, second, millisecond);
+                                            DateTime captureTime = new DateTime(year, month, day, hour, minute, second, millisecond);
                                             if (name.Contains("/"))
                                             {
                                                 name = name.Replace("/", "");
@@ -676,8 +676,8 @@ namespace ZalvaTia.MapSky.Controls
                                             image.Save(filePath);//注意目录格式问题
 
                                             FileInfo fileInfo = new FileInfo(filePath);
-                                            fileInfo.CreationTime = dtTimeParse;
-                                            fileInfo.LastWriteTime = dtTimeParse;
+                                            fileInfo.CreationTime = captureTime;
+                                            fileInfo.LastWriteTime = captureTime;
                                         }
                                     }
                                 }
