@@ -46,8 +46,8 @@ namespace ZalvaTia.MapSky.Controls
                 Directory.CreateDirectory(gdal_data_path);
                 foreach (string filePath in Directory.GetFiles(folderPath))
                 {
-                    string destFileName = Path.GetFileName(filePath);
-                    string newFilePath = Path.Combine(gdal_data_path, destFileName);
+                    string fileName = Path.GetFileName(filePath);
+                    string newFilePath = Path.Combine(gdal_data_path, fileName);
                     // File.Copy without overwrite throws if a file already exists, which can
                     // happen when an earlier copy stopped partway.
                     File.Copy(filePath, newFilePath);
@@ -75,13 +75,13 @@ namespace ZalvaTia.MapSky.Controls
             }
             this._services.Dispose();
             //转到掌图助手窗体
-            foreach (Window winMapSky in Application.Current.Windows)
+            foreach (Window window in Application.Current.Windows)
             {
                 // The main window is found by its title text, so changing that title breaks the
                 // refocus.
-                if (winMapSky.Title == "掌图助手")
+                if (window.Title == "掌图助手")
                 {
-                    winMapSky.Activate();
+                    window.Activate();
                     break;
                 }
             }

@@ -46,11 +46,11 @@ namespace ZalvaTia.MapSky.Controls
                 // 访问拖动文件的路径并进行处理
 
                 List<string> paths = new List<string>();
-                string extentionstr = ".shp,.img,.tif,.jpg,.dwg";
+                string extensionList = ".shp,.img,.tif,.jpg,.dwg";
                 foreach (string path in files)
                 {
-                    string extention=Path.GetExtension(path);
-                    if (!string.IsNullOrEmpty(extention) && Array.IndexOf(extentionstr.Split(','), extention.ToLower()) >= 0)
+                    string extension=Path.GetExtension(path);
+                    if (!string.IsNullOrEmpty(extension) && Array.IndexOf(extensionList.Split(','), extension.ToLower()) >= 0)
                     {
                         paths.Add(path);
                     }
