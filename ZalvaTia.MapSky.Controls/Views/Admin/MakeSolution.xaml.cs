@@ -29,7 +29,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
         private string _savePath;
         private string _coverPath;
         private NodeCollectionClass _solus;
-        private MenuItem menuItemMaps = new MenuItem
+        private MenuItem moveToGroupMItem = new MenuItem
         {
             Name = "moveToGroup",
             Header = "移动到图层组"
@@ -93,26 +93,26 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                 var proj = _solus[0];
                 // Selected groups and selected layers are collected before anything is removed,
                 // because removing while enumerating Children would invalidate the loops.
-                var lst = new List<NodeClass>();
+                var selectedNodes = new List<NodeClass>();
                 foreach (var node in proj.Children)
                 {
                     if (node.IsSelected)
                     {
-                        lst.Add(node);
+                        selectedNodes.Add(node);
                     }
                     foreach (var item in node.Children)
                     {
                         if (item.IsSelected)
                         {
-                            lst.Add(item);
+                            selectedNodes.Add(item);
                         }
                     }
                 }
-                if (lst.Count > 0)
+                if (selectedNodes.Count > 0)
                 {
                     if (ModernDialog.ShowMessage("是否批量删除选中的数据？", "消息              ", MessageBoxButton.YesNo, Owner) == MessageBoxResult.Yes)
                     {
-                        foreach (var item in lst)
+                        foreach (var item in selectedNodes)
                         {
                             // If a group and one of its layers are both collected, the layer is
                             // removed from a group that has already been detached, which is
@@ -196,11 +196,11 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             var node = soluTView.SelectedItem as NodeClass;
             if (node != null)
             {
-                var subWin = new InputWindow("请输入名称", node.Name);
-                subWin.Owner = Owner;
-                if (subWin.ShowDialog().Value)
+                var win = new InputWindow("请输入名称", node.Name);
+                win.Owner = Owner;
+                if (win.ShowDialog().Value)
                 {
-                    node.Name = subWin._value;
+                    node.Name = win._value;
                 }
             }
         }
@@ -290,11 +290,11 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
         private bool ExistName(string name)
         {
             var isExist = false;
-            var name1 = name;
+            var plainName = name;
             var projName = string.Empty;
             if (name.Contains("@"))
             {
-                name1 = name.Split('@')[0];
+                plainName = name.Split('@')[0];
                 // Names may take the form "name@project"; only the first two '@'-separated parts
                 // are compared. "roads" has no project part, so it is compared against group names
                 // and against the open solution's layers (no '@' suffix, or its name as suffix);
@@ -308,7 +308,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                 {
                     // A group name clashes only when the new name has no project part, so "a@p"
                     // may coexist with a group called "a".
-                    if (node.Name == name1 && string.IsNullOrEmpty(projName))
+                    if (node.Name == plainName && string.IsNullOrEmpty(projName))
                     {
                         isExist = true;
                         break;
@@ -318,17 +318,17 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                     // parent.
                     foreach (var child in node.Children)
                     {
-                        var layer = child.Name;
+                        var layerName = child.Name;
                         // A layer with no '@' suffix is treated as belonging to the open solution,
                         // so "roads@City" clashes with a plain "roads" when the solution itself is
                         // named "City".
-                        var proj1 = proj.Name;
-                        if (layer.Contains("@"))
+                        var layerProjName = proj.Name;
+                        if (layerName.Contains("@"))
                         {
-                            layer = child.Name.Split('@')[0];
-                            proj1 = child.Name.Split('@')[1];
+                            layerName = child.Name.Split('@')[0];
+                            layerProjName = child.Name.Split('@')[1];
                         }
-                        if (layer == name1 && (string.IsNullOrEmpty(projName) ? proj.Name : projName) == proj1)
+                        if (layerName == plainName && (string.IsNullOrEmpty(projName) ? proj.Name : projName) == layerProjName)
                         {
                             isExist = true;
                             break;
@@ -350,7 +350,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
         private void LayerMoveToGroupItem_Click(object sender, RoutedEventArgs e)
         {
             var layer = soluTView.SelectedItem as NodeClass;
-            var g = (MenuItem)sender;
+            var menuItem = (MenuItem)sender;
             if (layer != null)
             {
                 var lyrType = layer.GetNodeType();
@@ -361,7 +361,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                     layer.Parent.Children.Remove(layer);
                     // The target is found by the menu header text, so this depends on group names
                     // being unique; a duplicate name resolves to the first match.
-                    var groupLayer = layer.Parent.Parent.Children.Where(y => y.Name == g.Header.ToString()).FirstOrDefault();
+                    var groupLayer = layer.Parent.Parent.Children.Where(group => group.Name == menuItem.Header.ToString()).FirstOrDefault();
                     // Parent is reassigned by hand because moving the item between collections
                     // does not update it, and later moves and deletes go through Parent.
                     layer.Parent = groupLayer;
@@ -380,10 +380,10 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             if (node != null)
             {
                 //默认第目录隐藏移动图层至其他图层组父菜单
-                legendCMenu.Items.Remove(menuItemMaps);
+                legendCMenu.Items.Remove(moveToGroupMItem);
                 // Clearing drops the old MenuItems and their Click subscriptions together, so
                 // handlers are not attached twice.
-                menuItemMaps.Items.Clear();
+                moveToGroupMItem.Items.Clear();
                 reNameMItem.Visibility = Visibility.Visible;
                 //根据图例的类型让菜单显示相应的项
                 var lyrType = node.GetNodeType();
@@ -396,13 +396,13 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                         addCustomLayerMItem.Visibility = Visibility.Collapsed;//添加自定义图层(mildb) 
                         removeLayerMItem.Visibility = Visibility.Visible;//移除选中的图层 
                                                                          //重新生成移动至其他图层组菜单项
-                        var groups = _solus.FirstOrDefault().Children.Where(s => s.Name != node.Parent.Name).Select(x => new MenuItem { Header = x.Name }).ToList();
-                        foreach (var mItem in groups)
+                        var groupItems = _solus.FirstOrDefault().Children.Where(group => group.Name != node.Parent.Name).Select(group => new MenuItem { Header = group.Name }).ToList();
+                        foreach (var mItem in groupItems)
                         {
                             mItem.Click += LayerMoveToGroupItem_Click;
-                            menuItemMaps.Items.Add(mItem);
+                            moveToGroupMItem.Items.Add(mItem);
                         }
-                        legendCMenu.Items.Add(menuItemMaps);
+                        legendCMenu.Items.Add(moveToGroupMItem);
                         break;
                     case NodeClass.NodeType.group:
                         addGroupMItem.Visibility = Visibility.Collapsed;
