@@ -169,14 +169,14 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
 
             foreach (var pair in solyWktDc)
             {
-                foreach (var item in pair.Value)
+                foreach (var fileName in pair.Value)
                 {
                     // Each file name is a link that sends the name to SolyNameDeleteCmd, which
                     // lets the user remove that entry from the list.
-                    txtProjectValue.Inlines.Add(new Hyperlink(new Run(item) { FontWeight = FontWeights.Bold })
+                    txtProjectValue.Inlines.Add(new Hyperlink(new Run(fileName) { FontWeight = FontWeights.Bold })
                     {
                         Command = this.SolyNameDeleteCmd,
-                        CommandParameter = item,
+                        CommandParameter = fileName,
                         TextDecorations = null,
                         Foreground = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#42464B"))
                     });
@@ -190,23 +190,23 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             }
         }
 
-        private void SolyNameDelete(object sender)
+        private void SolyNameDelete(object obj)
         {
-            string itemName = sender?.ToString();
-            if (ModernDialog.ShowMessage($"是否删除：" + itemName, "消息              ", MessageBoxButton.YesNo, Owner) == MessageBoxResult.Yes)
+            string fileName = obj?.ToString();
+            if (ModernDialog.ShowMessage($"是否删除：" + fileName, "消息              ", MessageBoxButton.YesNo, Owner) == MessageBoxResult.Yes)
             {
-                var keyRemove = new List<string>();
+                var emptiedWkts = new List<string>();
                 foreach (var pair in solyWktDc)
                 {
-                    pair.Value.Remove(itemName);
+                    pair.Value.Remove(fileName);
                     if (pair.Value.Count == 0)
-                        keyRemove.Add(pair.Key);
+                        emptiedWkts.Add(pair.Key);
                 }
                 // Every list emptied in this pass is removed with its WKT block.
-                keyRemove.ForEach(key => solyWktDc.Remove(key));
+                emptiedWkts.ForEach(wkt => solyWktDc.Remove(wkt));
                 // Removal is by file name, so every selected path sharing this name leaves the
                 // write list, even when it sits in another folder.
-                solyList = solyList.Where(s => System.IO.Path.GetFileName(s) != itemName).ToList();
+                solyList = solyList.Where(solyPath => System.IO.Path.GetFileName(solyPath) != fileName).ToList();
                 SolyWktList();
             }
         }
@@ -263,16 +263,16 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
                     {
                         conn.SetPassword(pwd);
                         conn.Open();
-                        using (SQLiteCommand insertComm = conn.CreateCommand())
+                        using (SQLiteCommand updateComm = conn.CreateCommand())
                         {
                             // Only updates an existing 'wkt' row; a file without that row is left
                             // unchanged and raises no error here.
-                            insertComm.CommandText = "UPDATE metadata SET value=@wkt where name='wkt';";
+                            updateComm.CommandText = "UPDATE metadata SET value=@wkt where name='wkt';";
                             // The value written is the text in txtProjectNewValue, not a fresh
                             // read of ProjectPath; the text is passed as a parameter, so quotes
                             // inside the WKT need no escaping.
-                            insertComm.Parameters.AddWithValue("@wkt", txtProjectNewValue.Text);
-                            insertComm.ExecuteNonQuery();
+                            updateComm.Parameters.AddWithValue("@wkt", txtProjectNewValue.Text);
+                            updateComm.ExecuteNonQuery();
                         }
                         conn.Close();
                     }
