@@ -42,7 +42,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
         {
             if (e.Key == Key.Return)
             {
-                if (CheckInpute())
+                if (CheckInput())
                 {
                     this.DialogResult = true;//保存信息
                     e.Handled = true;
@@ -55,7 +55,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             this.DialogResult = false;//取消
         }
 
-        private bool CheckInpute()
+        private bool CheckInput()
         {
             if (textBox.Text.Trim() != string.Empty)
             {
@@ -70,7 +70,7 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
 
         private void YesBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (CheckInpute())
+            if (CheckInput())
             {
                 this.DialogResult = true;//保存信息
             }
