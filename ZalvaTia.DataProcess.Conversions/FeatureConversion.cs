@@ -82,9 +82,9 @@ namespace ZalvaTia.DataProcess.Conversions
             this.DeleteSolyAndTmpFiles(solyPath);
             // The password is derived from the final package path, not from the ".tpd" path.
             // Anything that reopens this file must use the same solyPath to get the same password.
-            string str1 = SolyManagement.GetPassWords(solyPath);
-            LayerConversion.CreateSoly(tmpSolyPath, str1, this.Config);
-            using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(tmpSolyPath, str1))
+            string passWords = SolyManagement.GetPassWords(solyPath);
+            LayerConversion.CreateSoly(tmpSolyPath, passWords, this.Config);
+            using (SQLiteConnection sQLiteConnection = LayerConversion.OpenSoly(tmpSolyPath, passWords))
             {
                 // Each stage runs only if no cancellation was requested before it starts. A stage
                 // that sees cancellation midway stops early and leaves its table partly filled,
@@ -121,7 +121,7 @@ namespace ZalvaTia.DataProcess.Conversions
                                 // metadata, geometry, attribute and picture tables are written.
                                 if (!this.Config.IsEditable && (cancellationTokenSource == null || !cancellationTokenSource.IsCancellationRequested))
                                 {
-                                    this.WriteImagesTableByProcess(sQLiteConnection, tmpSolyPath, str1, this.Layer.Extent, reportProgressHandler, cancellationTokenSource);
+                                    this.WriteImagesTableByProcess(sQLiteConnection, tmpSolyPath, passWords, this.Layer.Extent, reportProgressHandler, cancellationTokenSource);
                                 }
                             }
                         }

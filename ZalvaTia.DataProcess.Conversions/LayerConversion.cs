@@ -80,7 +80,7 @@ namespace ZalvaTia.DataProcess.Conversions
         public static ILayerConversion OpenFile(string fileName, IProgressHandler progressHandler)
         {
             //推导文件类型，获取对应的图形处理对象
-            ILayerConversion conversion = null;
+            ILayerConversion _conversion = null;
             // Returns null when the file does not exist, when the extension is not handled, or
             // when the chosen conversion's Open returns false. Callers must check for null.
             if (System.IO.File.Exists(fileName))
@@ -92,63 +92,63 @@ namespace ZalvaTia.DataProcess.Conversions
                     case ".shp":
                         // Only the shapefile header is read here, to pick a point, line or polygon
                         // conversion before the full file is opened.
-                        ShapefileHeader header = new ShapefileHeader();
-                        header.Open(fileName);
-                        switch (header.ShapeType)
+                        ShapefileHeader _header = new ShapefileHeader();
+                        _header.Open(fileName);
+                        switch (_header.ShapeType)
                         {
                             // Null and multipatch geometries are rejected with an exception
                             // instead of returning null, so the caller sees which file and which
                             // type failed.
                             case ShapeType.NullShape:
                             case ShapeType.MultiPatch:
-                                throw new NotImplementedException(string.Format("不支持{0}的类型：{1}", fileName, header.ShapeType));
+                                throw new NotImplementedException(string.Format("不支持{0}的类型：{1}", fileName, _header.ShapeType));
                             case ShapeType.Point:
                             case ShapeType.MultiPoint:
                             case ShapeType.PointZ:
                             case ShapeType.MultiPointZ:
                             case ShapeType.PointM:
                             case ShapeType.MultiPointM:
-                                PointConversion pointConversion = new PointConversion();
-                                if (pointConversion.Open(fileName, progressHandler))
+                                PointConversion _pointConversion = new PointConversion();
+                                if (_pointConversion.Open(fileName, progressHandler))
                                 {
-                                    conversion = pointConversion;
+                                    _conversion = _pointConversion;
                                 }
                                 break;
                             case ShapeType.PolyLine:
                             case ShapeType.PolyLineM:
                             case ShapeType.PolyLineZ:
-                                LineConversion lineConversion = new LineConversion();
-                                if (lineConversion.Open(fileName, progressHandler))
+                                LineConversion _lineConversion = new LineConversion();
+                                if (_lineConversion.Open(fileName, progressHandler))
                                 {
-                                    conversion = lineConversion;
+                                    _conversion = _lineConversion;
                                 }
                                 break;
                             case ShapeType.Polygon:
                             case ShapeType.PolygonM:
                             case ShapeType.PolygonZ:
-                                PolygonConversion polygonConversion = new PolygonConversion();
-                                if (polygonConversion.Open(fileName, progressHandler))
+                                PolygonConversion _polygonConversion = new PolygonConversion();
+                                if (_polygonConversion.Open(fileName, progressHandler))
                                 {
-                                    conversion = polygonConversion;
+                                    _conversion = _polygonConversion;
                                 }
                                 break;
                         }
                         // Column names are checked only after a feature conversion has opened. Any
                         // name starting with a digit, or containing a newline, aborts the whole
                         // open with an exception that lists every offending name.
-                        if (conversion is FeatureConversion)
+                        if (_conversion is FeatureConversion)
                         {
                             // The pattern is anchored to the start of the name, so "1abc" is
                             // rejected and "abc1" is accepted.
                             Regex regex = new Regex(@"^\d+", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
-                            string[] colNames = ((IFeatureLayer)((FeatureConversion)conversion).Layer).DataSet.GetColumns().Where(f => regex.IsMatch(f.ColumnName.ToString())).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
+                            string[] colNames = ((IFeatureLayer)((FeatureConversion)_conversion).Layer).DataSet.GetColumns().Where(f => regex.IsMatch(f.ColumnName.ToString())).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
                             string names = string.Join("，", colNames);
                             if (colNames.Count() > 0)
                             {
                                 throw new NotImplementedException(string.Format("列名不能以数字开头：[{0}]，请删除或修改后再创建", names));
                             }
 
-                            colNames = ((IFeatureLayer)((FeatureConversion)conversion).Layer).DataSet.GetColumns().Where(f => f.ColumnName.ToString().Contains("\n")).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
+                            colNames = ((IFeatureLayer)((FeatureConversion)_conversion).Layer).DataSet.GetColumns().Where(f => f.ColumnName.ToString().Contains("\n")).Select(f => "\"" + f.ColumnName.ToString() + "\"").ToArray();
                             names = string.Join("，", colNames);
                             if (colNames.Count() > 0)
                             {
@@ -159,22 +159,22 @@ namespace ZalvaTia.DataProcess.Conversions
                     case ".img":
                     case ".tif":
                     case ".jpg":
-                        ImageConversion imageConversion = new ImageConversion();
-                        if (imageConversion.Open(fileName, progressHandler))
+                        ImageConversion _ImageConversion = new ImageConversion();
+                        if (_ImageConversion.Open(fileName, progressHandler))
                         {
-                            conversion = imageConversion;
+                            _conversion = _ImageConversion;
                         }
                         break;
                     case ".dwg":
-                        DwgConversion dwgConversion = new DwgConversion();
-                        if (dwgConversion.Open(fileName, progressHandler))
+                        DwgConversion _DwgConversion = new DwgConversion();
+                        if (_DwgConversion.Open(fileName, progressHandler))
                         {
-                            conversion = dwgConversion;
+                            _conversion = _DwgConversion;
                         }
                         break;
                 }
             }
-            return conversion;
+            return _conversion;
         }
 
         /// <summary>
@@ -215,48 +215,48 @@ namespace ZalvaTia.DataProcess.Conversions
                     comm.ExecuteNonQuery();
                     using (SQLiteTransaction tran = conn.BeginTransaction())
                     {
-                        StringBuilder sql = new StringBuilder();
+                        StringBuilder _StringBuilder = new StringBuilder();
                         // Tile bytes live in images and their grid position lives in map, joined
                         // by tile_id. The tiles view below rejoins them into one row per tile.
-                        sql.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
-                        sql.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
-                        sql.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
-                        sql.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
+                        _StringBuilder.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
+                        _StringBuilder.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
+                        _StringBuilder.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
+                        _StringBuilder.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
                         // When the config asks for FTS, the attribute table and its unique index
                         // are both left out. Both checks must stay in step.
                         if (_config == null || !_config.IsFTS)
                         {
-                            sql.Append("CREATE TABLE attribute(sp_id INTEGER,dtTime TEXT,dtPic TEXT,dtDoc TEXT,dtMark TEXT,dtVersion TEXT,dtAuthor TEXT);");
+                            _StringBuilder.Append("CREATE TABLE attribute(sp_id INTEGER,dtTime TEXT,dtPic TEXT,dtDoc TEXT,dtMark TEXT,dtVersion TEXT,dtAuthor TEXT);");
                         }
-                        sql.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
-                        sql.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
+                        _StringBuilder.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
+                        _StringBuilder.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
                         // Every worker's temporary package is made here with the same column
                         // order. AppendTmpSolyData copies rows with SELECT *, which depends on
                         // that order.
-                        sql.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
+                        _StringBuilder.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
 
-                        comm.CommandText = sql.ToString();
+                        comm.CommandText = _StringBuilder.ToString();
                         comm.ExecuteNonQuery();
 
-                        sql = new StringBuilder();
-                        sql.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
+                        _StringBuilder = new StringBuilder();
+                        _StringBuilder.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
                         if (_config == null || !_config.IsFTS)
                         {
-                            sql.Append("CREATE UNIQUE INDEX attribute_id ON attribute (sp_id);");
+                            _StringBuilder.Append("CREATE UNIQUE INDEX attribute_id ON attribute (sp_id);");
                         }
-                        sql.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
                         // The unique index allows only one tile per zoom, column and row. A second
                         // insert at the same position fails and its batch transaction is not
                         // committed.
-                        sql.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
-                        sql.Append("CREATE INDEX map_id ON map (tile_id);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
+                        _StringBuilder.Append("CREATE INDEX map_id ON map (tile_id);");
                         // The unique index on metadata name means each metadata key can be stored
                         // only once.
-                        sql.Append("CREATE UNIQUE INDEX name ON metadata (name);");
-                        sql.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
-                        sql.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX name ON metadata (name);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
+                        _StringBuilder.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
 
-                        comm.CommandText = sql.ToString();
+                        comm.CommandText = _StringBuilder.ToString();
                         comm.ExecuteNonQuery();
                         tran.Commit();
                     }
@@ -293,29 +293,29 @@ namespace ZalvaTia.DataProcess.Conversions
 
                     using (SQLiteTransaction tran = conn.BeginTransaction())
                     {
-                        StringBuilder sql = new StringBuilder();
-                        sql.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
-                        sql.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
-                        sql.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
-                        sql.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
-                        sql.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
-                        sql.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
-                        sql.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
+                        StringBuilder _StringBuilder = new StringBuilder();
+                        _StringBuilder.Append("CREATE TABLE images(tile_data BLOB,tile_id TEXT);");
+                        _StringBuilder.Append("CREATE TABLE map(zoom_level INTEGER,tile_column INTEGER,tile_row INTEGER,tile_id TEXT);");
+                        _StringBuilder.Append("CREATE TABLE metadata(name TEXT,value TEXT);");
+                        _StringBuilder.Append("CREATE TABLE geometry(sp_id INTEGER,shape BLOB,xmin DOUBLE,ymin DOUBLE,zmin DOUBLE,xmax DOUBLE,ymax DOUBLE,zmax DOUBLE);");
+                        _StringBuilder.Append("CREATE TABLE attributeplus(dtColor TEXT,dtDepth DOUBLE,dtFlag INTEGER,dtTime TEXT);");
+                        _StringBuilder.Append("CREATE TABLE card(sp_id INTEGER,name TEXT,image BLOB,frame TEXT,parent INTEGER);");
+                        _StringBuilder.Append("CREATE TABLE picture (pic_id TEXT NOT NULL,pic_value BLOB,pic_x REAL,pic_y REAL,pic_z REAL,pic_angle REAL, PRIMARY KEY(pic_id)); ");
 
-                        comm.CommandText = sql.ToString();
+                        comm.CommandText = _StringBuilder.ToString();
                         comm.ExecuteNonQuery();
 
-                        sql = new StringBuilder();
-                        sql.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
+                        _StringBuilder = new StringBuilder();
+                        _StringBuilder.Append("CREATE VIEW tiles AS SELECT map.zoom_level AS zoom_level, map.tile_column AS tile_column, map.tile_row AS tile_row, images.tile_data AS tile_data\r\n                        FROM map JOIN images ON images.tile_id = map.tile_id;");
 
-                        sql.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
-                        sql.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
-                        sql.Append("CREATE INDEX map_id ON map (tile_id);");
-                        sql.Append("CREATE UNIQUE INDEX name ON metadata (name);");
-                        sql.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
-                        sql.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX images_id ON images (tile_id);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX map_index ON map (zoom_level, tile_column, tile_row);");
+                        _StringBuilder.Append("CREATE INDEX map_id ON map (tile_id);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX name ON metadata (name);");
+                        _StringBuilder.Append("CREATE UNIQUE INDEX geometry_id ON geometry (sp_id);");
+                        _StringBuilder.Append("CREATE INDEX geometry_extent ON geometry (xmin,ymin,xmax,ymax);");
 
-                        comm.CommandText = sql.ToString();
+                        comm.CommandText = _StringBuilder.ToString();
                         comm.ExecuteNonQuery();
                         tran.Commit();
                     }
@@ -332,11 +332,11 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <returns></returns>
         protected double GetScaleFactor(int level, double semimajor)
         {
-            double scale = 0.0;
-            double screenDpi = 96.0;
+            double _DpiScale = 0.0;
+            double _screenDpi = 96.0;
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
             {
-                screenDpi = g.DpiX;
+                _screenDpi = g.DpiX;
             }
 
             // Ground size of one pixel at this level, with 256 pixels per tile. For semimajor
@@ -344,8 +344,8 @@ namespace ZalvaTia.DataProcess.Conversions
             double resolution = 2 * Math.PI * semimajor / (256.0 * Math.Pow(2.0, level));
             // Dividing by 0.0254 m per inch and multiplying by pixels per inch gives the scale
             // denominator. At 96 DPI and level 0 this is about 156543 × 96 / 0.0254 ≈ 5.9e8.
-            scale = resolution * screenDpi / 0.0254;
-            return scale;
+            _DpiScale = resolution * _screenDpi / 0.0254;
+            return _DpiScale;
         }
 
         protected void DeleteSolyAndTmpFiles(string solyPath)
@@ -438,7 +438,7 @@ namespace ZalvaTia.DataProcess.Conversions
                         // The bits must be unlocked before Save, because Save cannot run on a
                         // locked bitmap.
                         bmp.UnlockBits(bitmapData);
-                        using (MemoryStream stream = new MemoryStream())
+                        using (MemoryStream m_stream = new MemoryStream())
                         {
                             int transparentLimit = 256;
                             // 65536 is 256 × 256, which means every pixel is transparent. No bytes
@@ -452,31 +452,31 @@ namespace ZalvaTia.DataProcess.Conversions
                             // sides, which gives the same result here as "||".
                             if (transparentCount > transparentLimit | isRgbShp) 
                             {
-                                bmp.Save(stream, ImageFormat.Png);
+                                bmp.Save(m_stream, ImageFormat.Png);
                             }
                             else
                             {
-                                bmp.Save(stream, ImageFormat.Jpeg);
+                                bmp.Save(m_stream, ImageFormat.Jpeg);
                             }
 
-                            imgByte = new byte[stream.Length];
-                            stream.Position = 0;
-                            stream.Read(imgByte, 0, (int)stream.Length);
-                            stream.Close();
+                            imgByte = new byte[m_stream.Length];
+                            m_stream.Position = 0;
+                            m_stream.Read(imgByte, 0, (int)m_stream.Length);
+                            m_stream.Close();
                         }
                     }
 
                     break;
                 // 24bpp images have no alpha channel, so they always go straight to JPEG.
                 case PixelFormat.Format24bppRgb:
-                        using (MemoryStream stream = new MemoryStream())
+                        using (MemoryStream m_stream = new MemoryStream())
                         {
-                            bmp.Save(stream, ImageFormat.Jpeg);
+                            bmp.Save(m_stream, ImageFormat.Jpeg);
 
-                            imgByte = new byte[stream.Length];
-                            stream.Position = 0;
-                            stream.Read(imgByte, 0, (int)stream.Length);
-                            stream.Close();
+                            imgByte = new byte[m_stream.Length];
+                            m_stream.Position = 0;
+                            m_stream.Read(imgByte, 0, (int)m_stream.Length);
+                            m_stream.Close();
                         }
                     break;
             }
@@ -690,7 +690,7 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             // Splits the whole tile walk, across all levels, into consecutive chunks in row-major
             // order. One worker process gets one chunk.
-            List<LevelRange> levelRanges = new List<LevelRange>();
+            List<LevelRange> levelTasks = new List<LevelRange>();
             int processorCount = Environment.ProcessorCount;
             double startX = 0.0, startY = 0.0;
             if (isLatLon)
@@ -706,34 +706,34 @@ namespace ZalvaTia.DataProcess.Conversions
 
             // The + 1 keeps the number of chunks no higher than the processor count. For example,
             // 1000 tiles on 8 processors gives 126 per chunk: seven full chunks and one of 118.
-            int chunkSize = (int)((double)tilesCount / processorCount) + 1;
+            int singleTasksCount = (int)((double)tilesCount / processorCount) + 1;
 
-            int countInChunk = 0;
-            LevelRange levelRange = null;
+            int innnerCount = 0;
+            LevelRange levelTask = null;
             for (int i = minLevel; i <= maxLevel; i++)
             {
                 int colStart, colEnd, rowStart, rowEnd;
                 GetExtentBound(isLatLon, semimajor, i, extent, out colStart, out colEnd, out rowStart, out rowEnd);
                 // A chunk can cross into the next level. Its MaxLevel then moves forward, while
                 // MinLevel keeps the level where it began.
-                if (levelRange != null)
+                if (levelTask != null)
                 {
-                    levelRange.MaxLevel = i;
+                    levelTask.MaxLevel = i;
                 }
                 for (int j = rowStart; j <= rowEnd; j++)
                 {
-                    if (levelRange != null)
+                    if (levelTask != null)
                     {
                         // The chunk end is recorded as the last row and column reached. Across a
                         // level change these bounds mix rows and columns from different levels, so
                         // the worker must read them together with MinLevel and MaxLevel.
-                        levelRange.MaxLevelRow = j;
+                        levelTask.MaxLevelRow = j;
                     }
                     for (int k = colStart; k <= colEnd; k++)
                     {
-                        if (levelRange == null)
+                        if (levelTask == null)
                         {
-                            levelRange = new LevelRange()
+                            levelTask = new LevelRange()
                             {
                                 MinLevel = i,
                                 MaxLevel = i,
@@ -742,24 +742,24 @@ namespace ZalvaTia.DataProcess.Conversions
                                 MaxLevelRow = j,
                                 MaxLevelCol = k
                             };
-                            levelRanges.Add(levelRange);
+                            levelTasks.Add(levelTask);
                         }
                         else
                         {
-                            levelRange.MaxLevelCol = k;
+                            levelTask.MaxLevelCol = k;
                         }
-                        countInChunk++;
+                        innnerCount++;
                         // When a chunk reaches its size, it is closed and the next tile starts a
                         // new one.
-                        if (countInChunk == chunkSize)
+                        if (innnerCount == singleTasksCount)
                         {
-                            countInChunk = 0;
-                            levelRange = null;
+                            innnerCount = 0;
+                            levelTask = null;
                         }
                     }
                 }
             }
-            return levelRanges;
+            return levelTasks;
         }
 
         /// <summary>
@@ -780,8 +780,8 @@ namespace ZalvaTia.DataProcess.Conversions
             int tilesCount = this.GetTilesCount(extent, minLevel, maxLevel);
             // Same chunk sizing as AllotTaskLevelRange, but it uses the extent-size count from the
             // instance GetTilesCount.
-            int chunkSize = tilesCount / processorCount + 1;
-            int countInChunk = 0;
+            int singleTasksCount = tilesCount / processorCount + 1;
+            int innnerCount = 0;
             int totalCount = 0;
             for (int i = minLevel; i <= maxLevel; i++)
             {
@@ -816,11 +816,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     for (var k = colStart; k <= colEnd; k++)
                     {
                         taskArgs.ColEnd = k;
-                        countInChunk++;
+                        innnerCount++;
                         totalCount++;
-                        if (countInChunk == chunkSize)
+                        if (innnerCount == singleTasksCount)
                         {
-                            countInChunk = 0;
+                            innnerCount = 0;
                             // A new chunk is opened only while tiles remain. This avoids an empty
                             // trailing chunk when the count divides exactly.
                             if (totalCount < tilesCount)
@@ -868,11 +868,11 @@ namespace ZalvaTia.DataProcess.Conversions
                     sb.Append("INSERT INTO map VALUES(@zoom_level,@tile_column,@tile_row,@tile_id)");
                     cmd.CommandText = sb.ToString();
 
-                    var tileDataParam = cmd.Parameters.Add("tile_data", DbType.Binary);
-                    var tileIdParam = cmd.Parameters.Add("tile_id", DbType.String);
-                    var zoomLevelParam = cmd.Parameters.Add("zoom_level", DbType.Int32);
-                    var tileColumnParam = cmd.Parameters.Add("tile_column", DbType.Int32);
-                    var tileRowParam = cmd.Parameters.Add("tile_row", DbType.Int32);
+                    var fmt_data = cmd.Parameters.Add("tile_data", DbType.Binary);
+                    var fmt_id = cmd.Parameters.Add("tile_id", DbType.String);
+                    var fmt_zoom = cmd.Parameters.Add("zoom_level", DbType.Int32);
+                    var fmt_column = cmd.Parameters.Add("tile_column", DbType.Int32);
+                    var fmt_row = cmd.Parameters.Add("tile_row", DbType.Int32);
 
                     foreach (var tileInfo in tiles)
                     {
@@ -883,11 +883,11 @@ namespace ZalvaTia.DataProcess.Conversions
                             // batch.
                             break;
                         }
-                        tileDataParam.Value = tileInfo.imgByte;
-                        tileIdParam.Value = tileInfo.GUID;
-                        zoomLevelParam.Value = tileInfo.zoom_level;
-                        tileColumnParam.Value = tileInfo.column;
-                        tileRowParam.Value = tileInfo.row;
+                        fmt_data.Value = tileInfo.imgByte;
+                        fmt_id.Value = tileInfo.GUID;
+                        fmt_zoom.Value = tileInfo.zoom_level;
+                        fmt_column.Value = tileInfo.column;
+                        fmt_row.Value = tileInfo.row;
                         cmd.ExecuteNonQuery();
                     }
                     if (cancellationTokenSource?.IsCancellationRequested != true)
@@ -1058,15 +1058,15 @@ namespace ZalvaTia.DataProcess.Conversions
         {
             // The progress high-water mark is reset to the base share each time a worker starts.
             peakProgress = baseProgress;
-            var process = new Process();
-            process.StartInfo.FileName = exePath;
-            process.StartInfo.Arguments = args;
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.CreateNoWindow = true;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.Start();
+            var m_Process = new Process();
+            m_Process.StartInfo.FileName = exePath;
+            m_Process.StartInfo.Arguments = args;
+            m_Process.StartInfo.UseShellExecute = false;
+            m_Process.StartInfo.CreateNoWindow = true;
+            m_Process.StartInfo.RedirectStandardOutput = true;
+            m_Process.Start();
             // If a process is already stored under this path, the existing entry is kept.
-            processesDic.AddOrUpdate(tmpSolyPath, process, (key, value) =>
+            processesDic.AddOrUpdate(tmpSolyPath, m_Process, (key, value) =>
             {
                 return value;
             });
@@ -1082,24 +1082,24 @@ namespace ZalvaTia.DataProcess.Conversions
             string workerIndex = Path.GetExtension(tmpSolyPath).Split('_')[1];
             // Reading stdout until it ends is what makes this call wait for the worker. The merge
             // in WriteImagesTableByProcess runs only after the loop ends.
-            while (!process.StandardOutput.EndOfStream)
+            while (!m_Process.StandardOutput.EndOfStream)
             {
                 if (cancellationTokenSource?.IsCancellationRequested == true)
                 {
                     // Cancellation kills every worker stored so far, not just this one, so a
                     // single check stops the whole run. Each thread then reads its own worker's
                     // output to the end, and the processes are released once all threads are done.
-                    foreach (var entry in processesDic)
+                    foreach (var child in processesDic)
                     {
-                        if (!entry.Value.HasExited)
+                        if (!child.Value.HasExited)
                         {
 
-                            entry.Value.Kill();
+                            child.Value.Kill();
                         }
                     }
                     return;
                 }
-                line = process.StandardOutput.ReadLine();
+                line = m_Process.StandardOutput.ReadLine();
                 Console.WriteLine(workerIndex + "：" + line);
 
                 // Progress lines are comma-separated, with the key first and the value second.
@@ -1162,7 +1162,7 @@ namespace ZalvaTia.DataProcess.Conversions
         public void WriteImagesTableByProcess(SQLiteConnection mainConn, string solyPath, string passWords, Extent extent, ReportProgressHandler reportProgressHandler = null, CancellationTokenSource cancellationTokenSource = null)
         {
             object lockObj = new object();
-            Dictionary<string, string> argsByTmpSolyPath = new Dictionary<string, string>();
+            Dictionary<string, string> argsParms = new Dictionary<string, string>();
 
             // Anything other than decimal degrees is treated as projected and uses the semimajor
             // axis.
@@ -1187,33 +1187,33 @@ namespace ZalvaTia.DataProcess.Conversions
                 var targetSolyPath = string.Format("{0}_{1}", solyPath, index);
                 CreateSoly(targetSolyPath, passWords);
 
-                var args = new StringBuilder();
+                var argParms = new StringBuilder();
 
                 var layerPath = FileNameToTmpString(Config.LayerPath);
-                args.Append(layerPath + ",");
+                argParms.Append(layerPath + ",");
 
                 var configPath = FileNameToTmpString(configFilePath);
-                args.Append(configPath + ",");
+                argParms.Append(configPath + ",");
 
                 var outPath = FileNameToTmpString(targetSolyPath);
-                args.Append(outPath + ",");
+                argParms.Append(outPath + ",");
 
                 // The password travels on the command line. It goes through the same space
                 // encoding, and it must not contain commas or it would split the argument list.
-                args.Append(FileNameToTmpString(passWords) + ",");
-                args.Append(levelRange.MinLevel + ",");
-                args.Append(levelRange.MaxLevel + ",");
-                args.Append(levelRange.MinLevelCol + ",");
-                args.Append(levelRange.MinLevelRow + ",");
-                args.Append(levelRange.MaxLevelCol + ",");
-                args.Append(levelRange.MaxLevelRow + ",");
-                args.Append(isLatLon.ToString() + ",");
+                argParms.Append(FileNameToTmpString(passWords) + ",");
+                argParms.Append(levelRange.MinLevel + ",");
+                argParms.Append(levelRange.MaxLevel + ",");
+                argParms.Append(levelRange.MinLevelCol + ",");
+                argParms.Append(levelRange.MinLevelRow + ",");
+                argParms.Append(levelRange.MaxLevelCol + ",");
+                argParms.Append(levelRange.MaxLevelRow + ",");
+                argParms.Append(isLatLon.ToString() + ",");
                 // Arguments are positional: layer, config, output, password, min and max level,
                 // min col and row, max col and row, isLatLon, semimajor. The worker must read them
                 // in this order.
-                args.Append(semimajor);
+                argParms.Append(semimajor);
 
-                argsByTmpSolyPath.Add(targetSolyPath, args.ToString());
+                argsParms.Add(targetSolyPath, argParms.ToString());
             }
 
             ConcurrentDictionary<string, double> progressDic = new ConcurrentDictionary<string, double>();
@@ -1223,13 +1223,13 @@ namespace ZalvaTia.DataProcess.Conversions
             {
                 if (cancellationTokenSource?.IsCancellationRequested != true)
                 {
-                    string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalvaTia.DataProcess.Conversions.TileCreator.exe");
+                    string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalvaTia.DataProcess.Conversions.TileCreator.exe");
                     string tmpSolyPath = item.Key;
 
                     
                     // This blocks until the worker closes its output. Only then is its package
                     // merged.
-                    DoCreateTilesProcess(exePath, item.Value, mainConn, tmpSolyPath, passWords, progressDic, processesDic, reportProgressHandler, cancellationTokenSource);
+                    DoCreateTilesProcess(filePath, item.Value, mainConn, tmpSolyPath, passWords, progressDic, processesDic, reportProgressHandler, cancellationTokenSource);
 
 
                     // All merges share one connection and the fixed alias db2, so only one attach,
@@ -1256,18 +1256,18 @@ namespace ZalvaTia.DataProcess.Conversions
             // per processor, which matches how many ranges were made.
             if (!Config.UseFastMode)
             {
-                foreach (var entry in argsByTmpSolyPath)
+                foreach (var child in argsParms)
                 {
-                    action(entry);
+                    action(child);
                 }
             }
             else
             {
-                Parallel.ForEach(argsByTmpSolyPath, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount }, item => action(item));
+                Parallel.ForEach(argsParms, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount }, item => action(item));
             }
-            foreach (var process in processesDic.Values)
+            foreach (var child in processesDic.Values)
             {
-                process.Dispose();
+                child.Dispose();
             }
 
             File.Delete(configFilePath);

@@ -215,12 +215,12 @@ namespace ZalvaTia.MapSky.Controls
                 {
                     break;
                 }
-                List<string> mainColumns = GetColumns(cmd, tableName);
-                List<string> attachColumns = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
+                List<string> columnsA = GetColumns(cmd, tableName);
+                List<string> columnsB = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
 
                 // The default comparer is case-sensitive. For every table except "attribute", only
                 // columns present on both sides are copied.
-                IEnumerable<string> columns = attachColumns.Intersect(mainColumns);
+                IEnumerable<string> columns = columnsB.Intersect(columnsA);
                 if (tableName.Equals("attribute"))
                 {
                     // Example: if the main maximum sp_id is 41, spIdOffset becomes 42 and an
@@ -235,7 +235,7 @@ namespace ZalvaTia.MapSky.Controls
                     // the offset is only added when spIdOffset > 0.
                     spIdOffset += 1;
                     // 不相同的列
-                    IEnumerable<string> diffColumns = attachColumns.Except(mainColumns, StringComparer.OrdinalIgnoreCase);
+                    IEnumerable<string> diffColumns = columnsB.Except(columnsA, StringComparer.OrdinalIgnoreCase);
                     if (diffColumns.Count() > 0)
                     {
                         StringBuilder alterSql = new StringBuilder();
@@ -248,7 +248,7 @@ namespace ZalvaTia.MapSky.Controls
                         cmd.ExecuteNonQuery();
                     }
                     // 需要被合并的列
-                    columns = attachColumns;
+                    columns = columnsB;
                     //合并metadata填报类赋值
                     cmd.CommandText = "SELECT value FROM metadata WHERE name='fields';";  // 获取被合并项目的所有列
                     object mainFields = cmd.ExecuteScalar();
@@ -280,7 +280,7 @@ namespace ZalvaTia.MapSky.Controls
                 }
                 if (columns.Count() != 0)
                 {
-                    StringBuilder selectColumns = null;
+                    StringBuilder newcolumns = null;
                     StringBuilder insertColumns = null;
                     string columnName = "";
                     string sp_idReplacePlus = "+" + spIdOffset;
@@ -300,16 +300,16 @@ namespace ZalvaTia.MapSky.Controls
                             columnName = columnName + sp_idReplacePlus;
                         }
 
-                        if (selectColumns == null)
+                        if (newcolumns == null)
                         {
-                            selectColumns = new StringBuilder();
-                            selectColumns.Append(columnName);
+                            newcolumns = new StringBuilder();
+                            newcolumns.Append(columnName);
                             insertColumns = new StringBuilder();
                             insertColumns.Append(quotedName);
                         }
                         else
                         {
-                            selectColumns.Append(string.Format(",{0}", columnName));
+                            newcolumns.Append(string.Format(",{0}", columnName));
                             insertColumns.Append(string.Format(",{0}", quotedName));
                         }
 
@@ -317,7 +317,7 @@ namespace ZalvaTia.MapSky.Controls
 
                     insertSql = new StringBuilder();
                     insertSql.Append(string.Format("INSERT INTO {0}({1}) SELECT {3} FROM {2}.{0};",
-                        tableName, insertColumns.ToString(), attachDatabaseName, selectColumns.ToString()));
+                        tableName, insertColumns.ToString(), attachDatabaseName, newcolumns.ToString()));
                     cmd.CommandText = insertSql.ToString();
                     cmd.ExecuteNonQuery();
                 }
@@ -349,14 +349,14 @@ namespace ZalvaTia.MapSky.Controls
                 {
                     break;
                 }
-                List<string> mainColumns = GetColumns(cmd, tableName);
-                List<string> attachColumns = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
+                List<string> columnsA = GetColumns(cmd, tableName);
+                List<string> columnsB = GetColumns(cmd, string.Format("{0}.{1}", attachDatabaseName, tableName));
 
-                IEnumerable<string> columns = attachColumns.Intersect(mainColumns);
+                IEnumerable<string> columns = columnsB.Intersect(columnsA);
  
                 if (columns.Count() != 0)
                 {
-                    StringBuilder selectColumns = null;
+                    StringBuilder newcolumns = null;
                     StringBuilder insertColumns = null;
                     string columnName = "";
                     string sp_idReplacePlus = "+" + spIdOffset;
@@ -373,16 +373,16 @@ namespace ZalvaTia.MapSky.Controls
                             columnName = columnName + sp_idReplacePlus;
                         }
 
-                        if (selectColumns == null)
+                        if (newcolumns == null)
                         {
-                            selectColumns = new StringBuilder();
-                            selectColumns.Append(columnName);
+                            newcolumns = new StringBuilder();
+                            newcolumns.Append(columnName);
                             insertColumns = new StringBuilder();
                             insertColumns.Append(quotedName);
                         }
                         else
                         {
-                            selectColumns.Append(string.Format(",{0}", columnName));
+                            newcolumns.Append(string.Format(",{0}", columnName));
                             insertColumns.Append(string.Format(",{0}", quotedName));
                         }
 
@@ -390,7 +390,7 @@ namespace ZalvaTia.MapSky.Controls
 
                     insertSql = new StringBuilder();
                     insertSql.Append(string.Format("INSERT INTO {0}({1}) SELECT {3} FROM {2}.{0};",
-                        tableName, insertColumns.ToString(), attachDatabaseName, selectColumns.ToString()));
+                        tableName, insertColumns.ToString(), attachDatabaseName, newcolumns.ToString()));
                     cmd.CommandText = insertSql.ToString();
                     cmd.ExecuteNonQuery();
                 }
@@ -509,7 +509,7 @@ namespace ZalvaTia.MapSky.Controls
         /// <returns>合成的图片</returns>
         private byte[] CombineImage(byte[] imgBuffer1, byte[] imgBuffer2)
         {
-            byte[] combinedBuffer = null;
+            byte[] imgBuffer3 = null;
             using (var ms1 = new MemoryStream(imgBuffer1))
             {
                 using (var img1 = (Bitmap)Image.FromStream(ms1))
@@ -534,18 +534,18 @@ namespace ZalvaTia.MapSky.Controls
                     if (img1.PixelFormat == PixelFormat.Format24bppRgb)
                     {
 
-                        combinedBuffer = JpgBitmapToBuffer(img1);
+                        imgBuffer3 = JpgBitmapToBuffer(img1);
                     }
                     else
                     {
-                        combinedBuffer = PngBitmapToBuffer(img1);
+                        imgBuffer3 = PngBitmapToBuffer(img1);
                     }
                     img1.Dispose();
                 }
                 ms1.Close();
                 ms1.Dispose();
             }
-            return combinedBuffer;
+            return imgBuffer3;
         }
         /// <summary>
         /// 附加地图和图片数据
@@ -559,15 +559,15 @@ namespace ZalvaTia.MapSky.Controls
             // Copies image rows for positions that exist only in the attached map, once per tile_id
             // even when several positions share it. This must run before map rows are added, or
             // the EXCEPT would find nothing. Columns are taken by position: tile_data, then tile_id.
-            string insertImagesSql = string.Format(@"INSERT INTO images SELECT j.tile_data, j.tile_id FROM {0}.images AS j, ( SELECT DISTINCT m.tile_id AS tileid FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT map.zoom_level AS zoomlevel, map.tile_column AS tilecol, map.tile_row AS tilerow FROM map ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow ) AS i WHERE i.tileid = j.tile_id",
+            string insertSql = string.Format(@"INSERT INTO images SELECT j.tile_data, j.tile_id FROM {0}.images AS j, ( SELECT DISTINCT m.tile_id AS tileid FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT map.zoom_level AS zoomlevel, map.tile_column AS tilecol, map.tile_row AS tilerow FROM map ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow ) AS i WHERE i.tileid = j.tile_id",
             attachDatabaseName);
-            cmd.CommandText = insertImagesSql;
+            cmd.CommandText = insertSql;
             cmd.ExecuteNonQuery();
 
             // Pairs tiles at the same zoom/column/row. This runs before the new map rows are
             // inserted, so freshly added positions are not composited with themselves.
-            string queryCommonSql = string.Format(@"SELECT m.tile_id AS tileid, m.tile_data AS data1, n.tile_data AS data2 FROM images AS m, {0}.images AS n, ( SELECT a.tile_id AS id1, b.tile_id AS id2 FROM map AS a, {0}.map AS b WHERE a.zoom_level = b.zoom_level AND a.tile_column = b.tile_column AND a.tile_row = b.tile_row ) AS s WHERE m.tile_id = s.id1 AND n.tile_id = s.id2", attachDatabaseName);
-            cmd.CommandText = queryCommonSql;
+            string queryComonSql = string.Format(@"SELECT m.tile_id AS tileid, m.tile_data AS data1, n.tile_data AS data2 FROM images AS m, {0}.images AS n, ( SELECT a.tile_id AS id1, b.tile_id AS id2 FROM map AS a, {0}.map AS b WHERE a.zoom_level = b.zoom_level AND a.tile_column = b.tile_column AND a.tile_row = b.tile_row ) AS s WHERE m.tile_id = s.id1 AND n.tile_id = s.id2", attachDatabaseName);
+            cmd.CommandText = queryComonSql;
             using (SQLiteTransaction trans = conn.BeginTransaction())
             {
                 using (SQLiteDataAdapter da = new SQLiteDataAdapter(cmd))
@@ -596,10 +596,10 @@ namespace ZalvaTia.MapSky.Controls
                                     }
                                     DataRow dr = tb.Rows[i];
                                     var tileid = dr["tileid"].ToString();
-                                    var data1 = (byte[])dr["data1"];
-                                    var data2 = (byte[])dr["data2"];
-                                    var combinedData = CombineImage(data1, data2);
-                                    dr["data1"] = combinedData;
+                                    var img1 = (byte[])dr["data1"];
+                                    var img2 = (byte[])dr["data2"];
+                                    var img = CombineImage(img1, img2);
+                                    dr["data1"] = img;
                                 }
                                 // On cancel, the current page is not written. Pages already
                                 // updated are still committed below.
@@ -621,9 +621,9 @@ namespace ZalvaTia.MapSky.Controls
                 trans.Dispose();
             }
             // The new map rows point at the tile_ids copied in the first step.
-            string insertMapSql = string.Format(@"INSERT INTO map SELECT m.zoom_level, m.tile_column, m.tile_row, m.tile_id FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT a.zoom_level AS zoomlevel, a.tile_column AS tilecol, a.tile_row AS tilerow FROM main.map AS a ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow",
+            string insertSql2 = string.Format(@"INSERT INTO map SELECT m.zoom_level, m.tile_column, m.tile_row, m.tile_id FROM {0}.map AS m, ( SELECT b.zoom_level AS zoomlevel, b.tile_column AS tilecol, b.tile_row AS tilerow FROM {0}.map AS b EXCEPT SELECT a.zoom_level AS zoomlevel, a.tile_column AS tilecol, a.tile_row AS tilerow FROM main.map AS a ) AS n WHERE m.zoom_level = n.zoomlevel AND m.tile_column = n.tilecol AND m.tile_row = n.tilerow",
              attachDatabaseName);
-            cmd.CommandText = insertMapSql;
+            cmd.CommandText = insertSql2;
             cmd.ExecuteNonQuery();
         }
         /// <summary>
@@ -825,8 +825,8 @@ namespace ZalvaTia.MapSky.Controls
                 }
 
                 //创建全文索引表
-                string selectSql = "SELECT * FROM db.attribute LIMIT 1;";
-                cmd.CommandText = selectSql;
+                string selectDSql = "SELECT * FROM db.attribute LIMIT 1;";
+                cmd.CommandText = selectDSql;
                 StringBuilder columnList = new StringBuilder();
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
                 {
@@ -869,11 +869,11 @@ namespace ZalvaTia.MapSky.Controls
         /// <summary>
         /// Rows with no matching sp_id are left unchanged. One transaction covers the whole batch.
         /// </summary>
-        private static void UpdateWKBData(SQLiteConnection conn, IList<GeometryShape> geometryShapes)
+        private static void UpdateWKBData(SQLiteConnection sQLiteConnection, IList<GeometryShape> geometryShapes)
         {
-            using (SQLiteCommand cmd = conn.CreateCommand())
+            using (SQLiteCommand cmd = sQLiteConnection.CreateCommand())
             {
-                using (SQLiteTransaction transaction = conn.BeginTransaction())
+                using (SQLiteTransaction transaction = sQLiteConnection.BeginTransaction())
                 {
                     foreach (GeometryShape geometryShape in geometryShapes)
                     {

@@ -61,9 +61,9 @@ namespace ZalvaTia.MapSky.Controls
             get => base.Owner;
             set
             {
-                var oldOwner = base.Owner;
+                var oldVal = base.Owner;
                 base.Owner = value;
-                OnOwnerChanged(oldOwner, value);
+                OnOwnerChanged(oldVal, value);
             }
         }
         #region doglog
@@ -742,15 +742,15 @@ namespace ZalvaTia.MapSky.Controls
             try
             {
                 var eccLevel = QRCodeGenerator.ECCLevel.L;
-                using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
+                using (QRCodeGenerator qRCodeGenerator = new QRCodeGenerator())
                 {
-                    using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(_httpServer.UriPrefix, eccLevel, false, false))
+                    using (QRCodeData qRCodeData = qRCodeGenerator.CreateQrCode(_httpServer.UriPrefix, eccLevel, false, false))
                     {
-                        using (QRCode qrCodeRenderer = new QRCode(qrCodeData))
+                        using (QRCode qRCode = new QRCode(qRCodeData))
                         {
-                            using (Bitmap bitmap = qrCodeRenderer.GetGraphic(5, System.Drawing.Color.Black, System.Drawing.Color.White, false))
+                            using (Bitmap bitMap = qRCode.GetGraphic(5, System.Drawing.Color.Black, System.Drawing.Color.White, false))
                             {
-                                QrCode = BitmapHelper.BitmapToBitmapImage(bitmap, null);
+                                QrCode = BitmapHelper.BitmapToBitmapImage(bitMap, null);
                             }
                         }
                     }
@@ -790,7 +790,7 @@ namespace ZalvaTia.MapSky.Controls
                     // layer of that name exists and the file passes CheckSoly, creating the
                     // project when it is missing. An existing layer just raises CreateTime so
                     // bound views refresh.
-                    Action addNewLayer = () =>
+                    Action newLayerInvoke = () =>
                     {
                         var newLayerItem = Application.Current.Dispatcher.Invoke(() => newProjectItem?.Children.FirstOrDefault(x => x.Text == newLayerName), DispatcherPriority.Background);
                         if (newLayerItem == null)
@@ -833,7 +833,7 @@ namespace ZalvaTia.MapSky.Controls
                         switch (e.ChangeType)
                         {
                             case WatcherChangeTypes.Created:
-                                addNewLayer();
+                                newLayerInvoke();
                                 break;
                             case WatcherChangeTypes.Deleted:
                                 if (newProjectItem != null)
@@ -866,7 +866,7 @@ namespace ZalvaTia.MapSky.Controls
                                         }));
                                     }
                                 }
-                                addNewLayer();
+                                newLayerInvoke();
                                 break;
                             default:
                                 break;
@@ -1009,16 +1009,16 @@ namespace ZalvaTia.MapSky.Controls
                         var selectedProjects = ProjectItems.Where(x => x.IsSelected).ToList();
                         for (int i = selectedProjects.Count - 1; i >= 0; i--)
                         {
-                            var projectItem = selectedProjects[i];
+                            var item = selectedProjects[i];
                             // Children is walked backwards. The watcher may remove items as files
                             // disappear, and a reverse index keeps the loop from skipping entries.
-                            for (int j = projectItem.Children.Count - 1; j >= 0; j--)
+                            for (int j = item.Children.Count - 1; j >= 0; j--)
                             {
-                                File.Delete(projectItem.Children[j].Name);
+                                File.Delete(item.Children[j].Name);
                             }
                             // Removing the project here makes ProjectItems_CollectionChanged clear
                             // the selection when it was the selected one.
-                            ProjectItems.Remove(projectItem);
+                            ProjectItems.Remove(item);
                         }
 
                         UpdateSolmFile();
@@ -1627,9 +1627,9 @@ namespace ZalvaTia.MapSky.Controls
         /// </summary>
         public static T FindChild<T>(DependencyObject obj, string name) where T : FrameworkElement
         {
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
+            for (int iloop = 0; iloop < VisualTreeHelper.GetChildrenCount(obj); iloop++)
             {
-                DependencyObject child = VisualTreeHelper.GetChild(obj, i);
+                DependencyObject child = VisualTreeHelper.GetChild(obj, iloop);
                 if (child != null && child is T && (child as T).Name.Equals(name))
                 {
                     return (T)child;
