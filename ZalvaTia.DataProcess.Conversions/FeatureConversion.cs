@@ -390,26 +390,26 @@ namespace ZalvaTia.DataProcess.Conversions
                                 rowEnd = maxLevelRow;
                             }
                             // For rows 10..20 at row j = 15, the fraction is 5 / 10 = 0.5, giving
-                            // rowIncrement = 0.5 * increment. A single-row range, or a row or
+                            // levelProgress = 0.5 * increment. A single-row range, or a row or
                             // column bound of 0, uses the full increment instead, which avoids
                             // dividing by zero.
                             int rowNumber = rowEnd - rowStart;
-                            int rowOffset = 0;
-                            double rowIncrement = 0;
+                            int rowsDone = 0;
+                            double levelProgress = 0;
                             for (int j = rowStart; j <= rowEnd; j++)
                             {
-                                rowOffset = j - rowStart;
+                                rowsDone = j - rowStart;
                                 if (rowEnd == 0 || maxCol == 0 || rowNumber == 0)
                                 {
-                                    rowIncrement = increment;
+                                    levelProgress = increment;
                                 }
                                 else
                                 {
-                                    rowIncrement = (rowOffset * 1.0 / rowNumber) * 1.0 * increment;
+                                    levelProgress = (rowsDone * 1.0 / rowNumber) * 1.0 * increment;
                                 }
-                                if (rowIncrement > 1.0)
+                                if (levelProgress > 1.0)
                                 {
-                                    Console.WriteLine(string.Format("{0},{1},increment", i, rowIncrement));
+                                    Console.WriteLine(string.Format("{0},{1},increment", i, levelProgress));
                                 }
                                 if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                                 {

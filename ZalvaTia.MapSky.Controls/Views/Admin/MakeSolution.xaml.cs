@@ -196,11 +196,11 @@ namespace ZalvaTia.MapSky.Controls.Views.Admin
             var node = soluTView.SelectedItem as NodeClass;
             if (node != null)
             {
-                var win = new InputWindow("请输入名称", node.Name);
-                win.Owner = Owner;
-                if (win.ShowDialog().Value)
+                var subWin = new InputWindow("请输入名称", node.Name);
+                subWin.Owner = Owner;
+                if (subWin.ShowDialog().Value)
                 {
-                    node.Name = win._value;
+                    node.Name = subWin._value;
                 }
             }
         }
