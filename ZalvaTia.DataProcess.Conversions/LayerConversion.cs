@@ -487,16 +487,16 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <summary>
         /// 从指定左下右上方位获取索引行列范围
         /// </summary>
-        /// <param min="semimajor">半长轴</param>
-        /// <param min="level"></param>
-        /// <param min="minX">最小X</param>
-        /// <param min="minY">最小Y</param>
-        /// <param min="maxX">最大X</param>
-        /// <param min="maxY">最大Y</param>
-        /// <param min="rowStart"></param>
-        /// <param min="rowEnd"></param>
-        /// <param min="colStart"></param>
-        /// <param min="colEnd"></param>
+        /// <param name="semimajor">半长轴</param>
+        /// <param name="level"></param>
+        /// <param name="minX">最小X</param>
+        /// <param name="minY">最小Y</param>
+        /// <param name="maxX">最大X</param>
+        /// <param name="maxY">最大Y</param>
+        /// <param name="rowStart"></param>
+        /// <param name="rowEnd"></param>
+        /// <param name="colStart"></param>
+        /// <param name="colEnd"></param>
         public static void GetExtentBound(bool isLatLon, double semimajor, int level, Extent extent, out int colStart, out int colEnd, out int rowStart, out int rowEnd)
         {
             // Unpacks the extent and defers to the coordinate overload.
@@ -507,16 +507,16 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <summary>
         /// 从指定左下右上方位获取索引行列范围
         /// </summary>
-        /// <param min="semimajor">半长轴</param>
-        /// <param min="level"></param>
-        /// <param min="minX">最小X</param>
-        /// <param min="minY">最小Y</param>
-        /// <param min="maxX">最大X</param>
-        /// <param min="maxY">最大Y</param>
-        /// <param min="rowStart"></param>
-        /// <param min="rowEnd"></param>
-        /// <param min="colStart"></param>
-        /// <param min="colEnd"></param>
+        /// <param name="semimajor">半长轴</param>
+        /// <param name="level"></param>
+        /// <param name="minX">最小X</param>
+        /// <param name="minY">最小Y</param>
+        /// <param name="maxX">最大X</param>
+        /// <param name="maxY">最大Y</param>
+        /// <param name="rowStart"></param>
+        /// <param name="rowEnd"></param>
+        /// <param name="colStart"></param>
+        /// <param name="colEnd"></param>
         public static void GetExtentBound(bool isLatLon, double semimajor, int level, double minX, double minY, double maxX, double maxY, out int colStart, out int colEnd, out int rowStart, out int rowEnd)
         {
             double tileWidth = 0.0;
@@ -549,7 +549,7 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <summary>
         /// 获取切片总数量
         /// </summary>
-        /// <param name="dataset"></param>
+        /// <param name="extent"></param>
         /// <param name="minLevel"></param>
         /// <param name="maxLevel"></param>
         /// <returns></returns>
@@ -577,7 +577,7 @@ namespace ZalvaTia.DataProcess.Conversions
         /// <summary>
         /// 获取切片总数量
         /// </summary>
-        /// <param name="dataset"></param>
+        /// <param name="extent"></param>
         /// <param name="minLevel"></param>
         /// <param name="maxLevel"></param>
         /// <returns></returns>
@@ -852,7 +852,7 @@ namespace ZalvaTia.DataProcess.Conversions
         /// 写切片
         /// </summary>
         /// <param name="conn"></param>
-        /// <param name="tileArgsList"></param>
+        /// <param name="tiles"></param>
         public static void WriteTiles(SQLiteConnection conn, List<TileInfo> tiles, CancellationTokenSource cancellationTokenSource = null)
         {
             using (var cmd = new SQLiteCommand(conn))
